@@ -4,9 +4,6 @@
  * the badge to the panel in the caller's state. Each call adds one badge at the end of that
  * panel's children, so badges appear in call order.
  */
-using CyviVia.Core.Transport;
-using CyviVia.Core.Presence;
-using CyviVia.Core.Remote.Services;
 using CyviVia.Core.SystemUtils;
 using System.Collections.Concurrent;
 using System.Net.NetworkInformation;
@@ -34,7 +31,6 @@ using WpfPasswordBox = System.Windows.Controls.PasswordBox;
 using WpfOpenFileDialog = Microsoft.Win32.OpenFileDialog;
 using WpfSaveFileDialog = Microsoft.Win32.SaveFileDialog;
 using NavRadioButton = System.Windows.Controls.RadioButton;
-using CyviVia.Core.Logging;
 
 namespace CyviVia.Host
 {

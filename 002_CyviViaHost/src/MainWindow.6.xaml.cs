@@ -22,13 +22,8 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using CyviVia.Core.Aggregation;
 using CyviVia.Core.Capture;
-using CyviVia.Core.Channel;
 using CyviVia.Core.Client;
-using CyviVia.Core.ControlInbox;
-using CyviVia.Core.Discovery;
-using CyviVia.Core.Interop;
 using CyviVia.Core.Protocol;
 using CyviVia.Core.SystemUtils;
 namespace CyviVia.Host

@@ -8,14 +8,6 @@ using System.IO.Pipes;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text.Json;
-using CyviVia.Core.Host;
-using CyviVia.Core.Media;
-using CyviVia.Core.Native;
-using CyviVia.Core.Networking;
-using CyviVia.Core.Protocols;
-using CyviVia.Core.RemoteControl;
-using CyviVia.Core.Security;
-using CyviVia.Core.Signaling;
 
 namespace CyviVia.Core.Client;
 

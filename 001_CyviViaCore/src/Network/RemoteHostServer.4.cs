@@ -4,10 +4,7 @@ using System.Text;
 using System.Text.Json;
 using CyviVia.Core.Capture;
 using CyviVia.Core.Input;
-using CyviVia.Core.Models;
 using CyviVia.Core.Protocol;
-using CyviVia.Core.SecurityPolicy;
-using CyviVia.Core.SignalServer;
 using CyviVia.Core.SystemUtils;
 
 namespace CyviVia.Core.Network;

@@ -6,7 +6,6 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using CyviVia.Context;
 
 namespace CyviVia.Core.SystemUtils;
 

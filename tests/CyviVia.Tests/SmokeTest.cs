@@ -1,0 +1,2 @@
+namespace CyviVia.Tests;
+public class SmokeTest { [Xunit.Fact] public void Runs() { } }
