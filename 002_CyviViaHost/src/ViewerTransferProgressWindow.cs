@@ -218,7 +218,7 @@ public sealed class ViewerTransferProgressWindow : Window
     public void UpdateProgress(Window owner, PcTransferProgress p, string peerName)
     {
         _autoHideTimer.Stop();
-        var isSend = p.Direction == PcTransferDirection.UploadToPeer;
+        var isSend = p.Direction == PcTransferDirection.UploadToRemote;
         var headerBase = isSend ? $"发送到 {peerName} · {p.TargetLabel}" : $"保存到本机 · {p.TargetLabel}";
         _lastLocalDir = isSend ? "" : p.TargetDir;
 
@@ -230,7 +230,7 @@ public sealed class ViewerTransferProgressWindow : Window
 
         switch (p.State)
         {
-            case PcTransferState.Packing:
+            case PcTransferState.Preparing:
             case PcTransferState.Transferring:
             {
                 _txtHeader.Text = headerBase;

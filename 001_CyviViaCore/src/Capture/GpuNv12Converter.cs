@@ -439,6 +439,20 @@ float4 PSUV(VSOut inp) : SV_TARGET {
         }
 
         /// <summary>
+        /// Copies an ID3DBlob's bytes (GetBufferPointer and GetBufferSize, slots 3 and 4); the
+        /// caller keeps and releases its reference.
+        /// </summary>
+        private static unsafe byte[] ReadBlobBytes(IntPtr blob)
+        {
+            IntPtr* vtbl = *(IntPtr**)blob;
+            IntPtr data = ((delegate* unmanaged[Stdcall]<IntPtr, IntPtr>)vtbl[3])(blob);
+            nuint size = ((delegate* unmanaged[Stdcall]<IntPtr, nuint>)vtbl[4])(blob);
+            var bytes = new byte[(int)size];
+            Marshal.Copy(data, bytes, 0, bytes.Length);
+            return bytes;
+        }
+
+        /// <summary>
         /// Views are disposed before their texture, and each dispose is guarded separately so one
         /// failure does not stop the rest.
         /// </summary>

@@ -389,7 +389,7 @@ float4 PSBgra(VSOut inp) : SV_TARGET {
                 EnsureCpuNv12Locked(w, h);
 
                 // Map CPU NV12 textures.
-                MappedSubresource yMap = _context.Map(_cpuYTex!, 0, MapMode.WriteDiscard, MapFlags.None);
+                MappedSubresource yMap = _context.Map(_cpuYTex!, 0, MapMode.WriteDiscard, Vortice.Direct3D11.MapFlags.None);
                 try
                 {
                     // The texture's row pitch can be wider than the visible width, so rows may
@@ -416,7 +416,7 @@ float4 PSBgra(VSOut inp) : SV_TARGET {
                 }
                 finally { _context.Unmap(_cpuYTex!, 0); }
 
-                MappedSubresource uvMap = _context.Map(_cpuUvTex!, 0, MapMode.WriteDiscard, MapFlags.None);
+                MappedSubresource uvMap = _context.Map(_cpuUvTex!, 0, MapMode.WriteDiscard, Vortice.Direct3D11.MapFlags.None);
                 try
                 {
                     int uvTexPitch = (int)uvMap.RowPitch;
@@ -469,7 +469,7 @@ float4 PSBgra(VSOut inp) : SV_TARGET {
 
                 // WriteDiscard hands back fresh memory, so the GPU can keep reading the previous
                 // frame's contents.
-                MappedSubresource map = _context.Map(_bgraTex!, 0, MapMode.WriteDiscard, MapFlags.None);
+                MappedSubresource map = _context.Map(_bgraTex!, 0, MapMode.WriteDiscard, Vortice.Direct3D11.MapFlags.None);
                 try
                 {
                     int dstPitch = (int)map.RowPitch;

@@ -428,7 +428,7 @@ public static class PcPeerConnector
                 ? await StunClient.ProbeNatMappingAsync(
                     s4,
                     stunV4 is { Count: > 0 } ? stunV4 : null,
-                    perRequestTimeoutMs: 700,
+                    timeoutMs: 700,
                     ct: ct).ConfigureAwait(false)
                 : new StunNatProbeResult(null, null, "unknown", 0, "");
 

@@ -501,6 +501,75 @@ public sealed partial class PcVideoDecoderEngine : IDisposable
     }
 
     /// <summary>
+    /// Builds a decoder for the codec: for H.264 the in-box decoder by CLSID first, then the
+    /// synchronous decoders Media Foundation lists for the subtype, each activated into _activate.
+    /// Each candidate goes through TryConfigureDecoderMftLocked; a failed one is released before the
+    /// next is tried.
+    /// </summary>
+    private bool InitDecoderLocked(int width, int height, byte codecId, out string errMsg)
+    {
+        ReleaseMftLocked();
+        var subtype = codecId == 3 ? MfCodecCommon.MFVideoFormat_HEVC : MfCodecCommon.MFVideoFormat_H264;
+        errMsg = $"未找到 {(codecId == 3 ? "HEVC" : "H.264")} 解码器 MFT";
+        if (codecId == 1)
+        {
+            try
+            {
+                var clsid = CLSID_CMSH264DecoderMFT;
+                var iid = MfCodecCommon.IID_IMFTransform;
+                int hr = MfCodecCommon.CoCreateInstance(ref clsid, IntPtr.Zero, 1 /* CLSCTX_INPROC_SERVER */, ref iid, out var pMft);
+                if (hr < 0) throw new COMException("CoCreateInstance(CMSH264DecoderMFT) failed", hr);
+                if (TryConfigureDecoderMftLocked(new IMFTransform(pMft), "Microsoft H.264", width, height, codecId, subtype)) return true;
+            }
+            catch (Exception ex)
+            {
+                errMsg = ex.Message;
+            }
+            ReleaseMftLocked();
+        }
+
+        IntPtr pActivate;
+        uint count;
+        try
+        {
+            var inInfo = new RegisterTypeInfo { GuidMajorType = MediaTypeGuids.Video, GuidSubtype = subtype };
+            MediaFactory.MFTEnumEx(TransformCategoryGuids.VideoDecoder, MftEnumFlag.Syncmft | MftEnumFlag.Sortandfilter, inInfo, null, out pActivate, out count);
+        }
+        catch (Exception ex)
+        {
+            errMsg = ex.Message;
+            return false;
+        }
+
+        var activates = new List<IMFActivate>();
+        for (var i = 0; i < count; i++) activates.Add(new IMFActivate(Marshal.ReadIntPtr(pActivate, i * IntPtr.Size)));
+        if (pActivate != IntPtr.Zero) Marshal.FreeCoTaskMem(pActivate);
+        bool ok = false;
+        foreach (var act in activates)
+        {
+            if (ok)
+            {
+                act.Dispose();
+                continue;
+            }
+            try
+            {
+                _activate = act;
+                string name;
+                try { name = act.GetString(MfCodecCommon.MFT_FRIENDLY_NAME_Attribute); } catch { name = "MFT"; }
+                ok = TryConfigureDecoderMftLocked(act.ActivateObject<IMFTransform>(), name, width, height, codecId, subtype);
+            }
+            catch (Exception ex)
+            {
+                errMsg = ex.Message;
+            }
+            // ReleaseMftLocked also disposes _activate.
+            if (!ok) ReleaseMftLocked();
+        }
+        return ok;
+    }
+
+    /// <summary>
     /// State is set first so ConfigureNv12OutputTypeLocked sees the new size. The order is
     /// attributes, D3D manager, codec API, input type, output type, then the streaming messages. It
     /// returns false only when no output type is set; exceptions from the media type calls

@@ -193,6 +193,8 @@ namespace CyviVia.Core.Input
                 var mouse = new byte[16];
                 mouse[0] = wantL ? (byte)0x03 : (byte)0x04;
                 mouse[1] = 0x01; // left
+                BinaryPrimitives.WriteSingleBigEndian(mouse.AsSpan(4, 4), -1f); // 不定位，在当前指针处点击
+                BinaryPrimitives.WriteSingleBigEndian(mouse.AsSpan(8, 4), -1f);
                 _fallbackInput.HandleMousePacket(mouse, new Protocol.DisplayInfoDto { Width = 1920, Height = 1080 });
             }
 
@@ -203,6 +205,8 @@ namespace CyviVia.Core.Input
                 var mouse = new byte[16];
                 mouse[0] = wantR ? (byte)0x03 : (byte)0x04;
                 mouse[1] = 0x02; // right
+                BinaryPrimitives.WriteSingleBigEndian(mouse.AsSpan(4, 4), -1f); // 不定位，在当前指针处点击
+                BinaryPrimitives.WriteSingleBigEndian(mouse.AsSpan(8, 4), -1f);
                 _fallbackInput.HandleMousePacket(mouse, new Protocol.DisplayInfoDto { Width = 1920, Height = 1080 });
             }
 

@@ -210,4 +210,69 @@ public sealed partial class RemoteHostServer : IDisposable
             await transport.DisposeAsync().ConfigureAwait(false);
         }
     }
+
+    /// <summary>
+    /// 远程电源操作（不建立会话）：与快速传文件同样的准入（跨网须已登录且用户名一致，开启安全密码时须带对密码）；
+    /// SHUTDOWN_PC 按 DelaySeconds (0-60) 延时关机。应答为 QuickPower 包里的 QuickPowerResponseDto。
+    /// </summary>
+    private async Task HandleQuickPowerPacketAsync(IRemoteTransport transport, PacketFrame firstPacket, CancellationToken serverCt)
+    {
+        try
+        {
+            QuickPowerResponseDto resp;
+            var req = PacketCodec.DeserializeJson<QuickPowerRequestDto>(firstPacket.Payload);
+            if (req == null)
+            {
+                resp = new QuickPowerResponseDto { Ok = false, ErrorCode = "INVALID_REQUEST", Message = "远程电源请求格式无效" };
+            }
+            else
+            {
+                var clientName = string.IsNullOrWhiteSpace(req.ClientName) ? transport.RemoteEndpointDescription : req.ClientName.Trim();
+                var isLan = IsPrivateLanRemoteEndpoint(transport.TransportName, transport.RemoteEndpointDescription);
+                var account = isLan ? "局域网免密" : req.AccountUsername ?? "-";
+                string? refusal =
+                    !isLan && !_settings.IsAccountLoggedIn ? "HOST_NOT_LOGGED_IN"
+                    : !isLan && !string.Equals((req.AccountUsername ?? "").Trim().ToLowerInvariant(), _settings.AccountKey, StringComparison.Ordinal) ? "ACCOUNT_MISMATCH"
+                    : _settings.RequirePin && !string.IsNullOrWhiteSpace(_settings.Pin)
+                      && !string.Equals((req.Pin ?? "").Trim(), _settings.Pin.Trim(), StringComparison.Ordinal) ? "PIN_REQUIRED"
+                    : !string.Equals(req.Action, "SHUTDOWN_PC", StringComparison.OrdinalIgnoreCase) ? "UNSUPPORTED_ACTION"
+                    : null;
+
+                if (refusal != null)
+                {
+                    resp = new QuickPowerResponseDto
+                    {
+                        Ok = false,
+                        ErrorCode = refusal,
+                        Message = refusal switch
+                        {
+                            "HOST_NOT_LOGGED_IN" => "电脑端尚未登录用户名，跨网远程关机不可用",
+                            "ACCOUNT_MISMATCH" => "用户名不匹配，无权操作此电脑",
+                            "PIN_REQUIRED" => "该电脑开启了连接安全密码验证，请输入 6 位安全密码",
+                            _ => "不支持的电源操作: " + req.Action
+                        }
+                    };
+                }
+                else
+                {
+                    int delay = Math.Clamp(req.DelaySeconds, 0, 60);
+                    bool ok = PowerControlHelper.ScheduleShutdown(delay, out var message);
+                    resp = new QuickPowerResponseDto { Ok = ok, ErrorCode = ok ? null : "SHUTDOWN_FAILED", Message = message };
+                }
+                ConnectionAuditLogStore.RecordOneShot(clientName, "远程关机", transport.TransportName,
+                    transport.RemoteEndpointDescription, account, resp.Ok ? "已执行" : $"已拒绝({resp.ErrorCode})", resp.Message ?? "", null);
+                EmitLog($"远程电源请求 ({clientName}, {req.Action}): {(resp.Ok ? "已执行" : resp.ErrorCode)}");
+            }
+
+            await PacketCodec.WriteJsonAsync(transport.Stream, PacketType.QuickPower, resp, 0u, serverCt).ConfigureAwait(false);
+        }
+        catch (Exception ex)
+        {
+            EmitLog("远程电源请求异常: " + ex.Message);
+        }
+        finally
+        {
+            await transport.DisposeAsync().ConfigureAwait(false);
+        }
+    }
 }
