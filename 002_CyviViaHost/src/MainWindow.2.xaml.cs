@@ -324,6 +324,7 @@ public partial class MainWindow : Window
         // "30/60/120fps".
         var caps = HardwareCapabilityProbe.Probe(displays);
         var hasAmf = NativeAmfVideoEncoder.IsAvailable();
+        var hw = new an { ij = this, hasAmf = hasAmf, globalV6s = globalV6s, caps = caps };
         var activeEnginesStr = hasAmf ? "AMD Native AMF 双线程异步 VBR" : "GPU 硬件零拷贝";
         TxtHeroGpuBadge.Text = $"{caps.GpuName} · {caps.MaxMonitorWidth}×{caps.MaxMonitorHeight} @{caps.MaxRefreshHz}Hz · {activeEnginesStr}";
         // Only the idle codec text is set here; while a client is connected,
@@ -335,7 +336,7 @@ public partial class MainWindow : Window
         if (hasAmf)
         {
             // Runs on the thread pool so encoder probing never stalls the UI thread. Any exception
-            // is swallowed, and the loop result is never written to a control.
+            // is swallowed; once the probe is done, ik sets the AMF status hint.
             _ = Task.Run(() =>
             {
                 try
@@ -350,6 +351,7 @@ public partial class MainWindow : Window
                                 break;
                         }
                     }
+                    hw.ik();
                 }
                 catch { }
             });
@@ -359,6 +361,7 @@ public partial class MainWindow : Window
         // identical badges.
         FillBadges(HomeBadgesPanel);
         FillBadges(HwBadgesPanel);
+        void FillBadges(WrapPanel target) => hw.il(target);
     }
 
     private void OnOnlineServiceStatusChanged(RelayAgentStatus status)
@@ -445,7 +448,7 @@ public partial class MainWindow : Window
             TxtHeroSubline.Text = string.Join(" · ", subParts);
             
             HeroLiveFpsPill.Visibility = Visibility.Visible;
-            TxtHeroLiveFps.Text = $"{fps:0.0} FPS · {mbps:0.1} Mbps";
+            TxtHeroLiveFps.Text = $"{fps:0.0} FPS · {mbps:0.0} Mbps";
             BtnHeroPrivacy.Visibility = Visibility.Visible;
             // The button label always offers the opposite of the current privacy state; its click
             // goes through `TogglePrivacyScreenFromTray`.
@@ -454,7 +457,7 @@ public partial class MainWindow : Window
 
             SideOnlineDot.Fill = (Brush)FindResource("UuBlue");
             TxtClientName.Text = clientName;
-            TxtLiveFps.Text = $"{fps:0.0} FPS · {mbps:0.1}M";
+            TxtLiveFps.Text = $"{fps:0.0} FPS · {mbps:0.0}M";
             TxtLiveCodec.Text = codecName;
 
             // The tray icon may not exist, so its tooltip is only updated when it does, in both

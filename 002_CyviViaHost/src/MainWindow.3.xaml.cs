@@ -218,12 +218,12 @@ namespace CyviVia.Host
                     MaxWidth: 2560,
                     TargetFps: 60,
                     BitrateKbps: 20000,
-                    EnableAudio: true,
-                    BitratePreset: "quality",
-                    HevcQuality: 60,
-                    IsFileTransferOnly: false,
-                    HostAccountId: null,
-                    IsAssistSession: true,
+                    AudioEnabled: true,
+                    StreamPriority: "quality",
+                    FpsPriorityFloor: 60,
+                    ForceRelayOnly: false,
+                    InitialPin: null,
+                    HideRemoteCursor: true,
                     "assist",
                     AssistCode: codeRaw);
 
@@ -244,7 +244,7 @@ namespace CyviVia.Host
                 if (_usingSystemAgent)
                 {
                     // Asks the agent for at most 60 entries, the same limit the local store uses.
-                    var snap = HostIpcClient.SendCommand("get_audit_log", maxCount: 60);
+                    var snap = HostIpcClient.SendCommand("get_audit_log", intArg: 60);
                     // Falls back to the local store when the agent returns no snapshot or a
                     // snapshot without entries.
                     entries = snap?.RecentAuditEntries ?? ConnectionAuditLogStore.LoadRecent(60);

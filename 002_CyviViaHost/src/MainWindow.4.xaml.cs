@@ -152,7 +152,7 @@ public partial class MainWindow : Window
         // value.
         _settings.Pin = HostSettings.GeneratePin();
         _settings.Save();
-        this.UpdatePinDisplay(animate: false);
+        this.UpdatePinDisplay(animateReveal: false);
         this.NotifyAgentSettingsReload();
         this.AppendLog($"[{DateTime.Now:HH:mm:ss}] 已更换 6 位连接密码");
         this.ShowToast("已生成新的 6 位连接密码");
@@ -378,7 +378,7 @@ public partial class MainWindow : Window
 
         if (animate)
         {
-            AnimateEntrance(PageRemotePeerContent, PageRemotePeerSlide);
+            AnimateEntrance(PageRemotePeerContent, PageRemotePeerSlide, 10);
         }
     }
 
@@ -468,15 +468,15 @@ public partial class MainWindow : Window
             PreferredCodec: codec,
             MaxWidth: maxWidth,
             TargetFps: targetFps,
-            TargetKbps: targetKbps,
-            IsSecureMode: isSecureMode,
-            StreamMode: fpsPreferred ? "fps" : "quality",
-            MinimumFps: 60,
+            BitrateKbps: targetKbps,
+            AudioEnabled: isSecureMode,
+            StreamPriority: fpsPreferred ? "fps" : "quality",
+            FpsPriorityFloor: 60,
             ForceRelayOnly: forceRelayOnly,
-            Pin: requestPin,
-            EnableAudio: true,
-            GamingPriority: "personal",
-            ViewerDisplayId: null);
+            InitialPin: requestPin,
+            HideRemoteCursor: true,
+            SessionType: "personal",
+            AssistCode: null);
     }
 
     /// <summary>
@@ -632,7 +632,7 @@ public partial class MainWindow : Window
 
             string currentVersion = OtaUpdateService.GetCurrentAppVersion(null);
             // The check is not cancellable because `CancellationToken.None` is passed.
-            OtaCheckResult result = await OtaUpdateService.CheckForUpdateAsync(currentVersion, null, CancellationToken.None);
+            OtaCheckResult result = await OtaUpdateService.CheckForUpdateAsync(currentVersion, _settings.UpdateUrl, CancellationToken.None);
 
             await Dispatcher.InvokeAsync(() =>
             {

@@ -32,6 +32,12 @@ namespace CyviVia.Host
     {
         private sealed partial class z
         {
+            internal ha ha;
+
+            internal HostStatusSnapshot? probe;
+
+            private Action? hb;
+
             /// <summary>
             /// Touches window elements directly, so it must run on ha.gs's dispatcher thread. The
             /// badge, account, wallpaper and animation steps run before the agent snapshot, so all
@@ -123,6 +129,24 @@ namespace CyviVia.Host
         }
 
         /// <summary>
+        /// The constructor's captured values: the window, whether it started hidden in the tray,
+        /// and the cached start-up actions (gy brings the window to the front, gz opens the login
+        /// gate).
+        /// </summary>
+        private sealed class ha
+        {
+            public MainWindow gs;
+
+            public bool startMinimized;
+
+            public Action? gt, gu;
+
+            internal void gy() => gs.BringMainWindowToForeground();
+
+            internal void gz() => gs.PromptAccountLogin(isInitialGate: true);
+        }
+
+        /// <summary>
         /// Holds the values captured for ik and il: the window whose controls they update, and the
         /// facts used to pick label text.
         /// </summary>
@@ -159,7 +183,7 @@ namespace CyviVia.Host
 
             /// <summary>
             /// Clearing first means repeated calls replace the panel's entries instead of adding to
-            /// them. globalV6s and caps must be non-null before this runs. Each cp call gets a
+            /// them. globalV6s and caps must be non-null before this runs. Each AddBadge call gets a
             /// label chosen from one capability, a bool, optional detail text and obj by reference.
             /// </summary>
             internal void il(WrapPanel target)
@@ -167,24 +191,24 @@ namespace CyviVia.Host
                 MainWindow.ap obj;
                 obj.target = target;
                 ((Panel)obj.target).Children.Clear();
-                MainWindow.cp(hasAmf ? "AMD Native AMF 双线程 120/144fps" : "GPU 硬件加速零拷贝", true, "DXGI 零拷贝着色器 + 双线程异步硬件编码管线", ref obj);
-                MainWindow.cp((globalV6s.Count > 0) ? "5G 公网 IPv6 + P2P 满速直连" : "5G 异网 UDP P2P 打洞直连", true, "跨网优先尝试 IPv6 与 UDP NAT 打洞，无服务器带宽瓶颈", ref obj);
-                MainWindow.cp("无黑屏隐私防窥", true, "开启后本机显示防窥遮罩，手机端画面不受影响", ref obj);
-                MainWindow.cp(caps.HasVirtualAudioDevice ? "虚拟声卡无感静音" : "本地静音控制", true, null, ref obj);
+                MainWindow.AddBadge(hasAmf ? "AMD Native AMF 双线程 120/144fps" : "GPU 硬件加速零拷贝", true, "DXGI 零拷贝着色器 + 双线程异步硬件编码管线", ref obj);
+                MainWindow.AddBadge((globalV6s.Count > 0) ? "5G 公网 IPv6 + P2P 满速直连" : "5G 异网 UDP P2P 打洞直连", true, "跨网优先尝试 IPv6 与 UDP NAT 打洞，无服务器带宽瓶颈", ref obj);
+                MainWindow.AddBadge("无黑屏隐私防窥", true, "开启后本机显示防窥遮罩，手机端画面不受影响", ref obj);
+                MainWindow.AddBadge(caps.HasVirtualAudioDevice ? "虚拟声卡无感静音" : "本地静音控制", true, null, ref obj);
                 // The bool passed here is true only when a MAC address is known, so it always
                 // matches the label choice.
-                MainWindow.cp(!string.IsNullOrEmpty(caps.MacAddress) ? ("WOL 远程开机 (" + caps.MacAddress + ")") : "远程电源管理", !string.IsNullOrEmpty(caps.MacAddress), null, ref obj);
-                MainWindow.cp(caps.HasVirtualGamepadDriver ? "ViGEm Xbox 360 手柄" : "键鼠映射手柄", caps.HasVirtualGamepadDriver, null, ref obj);
-                MainWindow.cp(caps.HasVirtualDisplayDriver ? $"虚拟显示器 ({caps.VirtualDisplayDrivers.Count})" : "物理显示器", caps.HasVirtualDisplayDriver, null, ref obj);
+                MainWindow.AddBadge(!string.IsNullOrEmpty(caps.MacAddress) ? ("WOL 远程开机 (" + caps.MacAddress + ")") : "远程电源管理", !string.IsNullOrEmpty(caps.MacAddress), null, ref obj);
+                MainWindow.AddBadge(caps.HasVirtualGamepadDriver ? "ViGEm Xbox 360 手柄" : "键鼠映射手柄", caps.HasVirtualGamepadDriver, null, ref obj);
+                MainWindow.AddBadge(caps.HasVirtualDisplayDriver ? $"虚拟显示器 ({caps.VirtualDisplayDrivers.Count})" : "物理显示器", caps.HasVirtualDisplayDriver, null, ref obj);
                 // Without 4K the label is built from MaxMonitorWidth: a width of 2560 gives "2560p
                 // 输出".
-                MainWindow.cp(caps.Supports4K ? "4K 超清输出" : $"{caps.MaxMonitorWidth}p 输出", caps.Supports4K, null, ref obj);
-                MainWindow.cp("双向断点续传", true, null, ref obj);
+                MainWindow.AddBadge(caps.Supports4K ? "4K 超清输出" : $"{caps.MaxMonitorWidth}p 输出", caps.Supports4K, null, ref obj);
+                MainWindow.AddBadge("双向断点续传", true, null, ref obj);
             }
         }
 
         /// <summary>
-        /// Wraps the target panel so that cp can receive it by reference.
+        /// Wraps the target panel so that AddBadge can receive it by reference.
         /// </summary>
         [StructLayout(LayoutKind.Auto)]
         private struct ap

@@ -41,12 +41,193 @@ using Microsoft.Win32;
 using CyviVia.Core.Capture;
 using CyviVia.Core.SystemUtils;
 using CyviVia.Core.Network;
+using CyviVia.Core.Client;
 using CyviVia.Host.Overlays;
 
 namespace CyviVia.Host
 {
     public partial class MainWindow : Window
     {
+        private readonly HostSettings _settings;
+        private ScreenCaptureEngine? _capture;
+        private RemoteHostServer? _server;
+        private LanDiscoveryResponder? _discovery;
+        private RelayAgentClient? _relayAgent;
+        private readonly PcPeerDiscoveryService _peerDiscovery;
+        private Forms.NotifyIcon? _trayIcon;
+        private readonly DispatcherTimer _toastHideTimer = new() { Interval = TimeSpan.FromMilliseconds(2600) };
+        private DispatcherTimer? _ipcPollTimer;
+        private CancellationTokenSource? _wakeListenerCts;
+        private EventWaitHandle? _wakeForegroundEvent;
+        private bool _usingSystemAgent;
+        private bool _isReallyExiting;
+        private bool _isLoadingUi = true;
+        private bool _currentPrivacyActive;
+        private bool _devicesGroupExpanded = true;
+        private bool _otaCheckInFlight;
+        private bool _forceForegroundOnStart;
+        private int _lastAlertedSessionSeq;
+        private int _lastIpcLogCount;
+        private int _currentSettingsTabIndex;
+        private string _activeIpcAssistPromptId = "";
+        private long _lastAutoHealOnlineTickMs;
+        private string _primaryLanAddress = "127.0.0.1";
+        private string? _primaryIpv6;
+        private RemotePeerInfo? _selectedRemotePeer;
+        private string? _selectedRemotePeerKey;
+        private byte[]? _lastRenderedPeerWallpaper;
+
+        private const int SW_RESTORE = 9;
+
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
+
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern bool SetForegroundWindow(IntPtr hWnd);
+
+        /// <summary>
+        /// With a background agent running, this window is only its console and polls it every
+        /// second; without one, the host side runs in this process as BackgroundAgentRunner runs it.
+        /// </summary>
+        public MainWindow(bool startMinimized = false)
+        {
+            _settings = HostSettings.LoadOrCreate();
+            InitializeComponent();
+            _forceForegroundOnStart = !startMinimized;
+            _toastHideTimer.Tick += (_, _) => { _toastHideTimer.Stop(); ToastBorder.Visibility = Visibility.Collapsed; };
+
+            var probe = HostIpcClient.SendCommand("status", 0, 350);
+            _usingSystemAgent = probe?.AgentRunning == true;
+            if (_usingSystemAgent)
+            {
+                _ipcPollTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+                _ipcPollTimer.Tick += (_, _) => PollSystemAgentStatus();
+                _ipcPollTimer.Start();
+            }
+            else
+            {
+                Action<string> log = m => AppendLog(m.StartsWith('[') ? m : $"[{DateTime.Now:HH:mm:ss}] {m}");
+                SystemPerformanceHelper.SetPreventSleep(_settings.PreventSleep, false);
+                _capture = new ScreenCaptureEngine();
+                _discovery = new LanDiscoveryResponder(_settings, _capture, log);
+                _server = new RemoteHostServer(_settings, _capture);
+                _server.LogMessage += log;
+                _server.TelemetryUpdated += OnTelemetryUpdated;
+                _server.RemoteClientConnected += (clientName, _) =>
+                {
+                    if (_settings.BringToForegroundOnRemoteConnect) BringMainWindowToForeground(clientName);
+                };
+                // 临时协助申请：在界面线程弹出授权窗口（主窗先显示，作为其所有者）；申请方离开或超时即关闭并拒绝。
+                _server.AssistApprovalHandler = (request, ct) =>
+                {
+                    BringMainWindowToForeground();
+                    return Dispatcher.InvokeAsync(() =>
+                    {
+                        var approvalWin = new AssistApprovalWindow(request) { Owner = this };
+                        using var reg = ct.Register(() => approvalWin.Dispatcher.BeginInvoke(approvalWin.Close));
+                        approvalWin.ShowDialog();
+                        return approvalWin.Result;
+                    }).Task;
+                };
+                _relayAgent = new RelayAgentClient(_settings, _capture, _server, log);
+                _relayAgent.StatusChanged += OnOnlineServiceStatusChanged;
+                _discovery.Start();
+                _server.Start();
+                _relayAgent.Restart();
+            }
+
+            _peerDiscovery = new PcPeerDiscoveryService(_settings);
+            _peerDiscovery.PeersUpdated += OnRemotePeersUpdated;
+            _peerDiscovery.Start();
+            SetupTrayIcon();
+            StartForegroundWakeListener();
+
+            ChkHomeNoPin.IsChecked = ChkPageNoPin.IsChecked = !_settings.RequirePin;
+            ChkHomePreventSleep.IsChecked = ChkPreventSleep.IsChecked = _settings.PreventSleep;
+            ChkAudio.IsChecked = _settings.EnableAudio;
+            ChkH264.IsChecked = _settings.PreferHardwareOrH264;
+            ChkClipboard.IsChecked = _settings.AllowClipboardSync;
+            ChkBringForegroundOnRemote.IsChecked = _settings.BringToForegroundOnRemoteConnect;
+            ChkAllowAssist.IsChecked = _settings.AllowAssist;
+            ChkAutoUnlock.IsChecked = _settings.AutoUnlockEnabled;
+            ChkAutoStart.IsChecked = IsAutoStartEnabled();
+            CmbCloseAction.SelectedIndex = _settings.MinimizeToTrayOnClose ? 0 : 1;
+            TxtFileRecvPath.Text = string.IsNullOrWhiteSpace(_settings.FileTransferDirectory) ? FileTransferEngine.DefaultReceiveFolder : _settings.FileTransferDirectory;
+            UpdatePinDisplay(false);
+            UpdateAutoUnlockUiStatus();
+            UpdateAssistCodeUi();
+            RefreshNetworkAndDisplays();
+            UpdateStreamTelemetryUi(false, "", "", "", 0, 0, 0, 0, false);
+            _isLoadingUi = false;
+
+            Loaded += new z { ha = new ha { gs = this, startMinimized = startMinimized }, probe = probe }.hc;
+        }
+
+        private void ShowToast(string message)
+        {
+            TxtToast.Text = message;
+            ToastBorder.Visibility = Visibility.Visible;
+            // Restarting the timer gives each new message its full display time.
+            _toastHideTimer.Stop();
+            _toastHideTimer.Start();
+        }
+
+        /// <summary>
+        /// Decodes the local desktop wallpaper on a worker and shows it on the device page; no
+        /// wallpaper leaves the previous image.
+        /// </summary>
+        private void LoadRealDesktopWallpaper()
+        {
+            _ = Task.Run(() =>
+            {
+                try
+                {
+                    var jpg = WallpaperCapturer.GetWallpaperThumbnailJpeg(480, 270, 80L);
+                    if (jpg == null) return;
+                    using var ms = new MemoryStream(jpg);
+                    var bmp = new System.Windows.Media.Imaging.BitmapImage();
+                    bmp.BeginInit();
+                    bmp.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+                    bmp.StreamSource = ms;
+                    bmp.EndInit();
+                    bmp.Freeze();
+                    Dispatcher.BeginInvoke(() => ImgDeviceWallpaper.Source = bmp);
+                }
+                catch { }
+            });
+        }
+
+        /// <summary>
+        /// The idle top status and the privilege badges beside it: administrator rights, whether a
+        /// background system agent hosts this PC, and autostart.
+        /// </summary>
+        private void UpdatePrivilegeBadges()
+        {
+            bool admin = FirewallHelper.IsAdministrator();
+            bool autoStart = IsAutoStartEnabled();
+            TxtTopStatus.Text = _usingSystemAgent ? "在线 · 后台系统服务托管" : "在线 · 等待连接";
+            TxtTopStatus.Foreground = (Brush)FindResource("UuGreen");
+            ap state;
+            state.target = PrivilegeBadgesPanel;
+            PrivilegeBadgesPanel.Children.Clear();
+            AddBadge(admin ? "管理员权限" : "标准用户权限", admin, "以管理员运行时可操控提权窗口", ref state);
+            AddBadge(_usingSystemAgent ? "锁屏前在线（系统服务）" : "桌面进程在线", _usingSystemAgent, null, ref state);
+            AddBadge(autoStart ? "开机自动启动" : "未开机自启", autoStart, null, ref state);
+        }
+
+        /// <summary>
+        /// StartupHelper records autostart as the "CyviVia" value of the current user's Run key.
+        /// </summary>
+        private static bool IsAutoStartEnabled()
+        {
+            try
+            {
+                using var key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run");
+                return key?.GetValue("CyviVia") != null;
+            }
+            catch { return false; }
+        }
+
         /// <summary>
         /// Fire-and-forget poll with no guard against overlap, so two polls can run at once if one
         /// outlasts the caller's interval. A null snapshot leaves the UI exactly as it was, with no

@@ -827,6 +827,14 @@ public partial class RemoteViewerWindow : Window
         // Status text replaces the overlay detail only while the video is hidden, so late status
         // events do not touch a live view.
         session.StatusChanged += status => Dispatcher.BeginInvoke(() => { if (!_videoVisible) TxtOverlayDetail.Text = status; });
+        // Host warnings (e.g. an elevated window that input cannot reach) show for 4 s in the top
+        // banner over the video.
+        session.HostNoticeReceived += notice => Dispatcher.BeginInvoke(async () =>
+        {
+            _dragGhostWindow?.ShowTopBannerOverOwner(this, "被控端提示", notice);
+            await Task.Delay(4000);
+            _dragGhostWindow?.HideSmooth();
+        });
         // Shows the PIN panel and clears any previous entry; SubmitEnteredPin hands the typed PIN
         // back to the session.
         session.PinRequired += (hostName, deviceId, nonce) =>

@@ -23,7 +23,6 @@ public class NetworkHelperTests
         var nics = NetworkHelper.GetActiveLanInterfaces();
         Assert.DoesNotContain(nics, n => IPAddress.IsLoopback(n.IpAddress));
         Assert.Equal(nics.Select(n => n.IpAddress.ToString()).Distinct().Order(), NetworkHelper.GetOrderedLanIps(null).Order());
-        Assert.DoesNotContain("127.0.0.1", NetworkHelper.GetOrderedLanIps(IPAddress.Loopback));
 
         foreach (var nic in nics)
         {

@@ -52,6 +52,7 @@ public sealed class WasapiAudioCapturer : IAudioCapturer, IMMNotificationClient
     {
         MMDevice? device = null;
         WasapiLoopbackCapture? capture = null;
+        bool assigned = false;
         try
         {
             device = _enumerator!.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
@@ -76,6 +77,7 @@ public sealed class WasapiAudioCapturer : IAudioCapturer, IMMNotificationClient
                 _pcm16 = new SampleToWaveProvider16(sp);
                 _inBlockAlign = wf.BlockAlign;
                 _inRate = wf.SampleRate;
+                assigned = true;
             }
             capture.DataAvailable += OnDataAvailable;
             capture.StartRecording();
@@ -83,9 +85,12 @@ public sealed class WasapiAudioCapturer : IAudioCapturer, IMMNotificationClient
         }
         catch
         {
-            StopCapture();
-            capture?.Dispose();
-            device?.Dispose();
+            if (assigned) StopCapture();
+            else
+            {
+                try { capture?.Dispose(); } catch { }
+                try { device?.Dispose(); } catch { }
+            }
             return false;
         }
     }

@@ -161,7 +161,7 @@ public sealed class PcRemoteClientSession : IDisposable
     {
         if (!_authenticated || _disposed) return;
         // Backpressure: drop mouse move/wheel when host hasn't drained — never block the UI thread.
-        if ((action == MouseAction.Move || action == MouseAction.Wheel) && _inputQueue.Count > 28)
+        if ((action == MouseAction.MouseMove || action == MouseAction.MouseWheel) && _inputQueue.Count > 28)
             return;
         // Fixed 16-byte big-endian layout: action at 0, button at 1, wheel delta at 2, normX at 4,
         // normY at 8, relative dx at 12, relative dy at 14. Default arguments are written as-is;
@@ -825,8 +825,8 @@ public sealed class PcRemoteClientSession : IDisposable
     public void Dispose()
     {
         if (_disposed) return;
-        _disposed = true;
         Disconnect();
+        _disposed = true;
         try { _cts?.Dispose(); } catch { }
         try { _fileQueueSlots.Dispose(); } catch { }
         try { _writeSignal.Dispose(); } catch { }

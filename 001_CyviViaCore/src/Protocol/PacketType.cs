@@ -58,4 +58,8 @@ public enum PacketType : byte
     // 信令 / 中继服务器
     RelayDial = 0x60,
     RelayP2pInit = 0x61,
+    /// <summary>主机在线登记与 8 秒心跳（同一包型，服务器以同型应答）。</summary>
+    CloudHello = 0x62,
+    /// <summary>账号下在线主机列表（请求与应答同型）。</summary>
+    DeviceList = 0x63,
 }

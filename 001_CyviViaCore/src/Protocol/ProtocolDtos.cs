@@ -93,6 +93,8 @@ public sealed class HostCapabilitiesDto
     public List<string> VirtualDisplayDrivers { get; set; } = new();
     public bool Supports4K { get; set; }
     public int MaxMonitorWidth { get; set; }
+    public int MaxMonitorHeight { get; set; }
+    public List<int> SupportedFpsTiers { get; set; } = new();
 }
 
 /// <summary>Numbers start at -1 (= not measured); samplers fill only what they can read.</summary>

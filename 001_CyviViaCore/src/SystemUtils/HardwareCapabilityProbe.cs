@@ -57,6 +57,8 @@ public static class HardwareCapabilityProbe
         {
             GpuName = gpus.FirstOrDefault() ?? "未知显卡",
             MaxMonitorWidth = maxW,
+            MaxMonitorHeight = maxH,
+            SupportedFpsTiers = new[] { 30, 60, 90, 120, 144 }.Where(f => f <= Math.Max(60, maxHz)).ToList(),
             MaxRefreshHz = maxHz,
             HasVirtualAudioDevice = HasVirtualAudioDevice(),
             MacAddress = NetworkHelper.GetPrimaryPhysicalMacAddress(null),
