@@ -195,7 +195,11 @@ public sealed class CloudServerHost : IAsyncDisposable
                     _hosts[key] = entry;
                     _log?.Invoke($"host {presence["deviceId"]} online from {entry.ObservedIp}");
                 }
-                entry.Presence = presence;
+                // 心跳只带变化的字段：值为 null 的字段（如壁纸）沿用上次登记
+                foreach (var (name, value) in presence.ToList())
+                {
+                    if (value is not null) entry.Presence[name] = value.DeepClone();
+                }
                 await entry.SendAsync(PacketType.CloudHello, new
                 {
                     ok = true,

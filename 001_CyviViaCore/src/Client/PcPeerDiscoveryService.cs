@@ -3,6 +3,8 @@
  * sends CYVIVIA_DISCOVER_V1 to DiscoveryPort by broadcast and multicast on each LAN interface; hosts
  * answer to the sending socket and also beacon to DiscoveryPort, where a second socket listens. Both
  * carry a DiscoveryHostDto, which becomes a RemotePeerInfo. Peers silent for 8 s are dropped.
+ * Cloud half: every 8 s the account's online hosts come from the cloud server (DeviceList) as
+ * IsCloudOnline peers; a host seen both ways stays one LAN entry marked cloud-online.
  */
 using System.Net;
 using System.Net.Sockets;
@@ -19,10 +21,12 @@ public sealed class PcPeerDiscoveryService : IDisposable
     private static readonly byte[] DiscoverBytes = Encoding.UTF8.GetBytes("CYVIVIA_DISCOVER_V1");
     private const int RefreshIntervalMs = 2500;
     private const int ExpireAfterMs = 8000;
+    private const int CloudRefreshMs = 8000;
 
     private readonly HostSettings _settings;
     private readonly object _lock = new();
     private readonly Dictionary<string, RemotePeerInfo> _lanPeers = new();
+    private List<RemotePeerInfo> _cloudPeers = new();
     private readonly List<UdpClient> _sockets = new();
     private CancellationTokenSource? _cts;
     private UdpClient? _querySocket;
@@ -59,13 +63,18 @@ public sealed class PcPeerDiscoveryService : IDisposable
         foreach (var s in _sockets)
             _ = Task.Run(() => ReceiveLoopAsync(s, ct), ct);
         _ = Task.Run(() => RefreshLoopAsync(ct), ct);
+        _ = Task.Run(() => CloudLoopAsync(ct), ct);
     }
 
-    public void TriggerImmediateRefresh() => SendDiscover();
+    public void TriggerImmediateRefresh()
+    {
+        SendDiscover();
+        if (_cts is { } cts) _ = RefreshCloudAsync(cts.Token);
+    }
 
     public void ClearPeers()
     {
-        lock (_lock) _lanPeers.Clear();
+        lock (_lock) { _lanPeers.Clear(); _cloudPeers = new(); }
         Publish();
     }
 
@@ -158,11 +167,67 @@ public sealed class PcPeerDiscoveryService : IDisposable
         }
     }
 
-    /// <summary>云端在线设备（第 7 步）在此与局域网设备合并。</summary>
+    private async Task CloudLoopAsync(CancellationToken ct)
+    {
+        while (!ct.IsCancellationRequested)
+        {
+            await RefreshCloudAsync(ct).ConfigureAwait(false);
+            try { await Task.Delay(CloudRefreshMs, ct).ConfigureAwait(false); } catch { return; }
+        }
+    }
+
+    /// <summary>Asks the cloud server for the account's online hosts; none while logged out, LAN-only or unreachable.</summary>
+    private async Task RefreshCloudAsync(CancellationToken ct)
+    {
+        var relay = _settings.Relay;
+        var found = new List<RemotePeerInfo>();
+        if (_settings.IsAccountLoggedIn && relay.Enabled && !_settings.LanOnlyMode && !string.IsNullOrWhiteSpace(relay.ServerHost))
+        {
+            try
+            {
+                using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+                cts.CancelAfter(4000);
+                using var tcp = new TcpClient { NoDelay = true };
+                await tcp.ConnectAsync(relay.ServerHost.Trim(), relay.ServerPort > 0 ? relay.ServerPort : 18443, cts.Token).ConfigureAwait(false);
+                var stream = tcp.GetStream();
+                await PacketCodec.WriteJsonAsync(stream, PacketType.DeviceList, new { token = relay.SecretKey, account = _settings.AccountKey }, cancellationToken: cts.Token).ConfigureAwait(false);
+                var reply = await PacketCodec.ReadPacketAsync(stream, cts.Token).ConfigureAwait(false);
+                if (reply is not null)
+                {
+                    using var doc = JsonDocument.Parse(reply.Value.Payload);
+                    if (doc.RootElement.TryGetProperty("devices", out var devices))
+                        found = devices.Deserialize<List<RemotePeerInfo>>(PacketCodec.JsonOptions) ?? found;
+                }
+            }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { return; }
+            catch { }
+        }
+        found.RemoveAll(p => string.Equals(p.DeviceId.Trim(), _settings.DeviceId.Trim(), StringComparison.OrdinalIgnoreCase));
+        found.ForEach(p => { p.IsCloudOnline = true; p.LastSeenTickMs = Environment.TickCount64; });
+        bool changed;
+        lock (_lock)
+        {
+            changed = !_cloudPeers.Select(p => p.UniqueKey).ToHashSet().SetEquals(found.Select(p => p.UniqueKey));
+            _cloudPeers = found;
+        }
+        if (changed) Publish();
+    }
+
+    /// <summary>LAN peers plus the cloud peers not seen on the LAN.</summary>
     private void Publish()
     {
         List<RemotePeerInfo> list;
-        lock (_lock) list = _lanPeers.Values.OrderBy(p => p.HostName, StringComparer.OrdinalIgnoreCase).ToList();
+        lock (_lock)
+        {
+            list = _lanPeers.Values.ToList();
+            foreach (var cloud in _cloudPeers)
+            {
+                var lan = list.Find(p => p.UniqueKey == cloud.UniqueKey);
+                if (lan is null) list.Add(cloud);
+                else { lan.IsCloudOnline = true; lan.WallpaperJpeg ??= cloud.WallpaperJpeg; }
+            }
+            list = list.OrderBy(p => p.HostName, StringComparer.OrdinalIgnoreCase).ToList();
+        }
         try { PeersUpdated?.Invoke(list); } catch { }
     }
 

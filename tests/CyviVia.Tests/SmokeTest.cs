@@ -1,2 +1,0 @@
-namespace CyviVia.Tests;
-public class SmokeTest { [Xunit.Fact] public void Runs() { } }

@@ -1,0 +1,52 @@
+using System.Net;
+using System.Net.Sockets;
+using CyviVia.Core.Protocol;
+using Xunit;
+
+namespace CyviVia.Tests;
+
+public class UdpP2pTransportTests
+{
+    private static Socket Bind()
+    {
+        var s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+        s.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        return s;
+    }
+
+    private static async Task<byte[]> ReadAllAsync(Stream stream, int length)
+    {
+        var buf = new byte[length];
+        int got = 0;
+        while (got < length)
+        {
+            int n = await stream.ReadAsync(buf.AsMemory(got));
+            Assert.True(n > 0, "stream ended early");
+            got += n;
+        }
+        return buf;
+    }
+
+    [Fact]
+    public async Task CarriesBytesBothWaysInOrder()
+    {
+        using var hostSock = Bind();
+        using var clientSock = Bind();
+        await using var host = new UdpP2pTransport(hostSock, (IPEndPoint)clientSock.LocalEndPoint!, "tok-123", isHost: true);
+        await using var client = new UdpP2pTransport(clientSock, (IPEndPoint)hostSock.LocalEndPoint!, "tok-123", isHost: false);
+
+        // 400 KB up (several send windows of 1200-byte chunks), 50 KB down, at the same time.
+        var up = new byte[400_000];
+        var down = new byte[50_000];
+        new Random(1).NextBytes(up);
+        new Random(2).NextBytes(down);
+
+        var readUp = ReadAllAsync(host.Stream, up.Length);
+        var readDown = ReadAllAsync(client.Stream, down.Length);
+        await Task.WhenAll(client.Stream.WriteAsync(up).AsTask(), host.Stream.WriteAsync(down).AsTask());
+
+        Assert.Equal(up, await readUp.WaitAsync(TimeSpan.FromSeconds(20)));
+        Assert.Equal(down, await readDown.WaitAsync(TimeSpan.FromSeconds(20)));
+        Assert.True(client.IsConnected && host.IsConnected);
+    }
+}
