@@ -16,7 +16,8 @@ namespace CyviVia.Tests;
 
 /// <summary>
 /// The cloud stand-in on 127.0.0.1 (free ports), and a host (RemoteHostServer, PIN required, account "alice")
-/// kept present there by RelayAgentClient. Viewer settings point at the same stand-in.
+/// kept present there by RelayAgentClient. Its LAN listener is not started, so only the cloud routes reach it.
+/// Viewer settings point at the same stand-in.
 /// </summary>
 public sealed class CloudFixture : IDisposable
 {
@@ -45,7 +46,6 @@ public sealed class CloudFixture : IDisposable
         Viewer = new HostSettings { DiscoveryPort = FreePort(), AccountUsername = "alice", Relay = Relay() };
         _hostServer = new RemoteHostServer(Host, _capture);
         _hostServer.LogMessage += HostLog.Enqueue;
-        _hostServer.Start();
         _agent = new RelayAgentClient(Host, _capture, _hostServer, HostLog.Enqueue);
         _agent.Restart();
         SpinWait.SpinUntil(() => _agent.IsConnected, 10000);

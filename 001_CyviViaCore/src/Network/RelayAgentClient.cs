@@ -286,7 +286,7 @@ public sealed class RelayAgentClient : IDisposable
                 SprayParallel: 32,
                 SprayTotalBudgetMs: 320,
                 ClientPortDelta: req.TryGetProperty("clientPortDelta", out var d) && d.TryGetInt32(out var cd) ? cd : 0);
-            UdpP2pPuncher.Match? match = null; await Task.CompletedTask.ConfigureAwait(false);
+            var match = await UdpP2pPuncher.PunchAsync(sockets, peers, sessionToken, false, options, 3600, ct, isHost: true).ConfigureAwait(false);
             if (match is null)
             {
                 _log($"P2P 打洞未成功 ({Str(req, "clientName")})，对方将改走云端中转");

@@ -14,7 +14,7 @@ public static class StartupHelper
         try
         {
             using var key = Registry.CurrentUser.CreateSubKey(RunKeyPath);
-            if (enable) key.SetValue(RunValueName, $"\"{exe}\"");
+            if (enable) key.SetValue(RunValueName, $"\"{exe}\" --minimized");
             else key.DeleteValue(RunValueName, false);
         }
         catch { }
