@@ -150,7 +150,7 @@ namespace CyviVia.Host
             ChkBringForegroundOnRemote.IsChecked = _settings.BringToForegroundOnRemoteConnect;
             ChkAllowAssist.IsChecked = _settings.AllowAssist;
             ChkAutoUnlock.IsChecked = _settings.AutoUnlockEnabled;
-            ChkAutoStart.IsChecked = IsAutoStartEnabled();
+            ChkAutoStart.IsChecked = StartupHelper.IsAutoStartEnabled();
             CmbCloseAction.SelectedIndex = _settings.MinimizeToTrayOnClose ? 0 : 1;
             TxtFileRecvPath.Text = string.IsNullOrWhiteSpace(_settings.FileTransferDirectory) ? FileTransferEngine.DefaultReceiveFolder : _settings.FileTransferDirectory;
             UpdatePinDisplay(false);
@@ -204,7 +204,7 @@ namespace CyviVia.Host
         private void UpdatePrivilegeBadges()
         {
             bool admin = FirewallHelper.IsAdministrator();
-            bool autoStart = IsAutoStartEnabled();
+            bool autoStart = StartupHelper.IsAutoStartEnabled();
             TxtTopStatus.Text = _usingSystemAgent ? "在线 · 后台系统服务托管" : "在线 · 等待连接";
             TxtTopStatus.Foreground = (Brush)FindResource("UuGreen");
             ap state;
@@ -213,19 +213,6 @@ namespace CyviVia.Host
             AddBadge(admin ? "管理员权限" : "标准用户权限", admin, "以管理员运行时可操控提权窗口", ref state);
             AddBadge(_usingSystemAgent ? "锁屏前在线（系统服务）" : "桌面进程在线", _usingSystemAgent, null, ref state);
             AddBadge(autoStart ? "开机自动启动" : "未开机自启", autoStart, null, ref state);
-        }
-
-        /// <summary>
-        /// StartupHelper records autostart as the "CyviVia" value of the current user's Run key.
-        /// </summary>
-        private static bool IsAutoStartEnabled()
-        {
-            try
-            {
-                using var key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run");
-                return key?.GetValue("CyviVia") != null;
-            }
-            catch { return false; }
         }
 
         /// <summary>

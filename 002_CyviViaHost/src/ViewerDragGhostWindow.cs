@@ -141,7 +141,15 @@ public sealed class ViewerDragGhostWindow : Window
     protected override void OnSourceInitialized(EventArgs e)
     {
         base.OnSourceInitialized(e);
-        var handle = new WindowInteropHelper(this).Handle;
+        MakeClickThrough(this);
+    }
+
+    /// <summary>
+    /// Also used by ViewerTelemetryHudWindow, the same kind of click-through overlay.
+    /// </summary>
+    internal static void MakeClickThrough(Window window)
+    {
+        var handle = new WindowInteropHelper(window).Handle;
         if (handle != IntPtr.Zero)
         {
             var ex = GetWindowLong(handle, GWL_EXSTYLE);

@@ -4,10 +4,8 @@
  * pass through to the video underneath.
  */
 using System;
-using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Interop;
 using System.Windows.Media;
 using Point = System.Windows.Point;
 
@@ -15,17 +13,6 @@ namespace CyviVia.Host;
 
 public sealed class ViewerTelemetryHudWindow : Window
 {
-    private const int GWL_EXSTYLE = -20;
-    private const int WS_EX_TRANSPARENT = 0x00000020;
-    private const int WS_EX_NOACTIVATE = 0x08000000;
-    private const int WS_EX_TOOLWINDOW = 0x00000080;
-
-    [DllImport("user32.dll", EntryPoint = "GetWindowLong")]
-    private static extern int GetWindowLong(IntPtr hwnd, int index);
-
-    [DllImport("user32.dll", EntryPoint = "SetWindowLong")]
-    private static extern int SetWindowLong(IntPtr hwnd, int index, int newStyle);
-
     private readonly TextBlock _text;
 
     public ViewerTelemetryHudWindow(Window owner)
@@ -53,12 +40,7 @@ public sealed class ViewerTelemetryHudWindow : Window
     protected override void OnSourceInitialized(EventArgs e)
     {
         base.OnSourceInitialized(e);
-        var handle = new WindowInteropHelper(this).Handle;
-        if (handle != IntPtr.Zero)
-        {
-            var ex = GetWindowLong(handle, GWL_EXSTYLE);
-            SetWindowLong(handle, GWL_EXSTYLE, ex | WS_EX_TRANSPARENT | WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW);
-        }
+        ViewerDragGhostWindow.MakeClickThrough(this);
     }
 
     public void UpdateText(string text) => _text.Text = text;

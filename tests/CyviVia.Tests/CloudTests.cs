@@ -2,7 +2,6 @@ extern alias cloud;
 
 using System.Collections.Concurrent;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text.Json;
 using CyviVia.Core.Capture;
@@ -10,6 +9,7 @@ using CyviVia.Core.Client;
 using CyviVia.Core.Network;
 using CyviVia.Core.SystemUtils;
 using Xunit;
+using static CyviVia.Tests.TestNet;
 using CloudServerHost = cloud::CyviVia.CloudServer.CloudServerHost;
 
 namespace CyviVia.Tests;
@@ -49,13 +49,6 @@ public sealed class CloudFixture : IDisposable
         _agent = new RelayAgentClient(Host, _capture, _hostServer, HostLog.Enqueue);
         _agent.Restart();
         SpinWait.SpinUntil(() => _agent.IsConnected, 10000);
-    }
-
-    public static int FreePort()
-    {
-        using var probe = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-        probe.Bind(new IPEndPoint(IPAddress.Loopback, 0));
-        return ((IPEndPoint)probe.LocalEndPoint!).Port;
     }
 
     public void Dispose()
@@ -110,8 +103,7 @@ public sealed class CloudTests(CloudFixture f) : IClassFixture<CloudFixture>
     [Fact]
     public async Task StunProbe_MapsThisMachinesAddress()
     {
-        using var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-        socket.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        using var socket = BindUdp();
 
         var probe = await StunClient.ProbeNatMappingAsync(socket, [$"127.0.0.1:{f.Server.StunPort}"]);
 

@@ -1,12 +1,12 @@
 using System.Collections.Concurrent;
 using System.Net;
-using System.Net.Sockets;
 using CyviVia.Core.Capture;
 using CyviVia.Core.Client;
 using CyviVia.Core.Network;
 using CyviVia.Core.Protocol;
 using CyviVia.Core.SystemUtils;
 using Xunit;
+using static CyviVia.Tests.TestNet;
 
 namespace CyviVia.Tests;
 
@@ -45,20 +45,6 @@ public sealed class PcClientTests : IDisposable
         _capture.Dispose();
         HostSettings.SettingsDirectory = _savedSettingsDir;
         try { Directory.Delete(_dir, true); } catch { }
-    }
-
-    private static int FreePort()
-    {
-        using var probe = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-        probe.Bind(new IPEndPoint(IPAddress.Loopback, 0));
-        return ((IPEndPoint)probe.LocalEndPoint!).Port;
-    }
-
-    private static Socket BindUdp()
-    {
-        var s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-        s.Bind(new IPEndPoint(IPAddress.Loopback, 0));
-        return s;
     }
 
     /// <summary>A session that answered the host's PIN challenge and reached Connected.</summary>

@@ -8,6 +8,7 @@ using CyviVia.Core.Network;
 using CyviVia.Core.Protocol;
 using CyviVia.Core.SystemUtils;
 using Xunit;
+using static CyviVia.Tests.TestNet;
 
 namespace CyviVia.Tests;
 
@@ -42,13 +43,6 @@ public sealed class RemoteHostServerTests : IDisposable
         _capture.Dispose();
         HostSettings.SettingsDirectory = _savedSettingsDir;
         try { Directory.Delete(_dir, true); } catch { }
-    }
-
-    private static int FreePort()
-    {
-        using var probe = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-        probe.Bind(new IPEndPoint(IPAddress.Loopback, 0));
-        return ((IPEndPoint)probe.LocalEndPoint!).Port;
     }
 
     private NetworkStream Connect(TcpClient? tcp = null)

@@ -1,19 +1,12 @@
 using System.Net;
-using System.Net.Sockets;
 using CyviVia.Core.Protocol;
 using Xunit;
+using static CyviVia.Tests.TestNet;
 
 namespace CyviVia.Tests;
 
 public class UdpP2pTransportTests
 {
-    private static Socket Bind()
-    {
-        var s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-        s.Bind(new IPEndPoint(IPAddress.Loopback, 0));
-        return s;
-    }
-
     private static async Task<byte[]> ReadAllAsync(Stream stream, int length)
     {
         var buf = new byte[length];
@@ -30,8 +23,8 @@ public class UdpP2pTransportTests
     [Fact]
     public async Task CarriesBytesBothWaysInOrder()
     {
-        using var hostSock = Bind();
-        using var clientSock = Bind();
+        using var hostSock = BindUdp();
+        using var clientSock = BindUdp();
         await using var host = new UdpP2pTransport(hostSock, (IPEndPoint)clientSock.LocalEndPoint!, "tok-123", isHost: true);
         await using var client = new UdpP2pTransport(clientSock, (IPEndPoint)hostSock.LocalEndPoint!, "tok-123", isHost: false);
 

@@ -442,7 +442,7 @@ float4 PSUV(VSOut inp) : SV_TARGET {
         /// Copies an ID3DBlob's bytes (GetBufferPointer and GetBufferSize, slots 3 and 4); the
         /// caller keeps and releases its reference.
         /// </summary>
-        private static unsafe byte[] ReadBlobBytes(IntPtr blob)
+        internal static unsafe byte[] ReadBlobBytes(IntPtr blob)
         {
             IntPtr* vtbl = *(IntPtr**)blob;
             IntPtr data = ((delegate* unmanaged[Stdcall]<IntPtr, IntPtr>)vtbl[3])(blob);

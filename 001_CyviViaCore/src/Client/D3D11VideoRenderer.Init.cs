@@ -2,7 +2,6 @@
  * Start-up half of D3D11VideoRenderer: creates the device the decoder shares, the swap chain on
  * the panel window, the shaders and the sampler. Also reads compiled shader blobs.
  */
-using System.Runtime.InteropServices;
 using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
@@ -68,17 +67,6 @@ public sealed partial class D3D11VideoRenderer
         }
     }
 
-    /// <summary>
-    /// Copies an ID3DBlob's bytes (GetBufferPointer and GetBufferSize, slots 3 and 4); the caller
-    /// keeps and releases its reference.
-    /// </summary>
-    private static unsafe byte[] ReadBlobBytes(nint blob)
-    {
-        nint* vtbl = *(nint**)blob;
-        nint data = ((delegate* unmanaged[Stdcall]<nint, nint>)vtbl[3])(blob);
-        nuint size = ((delegate* unmanaged[Stdcall]<nint, nuint>)vtbl[4])(blob);
-        var bytes = new byte[(int)size];
-        Marshal.Copy(data, bytes, 0, bytes.Length);
-        return bytes;
-    }
+    /// <summary>Copies an ID3DBlob's bytes; the converter's reader serves both classes.</summary>
+    private static byte[] ReadBlobBytes(nint blob) => Capture.GpuNv12Converter.ReadBlobBytes(blob);
 }

@@ -8,6 +8,16 @@ public static class StartupHelper
     private const string RunKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
     private const string RunValueName = "CyviVia";
 
+    public static bool IsAutoStartEnabled()
+    {
+        try
+        {
+            using var key = Registry.CurrentUser.OpenSubKey(RunKeyPath);
+            return key?.GetValue(RunValueName) != null;
+        }
+        catch { return false; }
+    }
+
     public static void SetAutoStart(bool enable)
     {
         string exe = Environment.ProcessPath ?? "";

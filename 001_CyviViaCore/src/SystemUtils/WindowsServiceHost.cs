@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using System.ServiceProcess;
+using static CyviVia.Core.SystemUtils.DesktopSwitchHelper;
 
 namespace CyviVia.Core.SystemUtils;
 
@@ -113,41 +114,10 @@ public static class WindowsServiceHost
     }
 
     private const uint NoSession = 0xFFFFFFFF;
-    private const uint TOKEN_ALL_ACCESS = 0xF01FF;
-    private const int SecurityImpersonation = 2;
-    private const int TokenPrimary = 1;
     private const int TokenSessionId = 12;
-    private const uint CREATE_NO_WINDOW = 0x08000000;
-    private const uint WAIT_OBJECT_0 = 0;
 
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct STARTUPINFO
-    {
-        public int cb;
-        public string? lpReserved, lpDesktop, lpTitle;
-        public int dwX, dwY, dwXSize, dwYSize, dwXCountChars, dwYCountChars, dwFillAttribute, dwFlags;
-        public short wShowWindow, cbReserved2;
-        public nint lpReserved2, hStdInput, hStdOutput, hStdError;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct PROCESS_INFORMATION
-    {
-        public nint hProcess, hThread;
-        public int dwProcessId, dwThreadId;
-    }
-
-    [DllImport("kernel32.dll")] private static extern uint WTSGetActiveConsoleSessionId();
     [DllImport("kernel32.dll")] private static extern nint GetCurrentProcess();
-    [DllImport("kernel32.dll", SetLastError = true)] private static extern uint WaitForSingleObject(nint handle, uint ms);
-    [DllImport("kernel32.dll", SetLastError = true)] private static extern bool TerminateProcess(nint process, uint exitCode);
-    [DllImport("kernel32.dll")] private static extern bool CloseHandle(nint handle);
     [DllImport("advapi32.dll", SetLastError = true)] private static extern bool OpenProcessToken(nint process, uint access, out nint token);
     [DllImport("advapi32.dll", SetLastError = true)]
-    private static extern bool DuplicateTokenEx(nint token, uint access, nint attrs, int impersonationLevel, int tokenType, out nint newToken);
-    [DllImport("advapi32.dll", SetLastError = true)]
     private static extern bool SetTokenInformation(nint token, int infoClass, ref uint info, int length);
-    [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-    private static extern bool CreateProcessAsUserW(nint token, string? app, System.Text.StringBuilder cmdLine, nint procAttrs, nint threadAttrs,
-        bool inherit, uint flags, nint env, string? cwd, ref STARTUPINFO si, out PROCESS_INFORMATION pi);
 }
