@@ -14,7 +14,7 @@ namespace Nefarius.ViGEm.Client
             throw new VigemBusNotFoundException();
         }
 
-        public IXbox360Controller CreateXbox360Controller() => new Xbox360Controller();
+        public IXbox360Controller CreateXbox360Controller() => throw new VigemBusNotFoundException();
 
         public void Dispose() { }
     }

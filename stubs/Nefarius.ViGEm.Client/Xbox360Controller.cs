@@ -1,5 +1,5 @@
-// Stand-in for Nefarius.ViGEm.Client (not served here): the Xbox 360 target and its report values,
-// kept in memory. Without the bus nothing is plugged in and no feedback ever arrives.
+// Stand-in for Nefarius.ViGEm.Client (not served here): the Xbox 360 target interface and its report
+// values. Without the bus no client, and so no target, can be made.
 using Nefarius.ViGEm.Client.Targets.Xbox360;
 
 namespace Nefarius.ViGEm.Client.Targets
@@ -14,43 +14,6 @@ namespace Nefarius.ViGEm.Client.Targets
         void SetSliderValue(Xbox360Slider slider, byte value);
         void SetAxisValue(Xbox360Axis axis, short value);
         void SubmitReport();
-    }
-
-    internal sealed class Xbox360Controller : IXbox360Controller
-    {
-        private bool _connected;
-        private ushort _buttons;
-        private readonly byte[] _sliders = new byte[2];
-        private readonly short[] _axes = new short[4];
-
-        public bool AutoSubmitReport { get; set; } = true;
-        public event Xbox360FeedbackReceivedEventHandler? FeedbackReceived { add { } remove { } }
-
-        public void Connect() => _connected = true;
-        public void Disconnect() => _connected = false;
-
-        public void SetButtonState(Xbox360Button button, bool pressed)
-        {
-            _buttons = pressed ? (ushort)(_buttons | (ushort)button) : (ushort)(_buttons & ~(ushort)button);
-            if (AutoSubmitReport) SubmitReport();
-        }
-
-        public void SetSliderValue(Xbox360Slider slider, byte value)
-        {
-            _sliders[(int)slider] = value;
-            if (AutoSubmitReport) SubmitReport();
-        }
-
-        public void SetAxisValue(Xbox360Axis axis, short value)
-        {
-            _axes[(int)axis] = value;
-            if (AutoSubmitReport) SubmitReport();
-        }
-
-        public void SubmitReport()
-        {
-            if (!_connected) throw new InvalidOperationException("Target not connected.");
-        }
     }
 }
 

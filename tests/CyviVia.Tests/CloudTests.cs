@@ -143,4 +143,26 @@ public sealed class CloudTests(CloudFixture f) : IClassFixture<CloudFixture>
         await Assert.ThrowsAsync<InvalidOperationException>(() => OtaUpdateService.DownloadPcInstallerAsync(tampered.Manifest!.Pc!));
         File.Delete(path);
     }
+
+    [Fact]
+    public async Task Ota_FindsNewerVersionWithPendingNotes_AndEqualVersionIsNoUpdate()
+    {
+        File.WriteAllText(Path.Combine(f.Dir, "ota", "latest.json"), """
+            {"version":"6.14.0","releasedAt":"2026-12-14T09:40:00+08:00","changelog":"latest",
+             "history":[{"version":"6.14.0","releasedAt":"2026-12-14T09:40:00+08:00","changelog":"new encoder"},
+                        {"version":"6.13.1","releasedAt":"2026-12-13T14:00:00+08:00","changelog":"fix audio"},
+                        {"version":"6.12.0","releasedAt":"2026-12-01T10:00:00+08:00","changelog":"old"}],
+             "pc":{"url":"http://127.0.0.1/setup.exe","filename":"CyviViaHost-Setup-6.14.0.exe","size":1048576}}
+            """);
+
+        var r = await OtaUpdateService.CheckForUpdateAsync("6.13.0", f.Host.UpdateUrl);
+        Assert.True(r.HasUpdate, r.ErrorMessage);
+        Assert.Equal(1048576, r.Manifest!.Pc!.Size);
+        var text = OtaUpdateService.BuildCumulativeChangelogText("6.13.0", r.Manifest);
+        Assert.Equal("【v6.14.0 · 2026-12-14】\nnew encoder\n\n【v6.13.1 · 2026-12-13】\nfix audio", text.ReplaceLineEndings("\n"));
+
+        var same = await OtaUpdateService.CheckForUpdateAsync("6.14.0", f.Host.UpdateUrl);
+        Assert.False(same.HasUpdate);
+        Assert.Null(same.ErrorMessage);
+    }
 }

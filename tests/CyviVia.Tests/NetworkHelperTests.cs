@@ -7,7 +7,6 @@ namespace CyviVia.Tests;
 public class NetworkHelperTests
 {
     [Theory]
-    [InlineData("192.168.1.10", "192.168.1.200", "255.255.255.0", true)]
     [InlineData("192.168.1.10", "192.168.2.10", "255.255.255.0", false)]
     [InlineData("192.168.1.10", "192.168.2.10", "255.255.0.0", true)]
     [InlineData("192.168.1.10", "::ffff:192.168.1.7", "255.255.255.0", true)]

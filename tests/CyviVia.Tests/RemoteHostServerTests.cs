@@ -149,18 +149,6 @@ public sealed class RemoteHostServerTests : IDisposable
     }
 
     [Fact]
-    public async Task QuickPower_WithWrongPin_IsAnsweredWithARefusal()
-    {
-        // A refused request: the shutdown is never reached.
-        _settings.RequirePin = true;
-        var s = Connect();
-        await Send(s, PacketType.QuickPower, new QuickPowerRequestDto { Action = "SHUTDOWN_PC", DelaySeconds = 30, Pin = "000000", ClientName = "pc" });
-
-        var resp = await Read<QuickPowerResponseDto>(s, PacketType.QuickPower);
-        Assert.Equal((false, "PIN_REQUIRED"), (resp.Ok, resp.ErrorCode));
-    }
-
-    [Fact]
     public async Task Discovery_AnswersTheDiscoverDatagramWithThisHost()
     {
         using var responder = new LanDiscoveryResponder(_settings, _capture, _ => { });

@@ -10,13 +10,7 @@ public class UdpP2pTransportTests
     private static async Task<byte[]> ReadAllAsync(Stream stream, int length)
     {
         var buf = new byte[length];
-        int got = 0;
-        while (got < length)
-        {
-            int n = await stream.ReadAsync(buf.AsMemory(got));
-            Assert.True(n > 0, "stream ended early");
-            got += n;
-        }
+        Assert.True(await PacketCodec.ReadExactAsync(stream, buf, 0, length, default), "stream ended early");
         return buf;
     }
 

@@ -7,6 +7,7 @@
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
+using CyviVia.Core.Codecs;
 using CyviVia.Core.SystemUtils;
 
 namespace CyviVia.Core.Capture;
@@ -38,12 +39,7 @@ public static class WallpaperCapturer
                 g.DrawImage(src, 0, 0, w, h);
             }
 
-            var codec = ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
-            using var ps = new EncoderParameters(1);
-            ps.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, quality);
-            using var ms = new MemoryStream();
-            bmp.Save(ms, codec, ps);
-            return ms.ToArray();
+            return JpegVideoEncoder.EncodeJpeg(bmp, quality);
         }
         catch
         {

@@ -10,6 +10,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
+using CyviVia.Core.Network;
 using CyviVia.Core.Protocol;
 using CyviVia.Core.SystemUtils;
 
@@ -78,18 +79,14 @@ public sealed class PcPeerDiscoveryService : IDisposable
         Publish();
     }
 
-    /// <summary>Parses "a.b.c.d:port" and "[v6]:port".</summary>
+    /// <summary>Parses "a.b.c.d:port" and "[v6]:port" (StunClient.ParseEndpoint); an IPv6 host must be bracketed.</summary>
     public static bool TryParseEndpoint(string ep, out IPAddress ip, out int port)
     {
-        ip = IPAddress.None;
-        port = 0;
         var s = (ep ?? "").Trim();
-        int colon = s.LastIndexOf(':');
-        if (colon <= 0 || !int.TryParse(s[(colon + 1)..], out port) || port is <= 0 or > 65535) return false;
-        var host = s[..colon];
-        if (host.StartsWith('[') && host.EndsWith(']')) host = host[1..^1];
-        else if (host.Contains(':')) return false;
-        return IPAddress.TryParse(host, out ip!);
+        var parsed = s.StartsWith('[') || s.IndexOf(':') == s.LastIndexOf(':') ? StunClient.ParseEndpoint(s) : null;
+        ip = parsed?.Address ?? IPAddress.None;
+        port = parsed?.Port ?? 0;
+        return parsed is not null;
     }
 
     private void SendDiscover()

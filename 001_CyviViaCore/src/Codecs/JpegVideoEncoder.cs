@@ -37,17 +37,23 @@ public sealed class JpegVideoEncoder : IVideoEncoder
         {
             // 32bppRgb reads B, G, R and ignores the fourth byte, so the capture's alpha never matters.
             using var bmp = new Bitmap(width, height, width * 4, PixelFormat.Format32bppRgb, handle.AddrOfPinnedObject());
-            using var ms = new MemoryStream();
-            using var ps = new EncoderParameters(1);
-            ps.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, _quality);
-            _jpegCodec ??= ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
-            bmp.Save(ms, _jpegCodec, ps);
-            return new EncodedVideoPacket(ms.ToArray(), width, height, CodecId, 0x01);
+            return new EncodedVideoPacket(EncodeJpeg(bmp, _quality), width, height, CodecId, 0x01);
         }
         finally
         {
             handle.Free();
         }
+    }
+
+    /// <summary>图像存为给定质量的 JPEG 字节（壁纸缩略图也用它）。</summary>
+    internal static byte[] EncodeJpeg(Image image, long quality)
+    {
+        using var ms = new MemoryStream();
+        using var ps = new EncoderParameters(1);
+        ps.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, quality);
+        _jpegCodec ??= ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
+        image.Save(ms, _jpegCodec, ps);
+        return ms.ToArray();
     }
 
     public void Dispose() { }

@@ -26,7 +26,6 @@ public static class ConnectionAuditLogStore
 {
     private const int MaxEntries = 500;
     private static readonly object Gate = new();
-    private static readonly JsonSerializerOptions JsonOpts = new() { WriteIndented = false };
 
     private static string FilePath => Path.Combine(HostSettings.SettingsDirectory, "connection_audit.json");
 
@@ -117,7 +116,7 @@ public static class ConnectionAuditLogStore
                 Directory.CreateDirectory(HostSettings.SettingsDirectory);
                 // 先写临时文件再替换，读取方不会看到半截文件
                 var tmp = FilePath + ".tmp";
-                File.WriteAllText(tmp, JsonSerializer.Serialize(list, JsonOpts));
+                File.WriteAllText(tmp, JsonSerializer.Serialize(list));
                 File.Move(tmp, FilePath, true);
             }
             catch { }
@@ -129,7 +128,7 @@ public static class ConnectionAuditLogStore
         try
         {
             if (File.Exists(FilePath))
-                return JsonSerializer.Deserialize<List<ConnectionAuditEntry>>(File.ReadAllText(FilePath), JsonOpts) ?? new();
+                return JsonSerializer.Deserialize<List<ConnectionAuditEntry>>(File.ReadAllText(FilePath)) ?? new();
         }
         catch { }
         return new();
