@@ -27,6 +27,9 @@ public static class WgcUserBridgeServer
     [DllImport("user32.dll")]
     private static extern IntPtr MonitorFromPoint(POINT pt, uint flags);
 
+    [DllImport("user32.dll")]
+    private static extern bool SetProcessDpiAwarenessContext(IntPtr context);
+
     [StructLayout(LayoutKind.Sequential)]
     private struct POINT { public int X, Y; }
 
@@ -42,6 +45,8 @@ public static class WgcUserBridgeServer
             string pipeName = args[1];
             int left = int.Parse(args[2]), top = int.Parse(args[3]), width = int.Parse(args[4]), height = int.Parse(args[5]);
             bool showCursor = args[6] == "1";
+            // The engine's rectangle is in physical pixels; Main returns here before it sets DPI awareness.
+            SetProcessDpiAwarenessContext(new IntPtr(-4));
 
             using var pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1);
             if (!pipe.WaitForConnectionAsync().Wait(10000)) return 2;
