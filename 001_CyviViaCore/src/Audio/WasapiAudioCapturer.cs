@@ -18,6 +18,7 @@ public sealed class WasapiAudioCapturer : IAudioCapturer, IMMNotificationClient
     private const int OutRate = 48000;
 
     private readonly object _lock = new();
+    private readonly object _restartLock = new();
     private MMDeviceEnumerator? _enumerator;
     private MMDevice? _device;
     private WasapiLoopbackCapture? _capture;
@@ -139,13 +140,17 @@ public sealed class WasapiAudioCapturer : IAudioCapturer, IMMNotificationClient
         if (flow != DataFlow.Render || role != Role.Multimedia) return;
         lock (_lock)
         {
-            if (_disposed || _capture == null || _device?.ID == defaultDeviceId) return;
+            if (_disposed || _enumerator == null || _device?.ID == defaultDeviceId) return;
         }
-        // 通知回调里不宜重建音频客户端，转到线程池
+        // 通知回调里不宜重建音频客户端，转到线程池；重建逐个进行，上次失败（无设备）后换到新设备也会重建
         Task.Run(() =>
         {
-            StopCapture();
-            if (!StartCapture()) return;
+            lock (_restartLock)
+            {
+                if (_disposed) return;
+                StopCapture();
+                if (!StartCapture()) return;
+            }
             string name;
             lock (_lock) name = _device?.FriendlyName ?? defaultDeviceId;
             AudioDeviceChanged?.Invoke(name);

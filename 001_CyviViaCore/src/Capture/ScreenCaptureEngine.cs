@@ -241,6 +241,8 @@ public sealed class ScreenCaptureEngine : IDisposable
             {
                 Fail(ex.HResult);
                 ReleaseDeviceResources();
+                // A removed or reset device can't be used again: the next call builds a new one (not disposed here, an encoder may hold it).
+                try { if (_device?.DeviceRemovedReason.Failure == true) _device = null; } catch { }
                 if (ex is IOException) StopBridge();
             }
         }
