@@ -828,12 +828,22 @@ public partial class RemoteViewerWindow : Window
         // events do not touch a live view.
         session.StatusChanged += status => Dispatcher.BeginInvoke(() => { if (!_videoVisible) TxtOverlayDetail.Text = status; });
         // Host warnings (e.g. an elevated window that input cannot reach) show for 4 s in the top
-        // banner over the video.
+        // banner over the video, unless a drag ghost or another banner has replaced them. A notice
+        // that the host's user turned the privacy screen off also unchecks it here, so the next
+        // PushStreamConfig does not turn it back on.
         session.HostNoticeReceived += notice => Dispatcher.BeginInvoke(async () =>
         {
+            const string privacyOffPrefix = "[PRIVACY_OFF_BY_PC]";
+            if (notice.StartsWith(privacyOffPrefix, StringComparison.Ordinal))
+            {
+                _hostPrivacy = false;
+                MiHostPrivacy.IsChecked = false;
+                notice = notice.Substring(privacyOffPrefix.Length).TrimStart();
+            }
             _dragGhostWindow?.ShowTopBannerOverOwner(this, "被控端提示", notice);
+            var shownCount = _dragGhostWindow?.ShowCount;
             await Task.Delay(4000);
-            _dragGhostWindow?.HideSmooth();
+            if (_dragGhostWindow?.ShowCount == shownCount) _dragGhostWindow?.HideSmooth();
         });
         // Shows the PIN panel and clears any previous entry; SubmitEnteredPin hands the typed PIN
         // back to the session.

@@ -41,6 +41,9 @@ public sealed class ViewerDragGhostWindow : Window
     private readonly TextBlock _txtSub;
     private readonly Border _card;
 
+    /// <summary>Counts the show calls, so a timed hide can tell whether its card was replaced.</summary>
+    public int ShowCount { get; private set; }
+
     /// <summary>
     /// The owner passed here only sets the window relationship; each positioning method takes its
     /// own owner argument. SizeToContent lets the text decide the window size, which
@@ -159,6 +162,7 @@ public sealed class ViewerDragGhostWindow : Window
 
     public void ShowTopBannerOverOwner(Window owner, string title, string subtitle)
     {
+        ShowCount++;
         _txtTitle.Text = title;
         _txtSub.Text = subtitle;
         // A blank subtitle is collapsed rather than left empty, so the card shrinks to the title
@@ -198,6 +202,7 @@ public sealed class ViewerDragGhostWindow : Window
     /// </summary>
     public void ShowFollowingScreenCursor(Window owner, int screenX, int screenY, string title, string subtitle)
     {
+        ShowCount++;
         _txtTitle.Text = title;
         _txtSub.Text = subtitle;
         _txtSub.Visibility = string.IsNullOrWhiteSpace(subtitle) ? Visibility.Collapsed : Visibility.Visible;

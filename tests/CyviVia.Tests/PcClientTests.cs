@@ -73,6 +73,17 @@ public sealed class PcClientTests : IDisposable
     }
 
     [Fact]
+    public async Task Session_TakesTheHostsTelemetryAcks_WithoutRaisingConnectedAgain()
+    {
+        using var session = await ConnectAsync();
+        int again = 0;
+        session.Connected += (_, _) => Interlocked.Increment(ref again);
+        await Task.Delay(3000);
+        Assert.True(session.IsAuthenticated);
+        Assert.Equal(0, again);
+    }
+
+    [Fact]
     public async Task TransferManager_UploadsAFolder_AndDownloadsAFileBack()
     {
         using var session = await ConnectAsync();

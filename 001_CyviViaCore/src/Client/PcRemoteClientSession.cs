@@ -550,13 +550,15 @@ public sealed class PcRemoteClientSession : IDisposable
                         }
 
                         // Only this branch authenticates, which unlocks the send methods. The
-                        // frame size and codec seed the stats until video arrives.
+                        // frame size and codec seed the stats until video arrives. Accepted acks
+                        // after that are the host's 2 s telemetry and raise no Connected.
+                        bool firstAccept = !_authenticated;
                         _authenticated = true;
                         lastW = ack.VideoWidth;
                         lastH = ack.VideoHeight;
                         lastCodec = ack.Codec.ToUpperInvariant();
                         StatusChanged?.Invoke($"已连接 {ack.HostName} ({ActiveModeLabel})");
-                        Connected?.Invoke(ack, ActiveModeLabel);
+                        if (firstAccept) Connected?.Invoke(ack, ActiveModeLabel);
 
                         // The ping task is started only once, even if more accepted acks arrive
                         // later.
