@@ -24,6 +24,8 @@ namespace CyviVia.Core.Capture;
 public sealed class ScreenCaptureEngine : IDisposable
 {
     private const int DxgiErrorWaitTimeout = unchecked((int)0x887A0027);
+    private const int DxgiErrorAccessLost = unchecked((int)0x887A0026);
+    private const int DxgiErrorNotFound = unchecked((int)0x887A0002);
 
     /// <summary>
     /// Guards all capture state. AcquireFrame holds it for up to its timeout, so display and
@@ -227,6 +229,7 @@ public sealed class ScreenCaptureEngine : IDisposable
     public CapturedFrame? AcquireFrame(int outWidth, int outHeight, bool wantGpuNv12, int timeoutMs)
     {
         CapturedFrame? frame = null;
+        bool lost = false;
         lock (_gate)
         {
             if (_disposed) return null;
@@ -240,12 +243,16 @@ public sealed class ScreenCaptureEngine : IDisposable
             catch (Exception ex)
             {
                 Fail(ex.HResult);
+                // Lost or gone output: a mode change, a display plugged in or out, or a desktop switch.
+                lost = ex.HResult is DxgiErrorAccessLost or DxgiErrorNotFound;
                 ReleaseDeviceResources();
                 // A removed or reset device can't be used again: the next call builds a new one (not disposed here, an encoder may hold it).
                 try { if (_device?.DeviceRemovedReason.Failure == true) _device = null; } catch { }
                 if (ex is IOException) StopBridge();
             }
         }
+        // Outside _gate, as DisplaysChanged handlers call back in; only a changed list raises it.
+        if (lost) RefreshDisplays();
         // A failure returns at once; waiting out the timeout keeps the caller's loop from spinning.
         if (frame == null && _failed) Thread.Sleep(Math.Clamp(timeoutMs, 0, 1000));
         return frame;
@@ -271,6 +278,8 @@ public sealed class ScreenCaptureEngine : IDisposable
         var display = ActiveDisplayLocked();
         if (_dup == null)
         {
+            // The lock, login and UAC screens live on the Winlogon desktop; duplication follows the input desktop.
+            DesktopSwitchHelper.SwitchThreadToInputDesktop();
             var (a, o) = _outputs.TryGetValue(display.Id, out var ix) ? ix : (0, 0);
             using var factory = DXGI.CreateDXGIFactory1<IDXGIFactory1>();
             factory.EnumAdapters1((uint)a, out var adapter).CheckError();
