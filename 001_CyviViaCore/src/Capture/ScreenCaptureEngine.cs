@@ -251,7 +251,7 @@ public sealed class ScreenCaptureEngine : IDisposable
                 if (ex is IOException) StopBridge();
             }
         }
-        // Outside _gate, as DisplaysChanged handlers call back in; only a changed list raises it.
+        // Outside _gate, as DisplaysChanged handlers may call back in; only a changed list raises it.
         if (lost) RefreshDisplays();
         // A failure returns at once; waiting out the timeout keeps the caller's loop from spinning.
         if (frame == null && _failed) Thread.Sleep(Math.Clamp(timeoutMs, 0, 1000));
