@@ -68,6 +68,9 @@ namespace CyviVia.Host
         private bool _forceForegroundOnStart;
         private int _lastAlertedSessionSeq;
         private int _lastIpcLogCount;
+        private string? _lastIpcLogLine;
+        /// <summary>The agent's latest status in agent mode; the privilege badges show its rights.</summary>
+        private HostStatusSnapshot? _agentSnapshot;
         private int _currentSettingsTabIndex;
         private string _activeIpcAssistPromptId = "";
         private long _lastAutoHealOnlineTickMs;
@@ -100,6 +103,7 @@ namespace CyviVia.Host
             _usingSystemAgent = probe?.AgentRunning == true;
             if (_usingSystemAgent)
             {
+                _agentSnapshot = probe;
                 _ipcPollTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
                 _ipcPollTimer.Tick += (_, _) => PollSystemAgentStatus();
                 _ipcPollTimer.Start();
@@ -198,12 +202,14 @@ namespace CyviVia.Host
         }
 
         /// <summary>
-        /// The idle top status and the privilege badges beside it: administrator rights, whether a
-        /// background system agent hosts this PC, and autostart.
+        /// The idle top status and the privilege badges beside it: administrator rights and whether a
+        /// system service hosts this PC (the agent's, in agent mode), and autostart.
         /// </summary>
         private void UpdatePrivilegeBadges()
         {
-            bool admin = FirewallHelper.IsAdministrator();
+            var agent = _usingSystemAgent ? _agentSnapshot : null;
+            bool admin = agent?.IsElevated ?? FirewallHelper.IsAdministrator();
+            bool systemService = agent?.IsSystemService ?? _usingSystemAgent;
             bool autoStart = StartupHelper.IsAutoStartEnabled();
             TxtTopStatus.Text = _usingSystemAgent ? "在线 · 后台系统服务托管" : "在线 · 等待连接";
             TxtTopStatus.Foreground = (Brush)FindResource("UuGreen");
@@ -211,7 +217,7 @@ namespace CyviVia.Host
             state.target = PrivilegeBadgesPanel;
             PrivilegeBadgesPanel.Children.Clear();
             AddBadge(admin ? "管理员权限" : "标准用户权限", admin, "以管理员运行时可操控提权窗口", ref state);
-            AddBadge(_usingSystemAgent ? "锁屏前在线（系统服务）" : "桌面进程在线", _usingSystemAgent, null, ref state);
+            AddBadge(systemService ? "锁屏前在线（系统服务）" : "桌面进程在线", systemService, null, ref state);
             AddBadge(autoStart ? "开机自动启动" : "未开机自启", autoStart, null, ref state);
         }
 
@@ -269,6 +275,7 @@ namespace CyviVia.Host
         /// </summary>
         private void ApplyAgentSnapshot(HostStatusSnapshot snap)
         {
+            _agentSnapshot = snap;
             // 远端连接提醒（前置位：客户端登入时顶到最前）
             if (snap.HasActiveClient && snap.ClientSessionSeq > 0 && snap.ClientSessionSeq != _lastAlertedSessionSeq)
             {
@@ -374,14 +381,15 @@ namespace CyviVia.Host
                 ? "全网在线已就绪 · 同网直连，5G 自动 IPv6/P2P"
                 : "本地直连已就绪 · " + snap.CloudStatusText;
 
-            // 日志：只有总条数变化才刷新去重拼接判断，配合 IPC 定时器 1s 的频率，
+            // 日志：总条数或最后一行变化才刷新去重拼接判断，配合 IPC 定时器 1s 的频率，
             // 只在新日志到达时触发 TextBox 重绘，避免无变化时的 UI 刷新造成闪动。
-            if (snap.RecentLogs.Count > 0 && snap.RecentLogs.Count != _lastIpcLogCount)
+            if (snap.RecentLogs.Count > 0 && (snap.RecentLogs.Count != _lastIpcLogCount || snap.RecentLogs[^1] != _lastIpcLogLine))
             {
-                // Only the count is compared, so a list of 40 lines followed by another of 40 does
-                // not repaint, while 41 rewrites the whole box. An empty list never clears the
-                // box.
+                // The agent keeps only its last 120 lines, so once full the count stays the same
+                // and only the last line tells that new lines arrived. A new line rewrites the
+                // whole box; an empty list never clears it.
                 _lastIpcLogCount = snap.RecentLogs.Count;
+                _lastIpcLogLine = snap.RecentLogs[^1];
                 TxtLog.Text = string.Join(Environment.NewLine, snap.RecentLogs)
                               + Environment.NewLine;
                 TxtLog.ScrollToEnd();
