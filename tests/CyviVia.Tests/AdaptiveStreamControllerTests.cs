@@ -46,4 +46,16 @@ public class AdaptiveStreamControllerTests
         Assert.Equal(1920, a.NewMaxWidth);
         Assert.Equal(8000, c.EffectiveBitrateKbps);
     }
+
+    [Fact]
+    public void FpsMode_DownscaleWithAUserBitrateBelowTheNewTiersFloor_KeepsTheUserValue()
+    {
+        // 2000 kbps at 3840 wide: the 2560 tier's floor (3200) is above what the user allows.
+        var c = new AdaptiveStreamController(3840, 60, 2000, "fps", null, isWanDirect: false, hasHardBitrateCap: false);
+        long t = 10_000;
+        AdaptiveStreamAction a = default;
+        for (int i = 0; i < 10 && !a.DimensionChanged; i++, t += 500)
+            a = c.Evaluate(new AdaptiveStreamMetrics(t, ActualWireFps: 30, ActualWireKbps: 1500, LastWriteMs: 20, EmaWriteMs: 30, QueueDelayMs: 170, IsWanDirect: false));
+        Assert.Equal((true, 2560, 2000), (a.DimensionChanged, a.NewMaxWidth, a.NewBitrateKbps));
+    }
 }

@@ -36,4 +36,35 @@ public class UdpP2pTransportTests
         Assert.Equal(down, await readDown.WaitAsync(TimeSpan.FromSeconds(20)));
         Assert.True(client.IsConnected && host.IsConnected);
     }
+
+    [Fact]
+    public async Task AnswersAPunchRequest_ButNotAPunchResponse()
+    {
+        using var hostSock = BindUdp();
+        using var peer = BindUdp();
+        await using var host = new UdpP2pTransport(hostSock, (IPEndPoint)peer.LocalEndPoint!, "tok-9", isHost: true);
+        var tag = UdpP2pWire.ComputeSessionTag("tok-9");
+        var token = System.Text.Encoding.UTF8.GetBytes("tok-9");
+
+        // A first data packet ends the host's start-up confirmations, so later punch packets can only be answers.
+        peer.SendTo(UdpP2pWire.BuildPacket(tag, UdpP2pWire.PacketKind.Data, 0, 1, 0, new byte[] { 7 }), hostSock.LocalEndPoint!);
+        await Task.Delay(300);
+        List<UdpP2pWire.PacketKind> Drain()
+        {
+            var kinds = new List<UdpP2pWire.PacketKind>();
+            var buf = new byte[2048];
+            while (peer.Poll(300_000, System.Net.Sockets.SelectMode.SelectRead))
+            {
+                int n = peer.Receive(buf);
+                if (UdpP2pWire.TryParseHeader(buf.AsSpan(0, n), tag, out var kind, out _, out _, out _, out _)) kinds.Add(kind);
+            }
+            return kinds;
+        }
+        Drain();
+
+        peer.SendTo(UdpP2pWire.BuildPacket(tag, UdpP2pWire.PacketKind.PunchResponse, 0, 2, 0, token), hostSock.LocalEndPoint!);
+        Assert.DoesNotContain(UdpP2pWire.PacketKind.PunchResponse, Drain());
+        peer.SendTo(UdpP2pWire.BuildPacket(tag, UdpP2pWire.PacketKind.PunchRequest, 0, 2, 0, token), hostSock.LocalEndPoint!);
+        Assert.Contains(UdpP2pWire.PacketKind.PunchResponse, Drain());
+    }
 }

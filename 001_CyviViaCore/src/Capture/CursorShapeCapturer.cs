@@ -50,7 +50,7 @@ public sealed class CursorShapeCapturer : IDisposable
     /// <summary>
     /// Animation state shared by both polling paths. _aniStep is the frame index passed to
     /// DrawIconEx, _lastAniTickMs is when it last advanced, and _knownStatic stops stepping for the
-    /// current handle once step 1 failed to draw. A handle change resets all three.
+    /// current handle once step 1 failed to draw or drew the step-0 image again. A handle change resets all three.
     /// </summary>
     private uint _aniStep;
     private bool _knownStatic;
@@ -627,6 +627,10 @@ public sealed class CursorShapeCapturer : IDisposable
 
         // Null here means the handle could not be drawn at this step, or it drew no visible pixel.
         var frame0 = RenderCursorHandle(effective, _aniStep);
+        // A single-frame cursor ignores the step and draws its one image at step 1 as well; that
+        // counts as a failed draw there.
+        if (_aniStep == 1 && frame0 is { } step1 && _frameCache.TryGetValue((effective, 0), out var step0) && step0.Hash == step1.Hash)
+            frame0 = null;
 
         if (frame0 is null && _aniStep > 0)
         {
@@ -756,6 +760,9 @@ public sealed class CursorShapeCapturer : IDisposable
         }
 
         var rendered = RenderCursorBgraOnly(effective, _aniStep);
+        // As in the packet path, a step-1 image equal to step 0 marks a single-frame cursor.
+        if (_aniStep == 1 && rendered is { } bgra1 && _bgraCache.TryGetValue((effective, 0), out var bgra0) && bgra0.Hash == bgra1.Hash)
+            rendered = null;
         if (rendered is null && _aniStep > 0)
         {
             if (_aniStep == 1) _knownStatic = true;

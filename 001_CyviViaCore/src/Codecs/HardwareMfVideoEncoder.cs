@@ -319,7 +319,7 @@ public sealed class HardwareMfVideoEncoder : IAsyncPipelinedVideoEncoder
             : activates.OrderByDescending(c => c.score).ToList();
 
         // A candidate that throws is released and the loop moves on. A candidate that returns
-        // false goes straight to the next attempt.
+        // false has released itself and the next one is tried.
         foreach (var x in candidatesList)
         {
             // 如果是自动客户端模式，跳过 Microsoft 软压候选项
@@ -551,6 +551,9 @@ public sealed class HardwareMfVideoEncoder : IAsyncPipelinedVideoEncoder
 
         if (!outConfigured)
         {
+            // The transform, codec API, DXGI manager and owned device of this candidate are
+            // released before the next one is tried.
+            ReleasePartialMft();
             return false;
         }
 
@@ -595,10 +598,10 @@ public sealed class HardwareMfVideoEncoder : IAsyncPipelinedVideoEncoder
         // EncodeInternal, and the pipelined methods return early.
         if (_isAsync)
         {
-            _eventGen = _mft.QueryInterface<IMFMediaEventGenerator>();
+            var eventGen = _eventGen = _mft.QueryInterface<IMFMediaEventGenerator>();
             _eventPumpAlive = true;
             // 把工作线程优先级提升至 AboveNormal，防止 CPU 满载时 MFT 事件中继泵被调度饿死
-            _eventThread = new Thread(AsyncEventPumpLoop)
+            _eventThread = new Thread(() => AsyncEventPumpLoop(eventGen))
             {
                 Name = "CyviVia-MFEvent-" + name, IsBackground = true, Priority = ThreadPriority.AboveNormal
             };
@@ -613,17 +616,19 @@ public sealed class HardwareMfVideoEncoder : IAsyncPipelinedVideoEncoder
     }
 
     /// <summary>异步硬件引擎唯一事件稳态中继泵：忙等轮询过滤归类为彻底清醒的无锁结构性事件流！</summary>
-    private void AsyncEventPumpLoop()
+    private void AsyncEventPumpLoop(IMFMediaEventGenerator eventGen)
     {
         // Any exception, including the one GetEvent raises when the generator is disposed during
-        // release, ends the thread quietly.
+        // release, ends the thread quietly. A pump that outlived its release (the join timed out)
+        // stops once another generator is current, and counts none of its late events.
         try
         {
-            while (_eventPumpAlive && _eventGen != null)
+            while (_eventPumpAlive && ReferenceEquals(_eventGen, eventGen))
             {
                 // Flags 0 make GetEvent block until the transform queues an event. The loop
                 // therefore sleeps between events and does not spin.
-                using var ev = _eventGen.GetEvent(0);
+                using var ev = eventGen.GetEvent(0);
+                if (!ReferenceEquals(_eventGen, eventGen)) break;
                 var eventType = ev.EventType;
 
                 if ((int)eventType == METransformNeedInput)
@@ -814,9 +819,9 @@ public sealed class HardwareMfVideoEncoder : IAsyncPipelinedVideoEncoder
                 if (_nv12Buffer == null || _nv12Buffer.Length != nv12Size)
                     _nv12Buffer = new byte[nv12Size];
 
-                // The conversion uses the encoder's configured size and not the frame's, so BGRA
-                // data is assumed to match _width and _height.
-                MfCodecCommon.ConvertBgraToNv12(frame.BgraData, _nv12Buffer, _width, _height);
+                // The conversion uses the encoder's configured size and not the frame's; a frame
+                // below the 320x240 floor is padded to it first.
+                MfCodecCommon.ConvertBgraToNv12(MfCodecCommon.PadBgraToSize(frame.BgraData, frame.Width & ~1, frame.Height & ~1, _width, _height)!, _nv12Buffer, _width, _height);
                 pixelBuf = MediaFactory.MFCreateMemoryBuffer(nv12Size);
                 pixelBuf.Lock(out var p, out _, out _);
                 try
@@ -832,6 +837,8 @@ public sealed class HardwareMfVideoEncoder : IAsyncPipelinedVideoEncoder
             }
             else
             {
+                // Nothing is submitted, so the NeedInput credit taken above is handed back.
+                Interlocked.Increment(ref _needInputCount);
                 return false;
             }
 
@@ -843,8 +850,7 @@ public sealed class HardwareMfVideoEncoder : IAsyncPipelinedVideoEncoder
                 _frameIndex++;
 
                 // In-flight is counted only after ProcessInput returns. A throw skips the
-                // increment and drops the frame with false, although a NeedInput credit was
-                // already used.
+                // increment and drops the frame with false.
                 _mft!.ProcessInput(0, sample, 0);
                 Interlocked.Increment(ref _inFlightFrames);
                 return true;
@@ -852,6 +858,8 @@ public sealed class HardwareMfVideoEncoder : IAsyncPipelinedVideoEncoder
         }
         catch
         {
+            // The transform took no input, so the NeedInput credit goes back for the next frame.
+            Interlocked.Increment(ref _needInputCount);
             return false;
         }
     }
@@ -901,8 +909,8 @@ public sealed class HardwareMfVideoEncoder : IAsyncPipelinedVideoEncoder
         width &= ~1;
         height &= ~1;
         // A size change rebuilds the whole encoder: candidate selection, frame index, cached
-        // config and the forced keyframe.
-        if (width != _width || height != _height)
+        // config and the forced keyframe. The size is compared after Initialize's 320x240 floor.
+        if (Math.Max(320, width) != _width || Math.Max(240, height) != _height)
             Initialize(width, height, _fps, _bitrateKbps);
         if (_mft == null) return null;
 
@@ -959,7 +967,7 @@ public sealed class HardwareMfVideoEncoder : IAsyncPipelinedVideoEncoder
                 if (_nv12Buffer == null || _nv12Buffer.Length != nv12Size)
                     _nv12Buffer = new byte[nv12Size];
 
-                MfCodecCommon.ConvertBgraToNv12(cpuBgra, _nv12Buffer, _width, _height);
+                MfCodecCommon.ConvertBgraToNv12(MfCodecCommon.PadBgraToSize(cpuBgra, width, height, _width, _height)!, _nv12Buffer, _width, _height);
                 pixelBuf = MediaFactory.MFCreateMemoryBuffer(nv12Size);
                 pixelBuf.Lock(out var p, out _, out _);
                 try

@@ -225,6 +225,20 @@ internal static class MfCodecCommon
     }
 
     /// <summary>
+    /// A frame smaller than the encoder (below its 320x240 floor) is copied into the top-left of a
+    /// black frame of the encoder's size, so ConvertBgraToNv12 reads no row the frame lacks. Any
+    /// other frame, and null, is returned as it is.
+    /// </summary>
+    public static byte[]? PadBgraToSize(byte[]? bgra, int width, int height, int encoderWidth, int encoderHeight)
+    {
+        if (bgra == null || (width >= encoderWidth && height >= encoderHeight)) return bgra;
+        var padded = new byte[encoderWidth * encoderHeight * 4];
+        for (int y = 0; y < Math.Min(height, encoderHeight); y++)
+            Buffer.BlockCopy(bgra, y * width * 4, padded, y * encoderWidth * 4, Math.Min(width, encoderWidth) * 4);
+        return padded;
+    }
+
+    /// <summary>
     /// Expects even dimensions, a BGRA buffer of width*height*4 bytes and an NV12 buffer of
     /// width*height*3/2 bytes. The output is a full Y plane followed by height/2 rows of
     /// interleaved U,V pairs, each row width bytes long.

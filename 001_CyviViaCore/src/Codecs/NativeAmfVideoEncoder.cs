@@ -175,7 +175,7 @@ public sealed partial class NativeAmfVideoEncoder : IAsyncPipelinedVideoEncoder
 
     /// <summary>
     /// Tears down any previous encoder first, so it doubles as the reinitialise path for size
-    /// changes. Failures after the context exists call ReleaseEncoder before throwing.
+    /// changes. Failures from context creation onwards call ReleaseEncoder before throwing.
     /// </summary>
     private unsafe void Initialize(int width, int height, int fps, int bitrateKbps)
     {
@@ -219,7 +219,10 @@ public sealed partial class NativeAmfVideoEncoder : IAsyncPipelinedVideoEncoder
         IntPtr contextPtr = IntPtr.Zero;
         int res = FactoryCreateContext(_amfFactory, &contextPtr);
         if (res != AMF_OK || contextPtr == IntPtr.Zero)
+        {
+            ReleaseEncoder();
             throw new InvalidOperationException($"AMF CreateContext 失败: {res}");
+        }
         _context = contextPtr;
 
         res = ContextInitDX11(_context, d3d.NativePointer, AMF_DX11_0);
@@ -416,7 +419,7 @@ public sealed partial class NativeAmfVideoEncoder : IAsyncPipelinedVideoEncoder
     /// <summary>
     /// Pipelined half: wraps and submits one frame without fetching output, to be paired with
     /// WaitForNextEncodedPacket. Returns false, rather than reinitialising, when the even-rounded
-    /// frame size differs from the encoder's.
+    /// frame size, raised to the 320x240 floor, differs from the encoder's.
     /// </summary>
     public bool SubmitFrameOnly(CapturedFrame frame, long timestamp100Ns, CancellationToken ct)
     {
@@ -424,7 +427,7 @@ public sealed partial class NativeAmfVideoEncoder : IAsyncPipelinedVideoEncoder
 
         int w = frame.Width & ~1;
         int h = frame.Height & ~1;
-        if (w != _width || h != _height) return false;
+        if (Math.Max(320, w) != _width || Math.Max(240, h) != _height) return false;
 
         // The in-flight cap is 4 for 4K at 90 fps or more, 3 for other 90+ fps streams and 2
         // otherwise. At the cap, it spins for about 10 ms waiting for output to be fetched. It
@@ -446,7 +449,7 @@ public sealed partial class NativeAmfVideoEncoder : IAsyncPipelinedVideoEncoder
 
         // WrapInputSurface prefers the GPU texture and falls back to BGRA pixels; with neither,
         // nothing is submitted.
-        IntPtr surface = WrapInputSurface(frame.GpuNv12Texture, frame.BgraData);
+        IntPtr surface = WrapInputSurface(frame.GpuNv12Texture, MfCodecCommon.PadBgraToSize(frame.BgraData, w, h, _width, _height));
         if (surface == IntPtr.Zero) return false;
 
         try
@@ -592,10 +595,12 @@ public sealed partial class NativeAmfVideoEncoder : IAsyncPipelinedVideoEncoder
     {
         width &= ~1;
         height &= ~1;
-        if (width != _width || height != _height) Initialize(width, height, _fps, _bitrateKbps);
+        // Compared after the same 320x240 floor that Initialize applies, so a smaller frame does
+        // not rebuild the encoder every time.
+        if (Math.Max(320, width) != _width || Math.Max(240, height) != _height) Initialize(width, height, _fps, _bitrateKbps);
         if (_encoder == IntPtr.Zero || _context == IntPtr.Zero) return null;
 
-        IntPtr surface = WrapInputSurface(gpuNv12, cpuBgra);
+        IntPtr surface = WrapInputSurface(gpuNv12, MfCodecCommon.PadBgraToSize(cpuBgra, width, height, _width, _height));
         if (surface == IntPtr.Zero) return null;
 
         try
@@ -705,17 +710,17 @@ public sealed partial class NativeAmfVideoEncoder : IAsyncPipelinedVideoEncoder
 
         if (encoded == null || encoded.Length == 0) return null;
 
-        // Flag value 1 marks parameter sets in the packet and 2 marks a keyframe. A packet that
-        // carries parameter sets but is not detected as a keyframe is prefixed with the cached
-        // config and also flagged as a keyframe.
-        MfCodecCommon.InspectAnnexB(encoded, _useHevc, out var isKeyframe, out var hasConfig, out var config);
+        // Flag value 1 marks a keyframe and 2 marks parameter sets, as the viewer's decoder reads
+        // them. A keyframe that carries no parameter sets is prefixed with the cached config and
+        // flagged as carrying it.
+        MfCodecCommon.InspectAnnexB(encoded, _useHevc, out var hasConfig, out var isKeyframe, out var config);
         if (config is { Length: > 0 }) _cachedConfig = config;
 
         byte flags = 0;
-        if (hasConfig) flags |= 1;
-        if (isKeyframe) flags |= 2;
+        if (isKeyframe) flags |= 1;
+        if (hasConfig) flags |= 2;
 
-        if (hasConfig && !isKeyframe && _cachedConfig != null)
+        if (isKeyframe && !hasConfig && _cachedConfig != null)
         {
             byte[] combined = new byte[_cachedConfig.Length + encoded.Length];
             Buffer.BlockCopy(_cachedConfig, 0, combined, 0, _cachedConfig.Length);

@@ -304,10 +304,10 @@ public sealed class AdaptiveStreamController
                 {
                     EffectiveMaxWidth = newW;
                     var newFloor = MinBitrateForWidth(newW);
-                    // Example: a wire rate of 3000 when moving to 1280 sets 2550, clamped between
-                    // the new floor and the user value.
+                    // Example: a wire rate of 3000 when moving to 1280 sets 2550, raised to the new
+                    // floor and capped by the user value, which wins when it is below the floor.
                     EffectiveBitrateKbps = m.ActualWireKbps > 800
-                        ? Math.Clamp((int)(m.ActualWireKbps * 0.85), newFloor, UserBitrateKbps)
+                        ? Math.Min(UserBitrateKbps, Math.Max(newFloor, (int)(m.ActualWireKbps * 0.85)))
                         : Math.Min(UserBitrateKbps, Math.Max(newFloor, EffectiveBitrateKbps));
                     _lastResChangeMs = m.NowMs;
                     // Clearing the timer means another full 1250 ms of congestion is needed before

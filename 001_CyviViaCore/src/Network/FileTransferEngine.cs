@@ -334,6 +334,10 @@ public sealed class FileTransferEngine : IDisposable
                 return;
             }
 
+            // An offer sent again for a transfer that is still open (a retry to resume) closes the
+            // earlier stream first, so its part file can be opened again.
+            if (_incoming.TryRemove(offer.TransferId, out var previous)) previous.Dispose();
+
             var safeName = SanitizeFileName(offer.FileName);
             var finalPath = Path.Combine(dir, safeName);
             var partPath = finalPath + ".cyvivia.part";

@@ -97,16 +97,17 @@ namespace CyviVia.Core.Network
 
         private UdpClient? CreateReusableUdp(IPAddress bindIp, int port)
         {
+            UdpClient? udp = null;
             try
             {
-                var udp = new UdpClient(AddressFamily.InterNetwork);
+                udp = new UdpClient(AddressFamily.InterNetwork);
                 udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 udp.EnableBroadcast = true;
                 udp.Client.Bind(new IPEndPoint(bindIp, port));
                 try { udp.Client.IOControl((IOControlCode)(-1744830452), new byte[] { 0 }, null); } catch { }
                 return udp;
             }
-            catch { return null; }
+            catch { udp?.Dispose(); return null; }
         }
 
         private async Task ListenLoopAsync(UdpClient udp, IPAddress? boundIp, CancellationToken ct)

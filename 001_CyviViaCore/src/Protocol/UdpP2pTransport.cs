@@ -242,8 +242,13 @@ public sealed class UdpP2pTransport : IRemoteTransport, IAsyncDisposable
                         {
                             var targetEp = remoteIpEp ?? _remote;
                             if (kind == UdpP2pWire.PacketKind.PunchResponse && !_hasReceivedData && remoteIpEp != null) _remote = remoteIpEp;
-                            var pongResp = UdpP2pWire.BuildPacket(_sessionTag, UdpP2pWire.PacketKind.PunchResponse, 0, _localRole, 0, _sessionTokenBytes);
-                            SendDatagramRaw(pongResp, targetOverride: targetEp);
+                            // Only a request is answered: answering a response too would bounce
+                            // responses between the two peers for as long as they run.
+                            if (kind == UdpP2pWire.PacketKind.PunchRequest)
+                            {
+                                var pongResp = UdpP2pWire.BuildPacket(_sessionTag, UdpP2pWire.PacketKind.PunchResponse, 0, _localRole, 0, _sessionTokenBytes);
+                                SendDatagramRaw(pongResp, targetOverride: targetEp);
+                            }
                         }
                         break;
 
