@@ -114,6 +114,31 @@ public sealed class PcClientTests : IDisposable
     }
 
     [Fact]
+    public async Task TransferManager_EndsABatchThatIsDisposed_AFolderTheHostCannotList_AndADownloadWhoseSessionDrops()
+    {
+        using var session = await ConnectAsync();
+        var file = Path.Combine(_dir, "big.bin");
+        File.WriteAllBytes(file, new byte[32_000_000]);
+
+        var first = new PcDragDropTransferManager(session);
+        first.ProgressChanged += p => { if (p.State == PcTransferState.Preparing) first.Dispose(); };
+        Assert.False(await first.UploadToRemoteAsync([file], _host.FileTransferDirectory, null));
+
+        using var manager = new PcDragDropTransferManager(session);
+        var progress = new ConcurrentQueue<PcTransferProgress>();
+        manager.ProgressChanged += progress.Enqueue;
+        var got = Path.Combine(_dir, "got");
+        var gone = new DragSourceEntryDto { Name = "Gone", FullPath = Path.Combine(_dir, "gone"), IsDir = true };
+        Assert.False(await manager.DownloadFromRemoteAsync([gone], got, null));
+        Assert.Equal((PcTransferState.Failed, "远程目录不存在"), (progress.Last().State, progress.Last().ErrorMessage));
+
+        manager.ProgressChanged += p => { if (p.State == PcTransferState.Transferring && session.IsAuthenticated) session.Disconnect(); };
+        var entry = new DragSourceEntryDto { Name = "big.bin", FullPath = file, IsDir = false, Size = 32_000_000 };
+        Assert.False(await manager.DownloadFromRemoteAsync([entry], got, null).WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.Equal(PcTransferState.Failed, progress.Last().State);
+    }
+
+    [Fact]
     public async Task QuickPower_ReturnsTheHostsRefusal()
     {
         // Wrong PIN and an action the host does not know: nothing can be shut down.

@@ -147,7 +147,8 @@ float4 PSBgra(VSOut inp) : SV_TARGET {
     private VideoViewportRect _lastViewport = new(0, 0, 1, 1);
     /// <summary>
     /// Drives both the swap-chain creation flags and the present flags; PresentSwapChainLocked
-    /// turns it off for good after a rejected tearing present.
+    /// turns it off for good after a rejected tearing present. Resize keeps the flags the swap
+    /// chain was created with.
     /// </summary>
     private bool _allowTearing;
     /// <summary>
@@ -201,9 +202,10 @@ float4 PSBgra(VSOut inp) : SV_TARGET {
                 _context.Flush();
                 _backBufferRtv?.Dispose();
                 _backBufferRtv = null;
-                SwapChainFlags flags = _allowTearing ? SwapChainFlags.AllowTearing : 0;
-                // Keeps three buffers and the same format; the flags follow _allowTearing so the
-                // buffers agree with the present flags used later.
+                // Keeps three buffers, the same format and the flags the swap chain was created
+                // with: DXGI refuses a resize that changes the tearing flag, and a chain made with
+                // tearing may still present without it after a rejected tearing present.
+                SwapChainFlags flags = _swapChain.Description1.Flags;
                 _swapChain.ResizeBuffers(3u, (uint)_surfaceW, (uint)_surfaceH, Format.B8G8R8A8_UNorm, flags);
                 CreateBackBufferRtvLocked();
                 UpdateViewportRectLocked();

@@ -60,7 +60,9 @@ public sealed class PcAudioPlayer : IDisposable
 
         lock (_lock)
         {
-            if (_disposed) return;
+            // Muted is checked again under the lock, where the setter clears the buffer, so a
+            // chunk racing a mute is not queued after the clear.
+            if (_disposed || _muted) return;
             try
             {
                 // On a format change the old device is torn down and a new one is built, and the

@@ -311,10 +311,11 @@ namespace CyviVia.Core.Client
             finally
             {
                 // Cleared only if it still points at this batch's source, and before the lock is
-                // handed to the next batch.
+                // handed to the next batch. A Dispose during the batch has already disposed the
+                // lock, and the batch still returns its result.
                 if (ReferenceEquals(_activeBatchCts, linkedCts))
                     _activeBatchCts = null;
-                _batchLock.Release();
+                try { _batchLock.Release(); } catch (ObjectDisposedException) { }
             }
         }
 
@@ -355,8 +356,8 @@ namespace CyviVia.Core.Client
                     if (entry.IsDir)
                     {
                         // Each dropped remote folder is expanded into a flat list of its
-                        // subfolders and files; a null or erroring reply skips that folder without
-                        // an error.
+                        // subfolders and files; a null (timed-out) or erroring reply fails the
+                        // batch, as a refused file does.
                         var expandResp = await _session.ExpandRemoteDirAsync(entry.FullPath, 10000).ConfigureAwait(false);
                         if (expandResp != null && string.IsNullOrEmpty(expandResp.Error))
                         {
@@ -391,6 +392,8 @@ namespace CyviVia.Core.Client
                             // Tells the shell about the new tree before any of its files arrive.
                             FileTransferEngine.NotifyShellDirectoryChanged(rootLocalDir);
                         }
+                        else
+                            throw new IOException(expandResp?.Error ?? "获取远程文件夹清单超时");
                         continue;
                     }
 
@@ -405,8 +408,8 @@ namespace CyviVia.Core.Client
 
                 if (downloadItems.Count == 0)
                 {
-                    // True when at least one dragged entry was a folder, so folders without files,
-                    // or folders whose expansion was skipped, still end as Completed.
+                    // True when at least one dragged entry was a folder, so folders without files
+                    // still end as Completed.
                     bool allDirsOnly = remoteItems.Any(i => i.IsDir);
                     if (allDirsOnly)
                     {
@@ -493,10 +496,19 @@ namespace CyviVia.Core.Client
                             throw new IOException(acceptResult?.Reason ?? "远程主机无法读取该文件");
 
                         // 等接收完成，并推送进度
+                        // A dropped session, or 15 s without new data (the wait an upload gives the
+                        // remote's confirmation), fails the item instead of polling forever.
+                        long lastReceived = -1;
+                        var stallSw = Stopwatch.StartNew();
                         while (!incoming.DoneTcs.Task.IsCompleted)
                         {
                             ct.ThrowIfCancellationRequested();
                             long received = Volatile.Read(ref incoming.ReceivedBytes);
+                            if (!_session.IsAuthenticated)
+                                throw new IOException("连接已断开，下载中断");
+                            if (received != lastReceived) { lastReceived = received; stallSw.Restart(); }
+                            else if (stallSw.ElapsedMilliseconds >= 15000)
+                                throw new IOException("等待远程文件数据超时");
                             // E.g. 3 finished files of 2 MB each plus 500 KB of the current file
                             // report 6.5 MB; the total is raised to at least that so the bar never
                             // passes 100%.
@@ -577,7 +589,7 @@ namespace CyviVia.Core.Client
             {
                 if (ReferenceEquals(_activeBatchCts, linkedCts))
                     _activeBatchCts = null;
-                _batchLock.Release();
+                try { _batchLock.Release(); } catch (ObjectDisposedException) { }
             }
         }
 

@@ -537,6 +537,9 @@ public static class PcPeerConnector
 
             if (match is null) return null;
 
+            // The transport takes the matched socket; the others are closed here.
+            foreach (var sock in sockets)
+                if (!ReferenceEquals(sock, match.Socket)) { try { sock.Close(); sock.Dispose(); } catch { } }
             conservativeSocketOwnership = true;
             // The matched socket and remote endpoint go to the transport together with the session
             // token.

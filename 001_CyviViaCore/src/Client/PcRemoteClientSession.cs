@@ -788,12 +788,14 @@ public sealed class PcRemoteClientSession : IDisposable
         catch (OperationCanceledException)
         {
             // Cancellation from Disconnect, Dispose or the outer token ends up here, with a
-            // generic disconnected reason.
-            endReason = "已断开连接";
+            // generic disconnected reason. When the session cancelled itself (the idle timeout),
+            // the reason it set is kept.
+            if (ct.IsCancellationRequested) endReason = "已断开连接";
         }
         catch (Exception ex)
         {
-            endReason = "连接失败: " + ex.Message;
+            // After Disconnect, the transport it took away can fail the loop; that is a normal end.
+            endReason = ct.IsCancellationRequested ? "已断开连接" : "连接失败: " + ex.Message;
         }
         finally
         {

@@ -173,7 +173,8 @@ public sealed partial class PcVideoDecoderEngine : IDisposable
         }
         catch
         {
-            // 线程致命错误: 静默退出
+            // 线程致命错误: 退出，并停止接收新帧（SubmitFrame 随之直接返回）
+            _running = false;
         }
         finally
         {
@@ -371,6 +372,10 @@ public sealed partial class PcVideoDecoderEngine : IDisposable
                 var hr = _mft.ProcessOutput(ProcessOutputFlags.None, 1, ref outBuf, out _);
                 if (hr.Code == MF_E_TRANSFORM_STREAM_CHANGE)
                 {
+                    // An output held from before the change is dropped: it has the old layout,
+                    // and the reusable sample it may be is disposed by the reconfiguration.
+                    if (latestSample is not null && latestOwned) { try { latestSample.Dispose(); } catch { } }
+                    latestSample = null;
                     ConfigureNv12OutputTypeLocked();
                     continue;
                 }
