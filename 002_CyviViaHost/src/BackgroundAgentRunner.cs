@@ -158,7 +158,7 @@ public sealed class BackgroundAgentRunner : IDisposable
                 // state.
                 if (!_settings.IsAccountLoggedIn)
                 {
-                    ReloadSettingsFromDisk();
+                    ReloadSettingsFromDisk(logUnchanged: false);
                     continue;
                 }
 
@@ -324,7 +324,11 @@ public sealed class BackgroundAgentRunner : IDisposable
         }
     }
 
-    private void ReloadSettingsFromDisk()
+    /// <summary>
+    /// The watchdog's quiet reload passes logUnchanged false, so an unchanged pass every ten
+    /// seconds adds no line to the recent log.
+    /// </summary>
+    private void ReloadSettingsFromDisk(bool logUnchanged = true)
     {
         try
         {
@@ -380,7 +384,7 @@ public sealed class BackgroundAgentRunner : IDisposable
                 _discovery.TriggerImmediateBeacon();
                 AppendLog("检测到后台长连接未就绪，已强制触发重连上线");
             }
-            else
+            else if (logUnchanged)
             {
                 AppendLog("已同步最新设置配置");
             }

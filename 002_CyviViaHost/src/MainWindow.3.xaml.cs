@@ -46,10 +46,14 @@ namespace CyviVia.Host
 
         private void BtnCopyDeviceId_Click(object sender, RoutedEventArgs e)
         {
-            // A clipboard failure is swallowed here, but the log line and toast below still run.
-            try { Clipboard.SetText(_settings.DeviceId); } catch { }
-            AppendLog($"[{DateTime.Now:HH:mm:ss}] 已复制本机设备识别码: {_settings.DeviceId}");
-            ShowToast("已复制本机设备识别码：" + _settings.DeviceId);
+            // A clipboard failure is swallowed here, and then no log line or toast claims the copy.
+            try
+            {
+                Clipboard.SetText(_settings.DeviceId);
+                AppendLog($"[{DateTime.Now:HH:mm:ss}] 已复制本机设备识别码: {_settings.DeviceId}");
+                ShowToast("已复制本机设备识别码：" + _settings.DeviceId);
+            }
+            catch { }
         }
 
         // -------- 一次性协助（临时分享码 / 6 位安全密码）-------- //
@@ -99,8 +103,12 @@ namespace CyviVia.Host
             // Runs the UI update first, so an expired local code is renewed before it is copied.
             UpdateAssistCodeUi();
             string text = "CyviVia 临时协助\n设备码：" + _settings.DeviceId + "\n一次性协助码：" + _settings.AssistCode;
-            try { Clipboard.SetText(text); } catch { }
-            ShowToast("已复制设备码与一次性协助码（" + _settings.AssistCode + "）");
+            try
+            {
+                Clipboard.SetText(text);
+                ShowToast("已复制设备码与一次性协助码（" + _settings.AssistCode + "）");
+            }
+            catch { }
         }
 
         private void BtnRefreshAssistCode_Click(object sender, RoutedEventArgs e)
@@ -428,9 +436,13 @@ namespace CyviVia.Host
             {
                 if (_usingSystemAgent)
                 {
-                    // The result of the clear command is ignored, so the list below is emptied
-                    // whether or not the agent succeeded.
-                    HostIpcClient.SendCommand("clear_audit_log");
+                    // Without a reply the agent's records were not cleared, so the list is kept
+                    // and the user is told.
+                    if (HostIpcClient.SendCommand("clear_audit_log") == null)
+                    {
+                        Dispatcher.BeginInvoke(() => ShowToast("清空审计记录失败：后台服务未响应"));
+                        return;
+                    }
                 }
                 else
                 {

@@ -36,18 +36,17 @@ public partial class MainWindow : Window
 {
     private void BtnCopyPin_Click(object sender, RoutedEventArgs e)
     {
-        // If setting the clipboard throws, the exception is ignored, and the log line and toast
-        // still run.
+        // If setting the clipboard throws, the exception is ignored, and no log line or toast
+        // claims the copy.
         try
         {
             System.Windows.Clipboard.SetText(_settings.Pin);
+            AppendLog($"[{DateTime.Now:HH:mm:ss}] 已复制 6 位连接密码");
+            ShowToast("已复制 6 位安全连接密码");
         }
         catch
         {
         }
-
-        AppendLog($"[{DateTime.Now:HH:mm:ss}] 已复制 6 位连接密码");
-        ShowToast("已复制 6 位安全连接密码");
     }
 
     /// <summary>
@@ -456,7 +455,7 @@ public partial class MainWindow : Window
         string codec = (CmbPeerCodec.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag?.ToString() ?? "hevc";
         bool fpsPreferred = ChkPeerFpsPriority.IsChecked ?? false;
         // Anything other than an explicit false (including null) gives true.
-        bool isSecureMode = ChkPeerAudio.IsChecked != false;
+        bool audioEnabled = ChkPeerAudio.IsChecked != false;
 
         string? requestPin = pinOverride;
         if (requestPin == null)
@@ -469,7 +468,7 @@ public partial class MainWindow : Window
             MaxWidth: maxWidth,
             TargetFps: targetFps,
             BitrateKbps: targetKbps,
-            AudioEnabled: isSecureMode,
+            AudioEnabled: audioEnabled,
             StreamPriority: fpsPreferred ? "fps" : "quality",
             FpsPriorityFloor: 60,
             ForceRelayOnly: forceRelayOnly,

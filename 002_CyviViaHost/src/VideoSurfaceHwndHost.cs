@@ -379,10 +379,10 @@ namespace CyviVia.Host
 
         /// <summary>
         /// Setting the current value again returns early, so raw input registration and the
-        /// ShowCursor counter are never changed twice. Without a window only the flag flips, yet
-        /// WndProc and EmitButton already obey it. Locking registers raw mouse input, confines the
-        /// cursor to the window and hides it; unlocking undoes all three, and ClipCursor(0) frees
-        /// the cursor.
+        /// ShowCursor counter are never changed twice. Without a window only the flag flips, and
+        /// BuildWindowCore applies the lock once the window exists. Locking registers raw mouse
+        /// input, confines the cursor to the window and hides it; unlocking undoes all three, and
+        /// ClipCursor(0) frees the cursor.
         /// </summary>
         public void SetRelativeMouseLock(bool locked)
         {
@@ -513,6 +513,8 @@ namespace CyviVia.Host
             PcClientDiagLogger.Info("Surface", $"Created child HWND=0x{_hwnd.ToInt64():X} size={_clientW}x{_clientH} class={WindowClassName}");
 
             RegisterDragDropOnSurface(_hwnd);
+            // A lock set before the window existed only flipped the flag; it is applied now.
+            if (_relativeLocked) { _relativeLocked = false; SetRelativeMouseLock(true); }
             SurfaceCreated?.Invoke(_hwnd, _clientW, _clientH);
             return new HandleRef(this, _hwnd);
         }
