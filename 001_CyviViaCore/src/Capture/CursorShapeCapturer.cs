@@ -50,7 +50,8 @@ public sealed class CursorShapeCapturer : IDisposable
     /// <summary>
     /// Animation state shared by both polling paths. _aniStep is the frame index passed to
     /// DrawIconEx, _lastAniTickMs is when it last advanced, and _knownStatic stops stepping for the
-    /// current handle once step 1 failed to draw or drew the step-0 image again. A handle change resets all three.
+    /// current handle once step 1 failed to draw or drew the step-0 image again. A handle change
+    /// resets all three.
     /// </summary>
     private uint _aniStep;
     private bool _knownStatic;
