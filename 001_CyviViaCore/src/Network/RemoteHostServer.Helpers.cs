@@ -51,7 +51,7 @@ public sealed partial class RemoteHostServer : IDisposable
     /// </summary>
     private IVideoEncoder CreateEncoderWithFallback(string codecPref, int w, int h, int fps, int bitrateKbps, int jpegQuality)
     {
-        var D3DDevice = _capture.SharedD3DDevice;
+        var d3dDevice = _capture.SharedD3DDevice;
         uint adapterVendorId = _capture.ActiveGpuVendorId;
         // A reported vendor id of zero also takes the AMF path, as long as NativeAmfVideoEncoder
         // reports itself available.
@@ -61,10 +61,10 @@ public sealed partial class RemoteHostServer : IDisposable
         {
             if (codecPref == "hevc")
             {
-                try { return new NativeAmfVideoEncoder(w, h, fps, bitrateKbps, true, D3DDevice); }
+                try { return new NativeAmfVideoEncoder(w, h, fps, bitrateKbps, true, d3dDevice); }
                 catch (Exception ex) { EmitLog($"原生 AMD AMF HEVC 初始化失败，尝试 AMF H.264: {ex.Message}"); }
             }
-            try { return new NativeAmfVideoEncoder(w, h, fps, bitrateKbps, false, D3DDevice); }
+            try { return new NativeAmfVideoEncoder(w, h, fps, bitrateKbps, false, d3dDevice); }
             catch (Exception ex) { EmitLog($"原生 AMD AMF H.264 初始化失败，尝试通用 GPU MFT: {ex.Message}"); }
         }
 
@@ -72,13 +72,13 @@ public sealed partial class RemoteHostServer : IDisposable
         // hardware encoder receives the same device and vendor id.
         if (codecPref == "hevc")
         {
-            try { return new HardwareMfVideoEncoder(w, h, fps, bitrateKbps, true, D3DDevice, -1, adapterVendorId); }
+            try { return new HardwareMfVideoEncoder(w, h, fps, bitrateKbps, true, d3dDevice, -1, adapterVendorId); }
             catch (Exception ex) { EmitLog($"硬件 HEVC 初始化失败，尝试硬件 H.264: {ex.Message}"); }
         }
 
         if (codecPref == "h264" || codecPref == "hevc")
         {
-            try { return new HardwareMfVideoEncoder(w, h, fps, bitrateKbps, false, D3DDevice, -1, adapterVendorId); }
+            try { return new HardwareMfVideoEncoder(w, h, fps, bitrateKbps, false, d3dDevice, -1, adapterVendorId); }
             catch (Exception ex) { EmitLog($"硬件 GPU H.264 初始化失败，回退至软件 H.264: {ex.Message}"); }
 
             // Software H.264 takes no D3D device, so it is the last encoded option before JPEG.
