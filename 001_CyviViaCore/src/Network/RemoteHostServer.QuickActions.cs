@@ -147,7 +147,7 @@ public sealed partial class RemoteHostServer : IDisposable
                         if (packet.Value.Payload.Length == 0)
                             break;
 
-                        var take = (int)Math.Min(init.FileSize - received, (long)packet.Value.Payload.Length);
+                        var take = (int)Math.Min(init.FileSize - received, packet.Value.Payload.Length);
                         await fs.WriteAsync(packet.Value.Payload.AsMemory(0, take), serverCt).ConfigureAwait(false);
                         received += take;
                     }
