@@ -95,7 +95,7 @@ public sealed class UdpP2pTransport : IRemoteTransport, IAsyncDisposable
             _socket.ReceiveBufferSize = 2 * 1024 * 1024;
             _socket.SendBufferSize = 2 * 1024 * 1024;
             if (!isIpv6) {
-                _socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.TcpKeepAliveTime, 184);
+                _socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.TypeOfService, 184);
             }
         }
         catch { }
