@@ -213,7 +213,7 @@ public sealed class UdpP2pTransport : IRemoteTransport, IAsyncDisposable
             {
                 EndPoint recvEp = anyEp;
                 int n = _socket.ReceiveFrom(recvBuf, ref recvEp);
-                if (n < 20) continue;
+                if (n < UdpP2pWire.HeaderSize) continue;
 
                 if (!UdpP2pWire.TryParseHeader(recvBuf.AsSpan(0, n), _sessionTag, out var kind, out var version, out var dataLen, out var seq, out var ackMask))
                 {
@@ -228,7 +228,7 @@ public sealed class UdpP2pTransport : IRemoteTransport, IAsyncDisposable
                     case UdpP2pWire.PacketKind.Data:
                         if (remoteIpEp != null && !remoteIpEp.Equals(_remote)) _remote = remoteIpEp;
                         _hasReceivedData = true;
-                        if (dataLen > 0) HandleIncomingData(seq, recvBuf.AsSpan(20, dataLen));
+                        if (dataLen > 0) HandleIncomingData(seq, recvBuf.AsSpan(UdpP2pWire.HeaderSize, dataLen));
                         break;
 
                     case UdpP2pWire.PacketKind.Ack:
@@ -238,7 +238,7 @@ public sealed class UdpP2pTransport : IRemoteTransport, IAsyncDisposable
 
                     case UdpP2pWire.PacketKind.PunchRequest:
                     case UdpP2pWire.PacketKind.PunchResponse:
-                        if (seq != _localRole && dataLen == _sessionTokenBytes.Length && recvBuf.AsSpan(20, dataLen).SequenceEqual(_sessionTokenBytes))
+                        if (seq != _localRole && dataLen == _sessionTokenBytes.Length && recvBuf.AsSpan(UdpP2pWire.HeaderSize, dataLen).SequenceEqual(_sessionTokenBytes))
                         {
                             var targetEp = remoteIpEp ?? _remote;
                             if (kind == UdpP2pWire.PacketKind.PunchResponse && !_hasReceivedData && remoteIpEp != null) _remote = remoteIpEp;
