@@ -528,8 +528,8 @@ public sealed class UdpP2pTransport : IRemoteTransport, IAsyncDisposable
                         _ => 450
                     };
                     _nextStartupConfirmMs = now + nextIntervalMs;
-                    var punchReq = UdpP2pWire.BuildPacket(_sessionTag, UdpP2pWire.PacketKind.PunchResponse, 0, _localRole, 0, _sessionTokenBytes);
-                    SendDatagramRaw(punchReq);
+                    var punchResp = UdpP2pWire.BuildPacket(_sessionTag, UdpP2pWire.PacketKind.PunchResponse, 0, _localRole, 0, _sessionTokenBytes);
+                    SendDatagramRaw(punchResp);
                 }
 
                 if ((now - Volatile.Read(ref _lastTxPacketMs)) >= 3500)
