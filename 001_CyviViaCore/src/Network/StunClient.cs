@@ -151,8 +151,7 @@ namespace CyviVia.Core.Network
             string? fastKnownNatType = null,
             int fastKnownPortDelta = 0)
         {
-            var boundSocket = boundUdpSocket;
-            bool isV6 = boundSocket.AddressFamily == AddressFamily.InterNetworkV6;
+            bool isV6 = boundUdpSocket.AddressFamily == AddressFamily.InterNetworkV6;
 
             // 候选：preferredFirstServer 排最前，其后是调用方列表（未给则用默认列表），
             // 去重、去非法、只保留与 socket 同地址族的地址。
@@ -161,17 +160,17 @@ namespace CyviVia.Core.Network
             var candidates = new List<IPEndPoint>();
             if (!string.IsNullOrWhiteSpace(preferredFirstServer))
             {
-                AddUnique(preferredFirstServer!, boundSocket, candidates);
+                AddUnique(preferredFirstServer!, boundUdpSocket, candidates);
             }
             IEnumerable<string> probeServers =
                 stunServerEndpoints ?? (isV6 ? DefaultStunV6 : DefaultStunV4);
-            foreach (var raw in probeServers) AddUnique(raw, boundSocket, candidates);
+            foreach (var raw in probeServers) AddUnique(raw, boundUdpSocket, candidates);
             // Falls back to the built-in list when every caller entry failed to parse or had the
             // wrong family; a valid preferredFirstServer alone counts as a candidate and prevents
             // this fallback.
             if (candidates.Count == 0)
             {
-                foreach (var raw in isV6 ? DefaultStunV6 : DefaultStunV4) AddUnique(raw, boundSocket, candidates);
+                foreach (var raw in isV6 ? DefaultStunV6 : DefaultStunV4) AddUnique(raw, boundUdpSocket, candidates);
             }
 
             // No usable server of the socket's family at all, so it returns unknown without
@@ -207,7 +206,7 @@ namespace CyviVia.Core.Network
                     // A failed send is ignored, but the probe stays in the list and can never be
                     // answered, so the loop then ends by deadline rather than by all probes being
                     // answered.
-                    await boundSocket.SendToAsync(req, SocketFlags.None, c, ct).ConfigureAwait(false);
+                    await boundUdpSocket.SendToAsync(req, SocketFlags.None, c, ct).ConfigureAwait(false);
                 }
                 catch { /* send 失败就只靠别的 candidate */ }
             }
@@ -242,7 +241,7 @@ namespace CyviVia.Core.Network
                 stepCts.CancelAfter(remain);
                 try
                 {
-                    var rr = await boundSocket.ReceiveFromAsync(recvBuf, SocketFlags.None, anyRemote, stepCts.Token).ConfigureAwait(false);
+                    var rr = await boundUdpSocket.ReceiveFromAsync(recvBuf, SocketFlags.None, anyRemote, stepCts.Token).ConfigureAwait(false);
                     // Datagrams shorter than a STUN header are skipped before any matching.
                     if (rr.ReceivedBytes < 20) continue;
                     // 在探测列表里找到对应 tx ID
