@@ -101,10 +101,10 @@ namespace CyviVia.Core.Input
             short ly = BinaryPrimitives.ReadInt16BigEndian(payload[6..8]);
             short rx = BinaryPrimitives.ReadInt16BigEndian(payload[8..10]);
             short ry = BinaryPrimitives.ReadInt16BigEndian(payload[10..12]);
-            byte connected = payload.Length >= 13 ? payload[12] : (byte)0;
+            byte flags = payload.Length >= 13 ? payload[12] : (byte)0;
             // Bit 0 of the flag byte takes the right stick off the virtual pad: its axes are sent
             // as zero and the stick drives the mouse instead.
-            bool rightActive = (connected & 0x01) != 0;
+            bool rightActive = (flags & 0x01) != 0;
 
             lock (_sync)
             {
