@@ -163,7 +163,7 @@ namespace CyviVia.Core.Input
                 // 12-15, handed to the fallback injector with a fixed 1920x1080 display
                 // description.
                 var mouse = new byte[16];
-                mouse[0] = 0x02; // MouseMove
+                mouse[0] = (byte)Protocol.MouseAction.MouseMove;
                 BinaryPrimitives.WriteInt16BigEndian(mouse.AsSpan(12, 2), (short)Math.Clamp(dx, -200, 200));
                 BinaryPrimitives.WriteInt16BigEndian(mouse.AsSpan(14, 2), (short)Math.Clamp(dy, -200, 200));
                 _fallbackInput.HandleMousePacket(mouse, new Protocol.DisplayInfoDto { Width = 1920, Height = 1080 });
@@ -191,8 +191,8 @@ namespace CyviVia.Core.Input
             {
                 _fbLClick = wantL;
                 var mouse = new byte[16];
-                mouse[0] = wantL ? (byte)0x03 : (byte)0x04;
-                mouse[1] = 0x01; // left
+                mouse[0] = (byte)(wantL ? Protocol.MouseAction.MouseDown : Protocol.MouseAction.MouseUp);
+                mouse[1] = (byte)Protocol.MouseButtonCode.Left;
                 BinaryPrimitives.WriteSingleBigEndian(mouse.AsSpan(4, 4), -1f); // 不定位，在当前指针处点击
                 BinaryPrimitives.WriteSingleBigEndian(mouse.AsSpan(8, 4), -1f);
                 _fallbackInput.HandleMousePacket(mouse, new Protocol.DisplayInfoDto { Width = 1920, Height = 1080 });
@@ -203,8 +203,8 @@ namespace CyviVia.Core.Input
             {
                 _fbRClick = wantR;
                 var mouse = new byte[16];
-                mouse[0] = wantR ? (byte)0x03 : (byte)0x04;
-                mouse[1] = 0x02; // right
+                mouse[0] = (byte)(wantR ? Protocol.MouseAction.MouseDown : Protocol.MouseAction.MouseUp);
+                mouse[1] = (byte)Protocol.MouseButtonCode.Right;
                 BinaryPrimitives.WriteSingleBigEndian(mouse.AsSpan(4, 4), -1f); // 不定位，在当前指针处点击
                 BinaryPrimitives.WriteSingleBigEndian(mouse.AsSpan(8, 4), -1f);
                 _fallbackInput.HandleMousePacket(mouse, new Protocol.DisplayInfoDto { Width = 1920, Height = 1080 });
@@ -329,7 +329,7 @@ namespace CyviVia.Core.Input
             state = want;
 
             var payload = new byte[8];
-            payload[0] = want ? (byte)0x01 : (byte)0x02; // Down / Up
+            payload[0] = (byte)(want ? Protocol.KeyAction.Down : Protocol.KeyAction.Up);
             // The virtual-key code goes big-endian into bytes 2-3 of the 8-byte key packet; byte 1
             // and bytes 4-7 stay zero.
             BinaryPrimitives.WriteUInt16BigEndian(payload.AsSpan(2, 2), vk);
