@@ -166,7 +166,7 @@ public sealed class AdaptiveStreamController
         var writeStallMs = (long)(m.IsWanDirect ? 75 : 95);
         var writeStallMild = (long)(m.IsWanDirect ? 38 : 48);
         var prevBitrate = EffectiveBitrateKbps;
-        var changed = false;
+        var requestRecoveryIdr = false;
         var recoveryStep = 0;
 
         // A single signal over its limit is enough; the WAN thresholds are tighter throughout.
@@ -194,7 +194,7 @@ public sealed class AdaptiveStreamController
                 // stalls and queue depth alone do not.
                 if (m.QueueDelayMs >= qDelayCongestThresh || m.EmaWriteMs >= 60)
                 {
-                    changed = true;
+                    requestRecoveryIdr = true;
                     recoveryStep = 10;
                 }
             }
@@ -236,7 +236,7 @@ public sealed class AdaptiveStreamController
             NewBitrateKbps: EffectiveBitrateKbps,
             DimensionChanged: false,
             NewMaxWidth: EffectiveMaxWidth,
-            RequestRecoveryIdr: changed,
+            RequestRecoveryIdr: requestRecoveryIdr,
             RecoveryIdrRamp: recoveryStep);
     }
 
