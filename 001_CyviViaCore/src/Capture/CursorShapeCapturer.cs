@@ -939,11 +939,11 @@ public sealed class CursorShapeCapturer : IDisposable
 
                     for (var i = 0; i < byteCount; i += 4)
                 {
-                    int blackLum = blackPixels[i], blackG = blackPixels[i + 1], blackR = blackPixels[i + 2];
-                    int whiteLum = whitePixels[i], whiteG = whitePixels[i + 1], whiteR = whitePixels[i + 2];
+                    int blackB = blackPixels[i], blackG = blackPixels[i + 1], blackR = blackPixels[i + 2];
+                    int whiteB = whitePixels[i], whiteG = whitePixels[i + 1], whiteR = whitePixels[i + 2];
                     var dr = whiteR - blackR;
                     var dg = whiteG - blackG;
-                    var db = whiteLum - blackLum;
+                    var db = whiteB - blackB;
                     byte r, g, b, a;
                     // Per pixel, in B, G, R order, the values are the white pass minus the black
                     // pass. A difference of 254 or more in every channel means the background
@@ -977,7 +977,7 @@ public sealed class CursorShapeCapturer : IDisposable
                             // restores the color: 128 * 255 / 128 = 255 for the red above.
                             r = (byte)Math.Clamp(blackR * 255 / alpha, 0, 255);
                             g = (byte)Math.Clamp(blackG * 255 / alpha, 0, 255);
-                            b = (byte)Math.Clamp(blackLum * 255 / alpha, 0, 255);
+                            b = (byte)Math.Clamp(blackB * 255 / alpha, 0, 255);
                             a = (byte)alpha;
                             visiblePixels++;
                         }
@@ -1183,11 +1183,11 @@ public sealed class CursorShapeCapturer : IDisposable
 
                 for (var i = 0; i < byteCount; i += 4)
                 {
-                    int blackLum = blackPixels[i], blackG = blackPixels[i + 1], blackR = blackPixels[i + 2];
-                    int whiteLum = whitePixels[i], whiteG = whitePixels[i + 1], whiteR = whitePixels[i + 2];
+                    int blackB = blackPixels[i], blackG = blackPixels[i + 1], blackR = blackPixels[i + 2];
+                    int whiteB = whitePixels[i], whiteG = whitePixels[i + 1], whiteR = whitePixels[i + 2];
                     var dr = whiteR - blackR;
                     var dg = whiteG - blackG;
-                    var db = whiteLum - blackLum;
+                    var db = whiteB - blackB;
 
                     byte r, g, b, a;
                     // Same per-pixel recovery and hash as RenderCursorBgraOnly, so both paths
@@ -1216,7 +1216,7 @@ public sealed class CursorShapeCapturer : IDisposable
                         {
                             r = (byte)Math.Clamp(blackR * 255 / alpha, 0, 255);
                             g = (byte)Math.Clamp(blackG * 255 / alpha, 0, 255);
-                            b = (byte)Math.Clamp(blackLum * 255 / alpha, 0, 255);
+                            b = (byte)Math.Clamp(blackB * 255 / alpha, 0, 255);
                             a = (byte)alpha;
                             visiblePixels++;
                         }
