@@ -823,17 +823,17 @@ public sealed class CursorShapeCapturer : IDisposable
 
             // If GetIconInfo fails on the given handle, a CopyIcon clone owned by this process is
             // tried instead. The outer finally destroys that clone.
-            var ownHandle = GetIconInfo(sourceCursor, out var ii);
-            if (!ownHandle)
+            var hasIconInfo = GetIconInfo(sourceCursor, out var ii);
+            if (!hasIconInfo)
             {
                 createdSourceCursor = CopyIcon(hCursor);
                 if (createdSourceCursor != nint.Zero)
                 {
                     sourceCursor = createdSourceCursor;
-                    ownHandle = GetIconInfo(sourceCursor, out ii);
+                    hasIconInfo = GetIconInfo(sourceCursor, out ii);
                 }
             }
-            if (ownHandle)
+            if (hasIconInfo)
             {
                 hotX = ii.xHotspot;
                 hotY = ii.yHotspot;
@@ -1061,17 +1061,17 @@ public sealed class CursorShapeCapturer : IDisposable
         var systemSize = Math.Clamp(GetSystemMetrics(SM_CXCURSOR), 32, 96);
         var width = systemSize;
         var height = width;
-        var ownHandle = GetIconInfo(sourceCursor, out var ii);
-        if (!ownHandle)
+        var hasIconInfo = GetIconInfo(sourceCursor, out var ii);
+        if (!hasIconInfo)
         {
             createdSourceCursor = CopyIcon(hCursor);
             if (createdSourceCursor != nint.Zero)
             {
                 sourceCursor = createdSourceCursor;
-                ownHandle = GetIconInfo(sourceCursor, out ii);
+                hasIconInfo = GetIconInfo(sourceCursor, out ii);
             }
         }
-        if (ownHandle)
+        if (hasIconInfo)
         {
             hotX = ii.xHotspot;
             hotY = ii.yHotspot;
