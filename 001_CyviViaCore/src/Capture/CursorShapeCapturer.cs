@@ -627,13 +627,13 @@ public sealed class CursorShapeCapturer : IDisposable
         }
 
         // Null here means the handle could not be drawn at this step, or it drew no visible pixel.
-        var frame0 = RenderCursorHandle(effective, _aniStep);
+        var rendered = RenderCursorHandle(effective, _aniStep);
         // A single-frame cursor ignores the step and draws its one image at step 1 as well; that
         // counts as a failed draw there.
-        if (_aniStep == 1 && frame0 is { } step1 && _frameCache.TryGetValue((effective, 0), out var step0) && step0.Hash == step1.Hash)
-            frame0 = null;
+        if (_aniStep == 1 && rendered is { } step1 && _frameCache.TryGetValue((effective, 0), out var step0) && step0.Hash == step1.Hash)
+            rendered = null;
 
-        if (frame0 is null && _aniStep > 0)
+        if (rendered is null && _aniStep > 0)
         {
             // A failure at step 1 means a single-frame cursor, so stepping stops until the handle
             // changes. A failure at a later step is taken as the animation wrapping: a 12-frame
@@ -660,37 +660,37 @@ public sealed class CursorShapeCapturer : IDisposable
                 _lastHotY = cached0.HotY;
                 return WithRelativeFlag(cached0.Payload, relativeMouse);
             }
-            frame0 = RenderCursorHandle(effective, 0);
+            rendered = RenderCursorHandle(effective, 0);
         }
 
         // If the mapped private copy failed, the raw system handle is tried at step 0. Its result
         // is still cached under the effective handle below.
-        if (frame0 is null && effective != ci.hCursor)
+        if (rendered is null && effective != ci.hCursor)
         {
-            frame0 = RenderCursorHandle(ci.hCursor, 0);
+            rendered = RenderCursorHandle(ci.hCursor, 0);
         }
 
         // Lock/logon transitions produce brief reload windows where both mapped and
         // raw handles fail even though IDC_ARROW has a private image. In that state
         // render the canonical arrow rather than sending a gap; the next desktop
         // synchronization restores the configured shape.
-        if (frame0 is null && IsSystemCursorHiddenByHost
+        if (rendered is null && IsSystemCursorHiddenByHost
             && _idcToPrivateCursor.TryGetValue(32512, out var arrowPrivate))
         {
             // Uses the Arrow entry of SystemCursorPairs, trying the current step and then step 0.
             var arrowFrame = RenderCursorHandle(arrowPrivate, _aniStep) ?? RenderCursorHandle(arrowPrivate, 0);
             if (arrowFrame is not null)
-                frame0 = arrowFrame;
+                rendered = arrowFrame;
         }
 
-        if (frame0 is null)
+        if (rendered is null)
         {
             // Cursor handle isn't drawable — keep the last shape and let the
             // client keep using it.
             return null;
         }
 
-        var frame = frame0.Value;
+        var frame = rendered.Value;
         // Stored under (effective, _aniStep), where the step may have been reset to 0 above.
         _frameCache[(effective, _aniStep)] = (frame.Payload, frame.Hash, frame.HotX, frame.HotY);
 
