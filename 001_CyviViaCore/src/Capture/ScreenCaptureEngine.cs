@@ -417,7 +417,7 @@ public sealed class ScreenCaptureEngine : IDisposable
         {
             for (int y = 0; y < outH; y++)
             {
-                uint* srow = (uint*)((byte*)src + (long)(y * (long)srcH / outH) * pitch);
+                uint* srow = (uint*)((byte*)src + (y * (long)srcH / outH) * pitch);
                 uint* drow = (uint*)(d + (long)y * outW * 4);
                 for (int x = 0; x < outW; x++) drow[x] = srow[x * (long)srcW / outW];
             }
