@@ -138,7 +138,7 @@ public sealed class HardwareMfVideoEncoder : IAsyncPipelinedVideoEncoder
     private byte[]? _nv12Buffer;
     /// <summary>
     /// Holds the most recent parameter-set bytes that InspectAnnexB found. These are stitched in
-    /// front of packets that carry config but are not keyframes.
+    /// front of keyframes that carry no config.
     /// </summary>
     private byte[]? _cachedConfig;
     /// <summary>
@@ -1072,7 +1072,7 @@ public sealed class HardwareMfVideoEncoder : IAsyncPipelinedVideoEncoder
 
         var sw4 = Stopwatch.GetTimestamp();
         byte[]? annexB = null;
-        bool isKey, isConfig;
+        bool hasConfig, isKeyframe;
         byte[] cfg;
 
         try
@@ -1138,18 +1138,18 @@ public sealed class HardwareMfVideoEncoder : IAsyncPipelinedVideoEncoder
         if (annexB == null || annexB.Length == 0) return null;
 
         // 防配置翻转错读
-        MfCodecCommon.InspectAnnexB(annexB, _useHevc, out isKey, out isConfig, out cfg);
+        MfCodecCommon.InspectAnnexB(annexB, _useHevc, out hasConfig, out isKeyframe, out cfg);
         // An empty or missing parameter set does not overwrite the cached one, so the last good
         // config survives.
         if (cfg is { Length: > 0 }) _cachedConfig = cfg;
 
-        // Bit 0x01 marks a packet with config data and bit 0x02 marks a keyframe.
+        // Bit 0x01 marks a keyframe and bit 0x02 marks a packet with config data.
         byte flags = 0;
-        if (isConfig) flags |= 0x01;
-        if (isKey) flags |= 0x02;
+        if (isKeyframe) flags |= 0x01;
+        if (hasConfig) flags |= 0x02;
 
-        // 含配置但未标记关键帧的包：与缓存的参数集缝合后按关键帧发送
-        if (isConfig && !isKey && _cachedConfig != null)
+        // 是关键帧但未带配置的包：与缓存的参数集缝合后按带配置发送
+        if (isKeyframe && !hasConfig && _cachedConfig != null)
         {
             var combined = new byte[_cachedConfig.Length + annexB.Length];
             Buffer.BlockCopy(_cachedConfig, 0, combined, 0, _cachedConfig.Length);
