@@ -918,7 +918,7 @@ public sealed class HardwareMfVideoEncoder : IAsyncPipelinedVideoEncoder
         {
             // 防止同步探头线程在发送线程已生产 239 帧填满硬件像素指针瞬间永久卡死在巅峰上，
             // 缩短等待保护墙为 250 毫秒超时摸底点火，高效排尽硬件滞留残肥！
-            var sw1 = Stopwatch.GetTimestamp();
+            var waitStart = Stopwatch.GetTimestamp();
             // If no input slot opens in 250 ms, one finished packet is drained and returned in
             // place of submitting. Only after that does it wait 150 ms more, or give up with null.
             if (!WaitNeedInput(250))
@@ -938,7 +938,7 @@ public sealed class HardwareMfVideoEncoder : IAsyncPipelinedVideoEncoder
 
             // This spans both waits when the fallback was taken, so it measures the full time
             // spent waiting for input.
-            LastWaitNeedInputMs = (Stopwatch.GetTimestamp() - sw1) * 1000.0 / Stopwatch.Frequency;
+            LastWaitNeedInputMs = (Stopwatch.GetTimestamp() - waitStart) * 1000.0 / Stopwatch.Frequency;
         }
 
         if (_forceKeyframe)
@@ -993,11 +993,11 @@ public sealed class HardwareMfVideoEncoder : IAsyncPipelinedVideoEncoder
                 sample.SampleDuration = _frameDuration100Ns;
                 _frameIndex++;
 
-                var sw2 = Stopwatch.GetTimestamp();
+                var inputStart = Stopwatch.GetTimestamp();
                 // LastProcessInputMs times only the ProcessInput call itself, not the conversion
                 // or the wait before it.
                 _mft!.ProcessInput(0, sample, 0);
-                LastProcessInputMs = (Stopwatch.GetTimestamp() - sw2) * 1000.0 / Stopwatch.Frequency;
+                LastProcessInputMs = (Stopwatch.GetTimestamp() - inputStart) * 1000.0 / Stopwatch.Frequency;
                 Interlocked.Increment(ref _inFlightFrames);
             }
         }
@@ -1005,7 +1005,7 @@ public sealed class HardwareMfVideoEncoder : IAsyncPipelinedVideoEncoder
 
         if (_isAsync)
         {
-            var sw3 = Stopwatch.GetTimestamp();
+            var outputWaitStart = Stopwatch.GetTimestamp();
 
             // 在飞帧数未达上限：只做一次非阻塞检查，成品未就绪则立即返回 null，交由发送线程继续拉取
             // 在飞帧数已达上限：在本线程最多等待 100ms 取回一帧成品，释放硬件队列
@@ -1022,7 +1022,7 @@ public sealed class HardwareMfVideoEncoder : IAsyncPipelinedVideoEncoder
                 if (!WaitHaveOutput(100)) return null;
             }
 
-            LastWaitHaveOutputMs = (Stopwatch.GetTimestamp() - sw3) * 1000.0 / Stopwatch.Frequency;
+            LastWaitHaveOutputMs = (Stopwatch.GetTimestamp() - outputWaitStart) * 1000.0 / Stopwatch.Frequency;
             var pktAsync = TryDrainOutputSample();
             if (pktAsync != null)
             {
@@ -1070,7 +1070,7 @@ public sealed class HardwareMfVideoEncoder : IAsyncPipelinedVideoEncoder
     {
         if (_mft == null) return null;
 
-        var sw4 = Stopwatch.GetTimestamp();
+        var drainStart = Stopwatch.GetTimestamp();
         byte[]? annexB = null;
         bool hasConfig, isKeyframe;
         byte[] cfg;
@@ -1132,7 +1132,7 @@ public sealed class HardwareMfVideoEncoder : IAsyncPipelinedVideoEncoder
         }
         finally
         {
-            LastProcessOutputMs = (Stopwatch.GetTimestamp() - sw4) * 1000.0 / Stopwatch.Frequency;
+            LastProcessOutputMs = (Stopwatch.GetTimestamp() - drainStart) * 1000.0 / Stopwatch.Frequency;
         }
 
         if (annexB == null || annexB.Length == 0) return null;
