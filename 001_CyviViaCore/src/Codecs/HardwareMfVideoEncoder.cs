@@ -226,7 +226,7 @@ public sealed class HardwareMfVideoEncoder : IAsyncPipelinedVideoEncoder
         // the system. The result is a CoTaskMem array of count IMFActivate pointers.
         MediaFactory.MFTEnumEx(
             TransformCategoryGuids.VideoEncoder,
-            (MftEnumFlag)(MftEnumFlag.Hardware | MftEnumFlag.Asyncmft | MftEnumFlag.Sortandfilter),
+            MftEnumFlag.Hardware | MftEnumFlag.Asyncmft | MftEnumFlag.Sortandfilter,
             null,
             inInfo,
             out IntPtr pActivate,
@@ -320,28 +320,28 @@ public sealed class HardwareMfVideoEncoder : IAsyncPipelinedVideoEncoder
 
         // A candidate that throws is released and the loop moves on. A candidate that returns
         // false has released itself and the next one is tried.
-        foreach (var x in candidatesList)
+        foreach (var candidate in candidatesList)
         {
             // 如果是自动客户端模式，跳过 Microsoft 软压候选项
-            if (_forceCandidateIndex < 0 && x.score <= 1) continue;
+            if (_forceCandidateIndex < 0 && candidate.score <= 1) continue;
 
             try
             {
-                if (TryActivateAndConfigure(x.act, x.name))
+                if (TryActivateAndConfigure(candidate.act, candidate.name))
                 {
                     // The chosen activation object is kept because ReleaseResources later calls
                     // ShutdownObject on it before disposing.
-                    _activate = x.act;
-                    _friendlyName = string.IsNullOrWhiteSpace(x.name) ? "GPU MFT" : x.name;
+                    _activate = candidate.act;
+                    _friendlyName = string.IsNullOrWhiteSpace(candidate.name) ? "GPU MFT" : candidate.name;
 
                     // 释放其余未使用的 activate COM 句柄
-                    foreach (var @as in activates)
+                    foreach (var other in activates)
                     {
-                        if (!ReferenceEquals(@as.act, x.act))
+                        if (!ReferenceEquals(other.act, candidate.act))
                         {
                             try
                             {
-                                @as.act.Dispose();
+                                other.act.Dispose();
                             }
                             catch
                             {
@@ -362,11 +362,11 @@ public sealed class HardwareMfVideoEncoder : IAsyncPipelinedVideoEncoder
         }
 
         // 清理未使用的 activate 对象
-        foreach (var x in activates)
+        foreach (var entry in activates)
         {
             try
             {
-                x.act.Dispose();
+                entry.act.Dispose();
             }
             catch
             {
