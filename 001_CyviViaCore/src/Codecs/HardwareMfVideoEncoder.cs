@@ -19,7 +19,7 @@ using Vortice.MediaFoundation;
 namespace CyviVia.Core.Codecs;
 
 /// <summary>
-/// 【核心重构】彻底解决 NVIDIA H.264/HEVC 硬件编码器“生产比飞快，消费比蜗牛”导致消费者卡死在 WaitForNextEncodedPacket 的核心 Bug！
+/// 彻底解决 NVIDIA H.264/HEVC 硬件编码器“生产比飞快，消费比蜗牛”导致消费者卡死在 WaitForNextEncodedPacket 的核心 Bug！
 /// 针对异步 IMFTransform，采用基于 Volatile.Read + AutoResetEvent 的原子事件流无锁派发模式，轻松拉升 120+ FPS 超高帧率的极限突破！
 /// </summary>
 public sealed class HardwareMfVideoEncoder : IAsyncPipelinedVideoEncoder
