@@ -247,12 +247,12 @@ public sealed partial class NativeAmfVideoEncoder : IAsyncPipelinedVideoEncoder
         }
         _encoder = encoderPtr;
 
-        // Worked example for 20000 kbps at 60 fps: targetBps is 20,000,000 and peakBps 17,600,000
+        // Worked example for 20000 kbps at 60 fps: peakBps is 20,000,000 and targetBps 17,600,000
         // (88%). The buffer is 20,000,000 / max(8, 12) = 1,666,666, raised to the 2,000,000 floor.
         // minQp is 19 and the intra floor is max(24, 18) = 24.
-        long targetBps = Math.Clamp((long)_bitrateKbps * 1000L, 500_000L, 500_000_000L);
-        long peakBps = Math.Max(500_000L, targetBps * 88L / 100L);
-        long vbvBufferBits = Math.Clamp(targetBps / Math.Max(8, _fps / 5), 2_000_000L, 48_000_000L);
+        long peakBps = Math.Clamp((long)_bitrateKbps * 1000L, 500_000L, 500_000_000L);
+        long targetBps = Math.Max(500_000L, peakBps * 88L / 100L);
+        long vbvBufferBits = Math.Clamp(peakBps / Math.Max(8, _fps / 5), 2_000_000L, 48_000_000L);
         long minQp = ComputeMinQp(bitrateKbps: _bitrateKbps, width: _width, fps: _fps);
         long minQpI = Math.Max(minQp + 5L, 18L);
 
@@ -281,8 +281,8 @@ public sealed partial class NativeAmfVideoEncoder : IAsyncPipelinedVideoEncoder
             if (SetPropInt64(_encoder, "HevcRateControlMethod", 1L) != AMF_OK)
                 SetPropInt64(_encoder, "HevcRateControlMethod", 2L);
 
-            SetPropInt64(_encoder, "HevcTargetBitrate", peakBps);
-            SetPropInt64(_encoder, "HevcPeakBitrate", targetBps);
+            SetPropInt64(_encoder, "HevcTargetBitrate", targetBps);
+            SetPropInt64(_encoder, "HevcPeakBitrate", peakBps);
             SetPropInt64(_encoder, "HevcVBVBufferSize", vbvBufferBits);
             SetPropInt64(_encoder, "HevcMinQP_I", minQpI);
             SetPropInt64(_encoder, "HevcMinQP_P", minQp);
@@ -320,8 +320,8 @@ public sealed partial class NativeAmfVideoEncoder : IAsyncPipelinedVideoEncoder
             if (SetPropInt64(_encoder, "RateControlMethod", 3L) != AMF_OK)
                 SetPropInt64(_encoder, "RateControlMethod", 2L);
 
-            SetPropInt64(_encoder, "TargetBitrate", peakBps);
-            SetPropInt64(_encoder, "PeakBitrate", targetBps);
+            SetPropInt64(_encoder, "TargetBitrate", targetBps);
+            SetPropInt64(_encoder, "PeakBitrate", peakBps);
             SetPropInt64(_encoder, "VBVBufferSize", vbvBufferBits);
             SetPropInt64(_encoder, "MinQP", minQp);
             SetPropInt64(_encoder, "MaxQP", 51L);
@@ -393,24 +393,24 @@ public sealed partial class NativeAmfVideoEncoder : IAsyncPipelinedVideoEncoder
         // Uses the same derivations as Initialize, but rewrites only the rate, buffer and QP floor
         // properties on the live encoder. Size, profile and rate control mode stay as Initialize
         // set them.
-        long targetBps = (long)br * 1000L;
-        long peakBps = Math.Max(500_000L, targetBps * 88L / 100L);
-        long vbvBufferBits = Math.Clamp(targetBps / Math.Max(8, _fps / 5), 2_000_000L, 48_000_000L);
+        long peakBps = (long)br * 1000L;
+        long targetBps = Math.Max(500_000L, peakBps * 88L / 100L);
+        long vbvBufferBits = Math.Clamp(peakBps / Math.Max(8, _fps / 5), 2_000_000L, 48_000_000L);
         long minQp = ComputeMinQp(bitrateKbps: br, width: _width, fps: _fps);
         long minQpI = Math.Max(minQp + 5L, 18L);
 
         if (_useHevc)
         {
-            SetPropInt64(_encoder, "HevcTargetBitrate", peakBps);
-            SetPropInt64(_encoder, "HevcPeakBitrate", targetBps);
+            SetPropInt64(_encoder, "HevcTargetBitrate", targetBps);
+            SetPropInt64(_encoder, "HevcPeakBitrate", peakBps);
             SetPropInt64(_encoder, "HevcVBVBufferSize", vbvBufferBits);
             SetPropInt64(_encoder, "HevcMinQP_I", minQpI);
             SetPropInt64(_encoder, "HevcMinQP_P", minQp);
         }
         else
         {
-            SetPropInt64(_encoder, "TargetBitrate", peakBps);
-            SetPropInt64(_encoder, "PeakBitrate", targetBps);
+            SetPropInt64(_encoder, "TargetBitrate", targetBps);
+            SetPropInt64(_encoder, "PeakBitrate", peakBps);
             SetPropInt64(_encoder, "VBVBufferSize", vbvBufferBits);
             SetPropInt64(_encoder, "MinQP", minQp);
         }
