@@ -739,8 +739,8 @@ public sealed partial class NativeAmfVideoEncoder : IAsyncPipelinedVideoEncoder
     /// </summary>
     private static unsafe bool CopyNv12ToHostSurface(IntPtr surface, byte[] nv12, int width, int height)
     {
-        IntPtr planeY = SurfaceGetPlaneAt(surface, unchecked((nuint)0));
-        IntPtr planeUV = SurfaceGetPlaneAt(surface, unchecked((nuint)1));
+        IntPtr planeY = SurfaceGetPlaneAt(surface, 0);
+        IntPtr planeUV = SurfaceGetPlaneAt(surface, 1);
         if (planeY == IntPtr.Zero || planeUV == IntPtr.Zero) return false;
 
         int yPitch = PlaneGetHPitch(planeY);
