@@ -153,7 +153,7 @@ internal static class MfCodecCommon
 
         // Find NAL units
         // A simple scan for 0x000001 or 0x00000001
-        var list = new List<(int Offset, int NalType)>();
+        var nalUnits = new List<(int Offset, int NalType)>();
         int i = 0;
         // Stopping three bytes before the end leaves room to read a start code plus at least one
         // header byte.
@@ -172,7 +172,7 @@ internal static class MfCodecCommon
                     // HEVC keeps the type in bits 1–6 of the first header byte, so 0x40 gives 32,
                     // a VPS. H.264 uses the low 5 bits, so 0x67 gives 7, an SPS.
                     int nalType = isHevc ? ((data[i + off] >> 1) & 0x3F) : (data[i + off] & 0x1F);
-                    list.Add((i, nalType));
+                    nalUnits.Add((i, nalType));
                     // Jumping past the start code keeps its trailing 01 from being rescanned as
                     // data.
                     i += off;
@@ -183,14 +183,14 @@ internal static class MfCodecCommon
         }
 
         using var configMs = new MemoryStream();
-        for (int j = 0; j < list.Count; j++)
+        for (int j = 0; j < nalUnits.Count; j++)
         {
-            int start = list[j].Offset;
+            int start = nalUnits[j].Offset;
             // Each unit runs from its own start code to the next unit's start code, so the copied
             // config bytes keep their start codes. If units start at offsets 0 and 10, the first
             // unit is 10 bytes long.
-            int end = j + 1 < list.Count ? list[j + 1].Offset : data.Length;
-            int type = list[j].NalType;
+            int end = j + 1 < nalUnits.Count ? nalUnits[j + 1].Offset : data.Length;
+            int type = nalUnits[j].NalType;
 
             if (isHevc)
             {
