@@ -543,8 +543,7 @@ public sealed class PcRemoteClientSession : IDisposable
                         // used, or a reason built from its error code, defaulting to REJECTED.
                         if (!ack.Accepted)
                         {
-                            var reason = ack.ErrorMessage ?? ("对方拒绝连接 (" + (ack.ErrorCode ?? "REJECTED") + ")");
-                            endReason = reason;
+                            endReason = ack.ErrorMessage ?? ("对方拒绝连接 (" + (ack.ErrorCode ?? "REJECTED") + ")");
                             sessionCts.Cancel();
                             break;
                         }
@@ -599,16 +598,16 @@ public sealed class PcRemoteClientSession : IDisposable
                     {
                         var payload = frame.Value.Payload;
                         // An 8-byte header precedes the image data: width, height, codec byte,
-                        // keyframe byte and region count. A payload with no data after the header
+                        // flags byte and display id. A payload with no data after the header
                         // is skipped.
                         if (payload.Length <= 8) break;
                         var w = BinaryPrimitives.ReadUInt16BigEndian(payload.AsSpan(0, 2));
                         var h = BinaryPrimitives.ReadUInt16BigEndian(payload.AsSpan(2, 2));
                         var codec = payload[4];
-                        var keyframe = payload[5];
-                        var regionCount = BinaryPrimitives.ReadUInt16BigEndian(payload.AsSpan(6, 2));
-                        var bitmap = new byte[payload.Length - 8];
-                        Buffer.BlockCopy(payload, 8, bitmap, 0, bitmap.Length);
+                        var flags = payload[5];
+                        var displayId = BinaryPrimitives.ReadUInt16BigEndian(payload.AsSpan(6, 2));
+                        var data = new byte[payload.Length - 8];
+                        Buffer.BlockCopy(payload, 8, data, 0, data.Length);
                         // The header's Aux field serves as the frame sequence number.
                         var seq = frame.Value.Aux;
                         if (lastSeq >= 0)
@@ -627,7 +626,7 @@ public sealed class PcRemoteClientSession : IDisposable
                         // Codec byte 1 is labelled H.264 and 3 HEVC; every other value is labelled
                         // JPEG.
                         lastCodec = codec == 1 ? "H.264" : codec == 3 ? "HEVC" : "JPEG";
-                        VideoFrameReceived?.Invoke(new IncomingPcVideoFrame(w, h, codec, keyframe, regionCount, bitmap, frame.Value.TimestampMs));
+                        VideoFrameReceived?.Invoke(new IncomingPcVideoFrame(w, h, codec, flags, displayId, data, frame.Value.TimestampMs));
                         rxFramesWin++;
                         rxBytesWin += payload.Length;
 
@@ -714,7 +713,7 @@ public sealed class PcRemoteClientSession : IDisposable
                         {
                             var cursorVisible = frame.Value.Payload[8] != 0;
                             var flags = frame.Value.Payload[9];
-                            var relMouse = !cursorVisible || (flags & 0x10) != 0;
+                            var relMouse = !cursorVisible || (flags & Capture.CursorShapeCapturer.CursorFlagRelativeMouse) != 0;
                             // Raised only when the mode changes. The tracked value starts false,
                             // so the first notice comes only when relative mode turns on.
                             if (relMouse != lastRelMouse) { lastRelMouse = relMouse; RelativeMouseModeChanged?.Invoke(relMouse); }
@@ -812,11 +811,11 @@ public sealed class PcRemoteClientSession : IDisposable
             _pendingDirExpands.Clear();
             // The transport is swapped to null before disposal, so it is disposed only once even
             // if Disconnect runs at the same time.
-            var api = _transport;
+            var transport = _transport;
             _transport = null;
-            if (api is not null)
+            if (transport is not null)
             {
-                try { await api.DisposeAsync(); } catch { }
+                try { await transport.DisposeAsync(); } catch { }
             }
             // Raised exactly once per session run, with the last end reason that was set.
             Disconnected?.Invoke(endReason);
