@@ -119,32 +119,32 @@ public static class PcPeerConnector
                 assistMode
             }, cancellationToken: sCts.Token).ConfigureAwait(false);
 
-            var senseResp = await PacketCodec.ReadPacketAsync(stream, sCts.Token).ConfigureAwait(false);
+            var sigResp = await PacketCodec.ReadPacketAsync(stream, sCts.Token).ConfigureAwait(false);
             // A null packet is treated as a timeout and aborts the whole connect, relay stage
             // included.
-            if (senseResp is null) throw new InvalidOperationException("在线信令服务响应超时");
+            if (sigResp is null) throw new InvalidOperationException("在线信令服务响应超时");
 
-            using var senseDoc = JsonDocument.Parse(senseResp.Value.Payload);
-            var senseRoot = senseDoc.RootElement;
+            using var sigDoc = JsonDocument.Parse(sigResp.Value.Payload);
+            var sigRoot = sigDoc.RootElement;
             // A reply with no ok property, or with ok false, throws using the server's message
             // when one is present. GetBoolean itself throws if ok is not a JSON boolean.
-            if (!senseRoot.TryGetProperty("ok", out var senseOk) || !senseOk.GetBoolean())
+            if (!sigRoot.TryGetProperty("ok", out var sigOk) || !sigOk.GetBoolean())
             {
-                string errMsg = senseRoot.TryGetProperty("message", out var em) ? (em.GetString() ?? "目标电脑当前不在线") : "目标电脑当前不在线";
+                string errMsg = sigRoot.TryGetProperty("message", out var em) ? (em.GetString() ?? "目标电脑当前不在线") : "目标电脑当前不在线";
                 throw new InvalidOperationException(errMsg);
             }
 
-            targetLanEps = ReadStrList(senseRoot, "lanEndpoints");
-            sigV6Eps = ReadStrList(senseRoot, "ipv6Endpoints");
-            stunV4 = ReadStrList(senseRoot, "stunServersV4");
-            var stunV6 = ReadStrList(senseRoot, "stunServersV6");
-            targetPublicIp = senseRoot.TryGetProperty("publicIp", out var pIp) ? (pIp.GetString() ?? "").Trim() : "";
-            observedIp = senseRoot.TryGetProperty("clientObservedIp", out var oIp) ? (oIp.GetString() ?? "").Trim() : "";
-            p2pCapable = senseRoot.TryGetProperty("p2pCapable", out var p2pC) && p2pC.GetBoolean();
-            relayAvailable = senseRoot.TryGetProperty("relayAvailable", out var relA) && relA.GetBoolean();
+            targetLanEps = ReadStrList(sigRoot, "lanEndpoints");
+            sigV6Eps = ReadStrList(sigRoot, "ipv6Endpoints");
+            stunV4 = ReadStrList(sigRoot, "stunServersV4");
+            var stunV6 = ReadStrList(sigRoot, "stunServersV6");
+            targetPublicIp = sigRoot.TryGetProperty("publicIp", out var pIp) ? (pIp.GetString() ?? "").Trim() : "";
+            observedIp = sigRoot.TryGetProperty("clientObservedIp", out var oIp) ? (oIp.GetString() ?? "").Trim() : "";
+            p2pCapable = sigRoot.TryGetProperty("p2pCapable", out var p2pC) && p2pC.GetBoolean();
+            relayAvailable = sigRoot.TryGetProperty("relayAvailable", out var relA) && relA.GetBoolean();
             // The relay cap defaults to 1500 kbps when it is missing or not an int. It is used
             // only if the relay's own reply lacks maxRelayKbps.
-            relayCapKbps = senseRoot.TryGetProperty("relayCapKbps", out var cC) && cC.TryGetInt32(out var cap) ? cap : 1500;
+            relayCapKbps = sigRoot.TryGetProperty("relayCapKbps", out var cC) && cC.TryGetInt32(out var cap) ? cap : 1500;
         }
 
         // True when either address is empty or the two match ignoring case, so the extra LAN race
@@ -161,10 +161,10 @@ public static class PcPeerConnector
             var extraLan = targetLanEps.Where(e => !peer.LanEndpoints.Contains(e, StringComparer.OrdinalIgnoreCase)).ToList();
             if (extraLan.Count > 0)
             {
-                var extraP2p = await TryConnectTcpParallelAsync(extraLan, "LAN-TCP", 1000, ct).ConfigureAwait(false);
-                if (extraP2p is not null)
+                var extraLanTransport = await TryConnectTcpParallelAsync(extraLan, "LAN-TCP", 1000, ct).ConfigureAwait(false);
+                if (extraLanTransport is not null)
                 {
-                    return new PcResolvedTransport(extraP2p, "极速直连", IsRelayed: false, 0, "");
+                    return new PcResolvedTransport(extraLanTransport, "极速直连", IsRelayed: false, 0, "");
                 }
             }
         }
@@ -197,8 +197,8 @@ public static class PcPeerConnector
             {
                 // The label follows the punched transport's name: any name containing "IPv6" gets
                 // the IPv6 label, and everything else is labelled IPv4.
-                string transName = punched.TransportName.Contains("IPv6", StringComparison.OrdinalIgnoreCase) ? "P2P直连 (IPv6)" : "P2P直连 (IPv4)";
-                return new PcResolvedTransport(punched, transName, IsRelayed: false, 0, "");
+                string modeLabel = punched.TransportName.Contains("IPv6", StringComparison.OrdinalIgnoreCase) ? "P2P直连 (IPv6)" : "P2P直连 (IPv4)";
+                return new PcResolvedTransport(punched, modeLabel, IsRelayed: false, 0, "");
             }
             diag.Add("P2P穿透未建立");
         }
@@ -370,7 +370,7 @@ public static class PcPeerConnector
         var sockets = new List<Socket>();
         // Set only once a match has been handed to UdpP2pTransport. Until then, the finally block
         // closes every socket created here.
-        bool conservativeSocketOwnership = false;
+        bool socketHandedOver = false;
 
         try
         {
@@ -540,7 +540,7 @@ public static class PcPeerConnector
             // The transport takes the matched socket; the others are closed here.
             foreach (var sock in sockets)
                 if (!ReferenceEquals(sock, match.Socket)) { try { sock.Close(); sock.Dispose(); } catch { } }
-            conservativeSocketOwnership = true;
+            socketHandedOver = true;
             // The matched socket and remote endpoint go to the transport together with the session
             // token.
             return new UdpP2pTransport(match.Socket, match.RemoteEndPoint, sessionToken, false, null);
@@ -551,7 +551,7 @@ public static class PcPeerConnector
         }
         finally
         {
-            if (!conservativeSocketOwnership)
+            if (!socketHandedOver)
             {
                 foreach (var sock in sockets)
                 {
