@@ -410,8 +410,8 @@ namespace CyviVia.Core.Client
                 {
                     // True when at least one dragged entry was a folder, so folders without files
                     // still end as Completed.
-                    bool allDirsOnly = remoteItems.Any(i => i.IsDir);
-                    if (allDirsOnly)
+                    bool anyDir = remoteItems.Any(i => i.IsDir);
+                    if (anyDir)
                     {
                         EmitProgress(new PcTransferProgress(
                             PcTransferDirection.DownloadFromRemote, PcTransferState.Completed,
@@ -512,11 +512,11 @@ namespace CyviVia.Core.Client
                             // E.g. 3 finished files of 2 MB each plus 500 KB of the current file
                             // report 6.5 MB; the total is raised to at least that so the bar never
                             // passes 100%.
-                            long activeItBytes = completedFilesBytes + received;
+                            long batchReceived = completedFilesBytes + received;
                             EmitProgress(new PcTransferProgress(
                                 PcTransferDirection.DownloadFromRemote, PcTransferState.Transferring,
-                                item.DisplayName, completedItems, totalItems, activeItBytes, Math.Max(totalBytes, activeItBytes),
-                                ComputeSpeed(activeItBytes, speedSw), localTargetDir, targetLabel));
+                                item.DisplayName, completedItems, totalItems, batchReceived, Math.Max(totalBytes, batchReceived),
+                                ComputeSpeed(batchReceived, speedSw), localTargetDir, targetLabel));
 
                             // Cancelling the token cancels the delay, WhenAny returns, and the
                             // next pass throws at the cancellation check.
@@ -529,10 +529,9 @@ namespace CyviVia.Core.Client
                         if (!okFile)
                             throw new IOException("远程文件传输中断或出错");
 
-                        long receivedRead = Volatile.Read(ref incoming.ReceivedBytes);
                         // Counts the furthest byte written, which can differ from the planned
                         // size.
-                        completedFilesBytes += receivedRead;
+                        completedFilesBytes += Volatile.Read(ref incoming.ReceivedBytes);
                         completedItems++;
                         EmitProgress(new PcTransferProgress(
                             PcTransferDirection.DownloadFromRemote, PcTransferState.Transferring,
@@ -691,13 +690,13 @@ namespace CyviVia.Core.Client
                         if (_pendingCompletes.TryRemove(ctrl.TransferId, out var tcC))
                             tcC.TrySetException(new IOException(ctrl.Message ?? "远程传输异常"));
 
-                        if (_activeDownloads.TryRemove(ctrl.TransferId, out var dInc))
+                        if (_activeDownloads.TryRemove(ctrl.TransferId, out var stoppedDownload))
                         {
                             // A running download is closed, its part file deleted and its DoneTcs
                             // set to false, which ends its poll loop.
-                            dInc.Dispose();
-                            try { if (File.Exists(dInc.PartPath)) File.Delete(dInc.PartPath); } catch { }
-                            dInc.DoneTcs.TrySetResult(false);
+                            stoppedDownload.Dispose();
+                            try { if (File.Exists(stoppedDownload.PartPath)) File.Delete(stoppedDownload.PartPath); } catch { }
+                            stoppedDownload.DoneTcs.TrySetResult(false);
                         }
                     }
                     break;
