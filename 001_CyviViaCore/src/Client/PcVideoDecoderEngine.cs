@@ -674,14 +674,14 @@ public sealed partial class PcVideoDecoderEngine : IDisposable
         bool outputTypeSet = false;
         for (int cand = 0; cand < 32; cand++)
         {
-            IMFMediaType? out2 = null;
+            IMFMediaType? available = null;
             try
             {
-                out2 = _mft.GetOutputAvailableType(0, cand);
-                if (out2 is null) break;
-                if (out2.GetGUID(MediaTypeAttributeKeys.Subtype) == MfCodecCommon.MFVideoFormat_NV12)
+                available = _mft.GetOutputAvailableType(0, cand);
+                if (available is null) break;
+                if (available.GetGUID(MediaTypeAttributeKeys.Subtype) == MfCodecCommon.MFVideoFormat_NV12)
                 {
-                    _mft.SetOutputType(0, out2, 0);
+                    _mft.SetOutputType(0, available, 0);
                     outputTypeSet = true;
                     break;
                 }
@@ -692,7 +692,7 @@ public sealed partial class PcVideoDecoderEngine : IDisposable
             }
             finally
             {
-                out2?.Dispose();
+                available?.Dispose();
             }
         }
 
