@@ -2,12 +2,6 @@
  * Declares three immutable records: client connection options with defaults, a snapshot of stream
  * statistics, and one received video frame with its bytes and timestamp.
  */
-using System.Buffers;
-using System.Buffers.Binary;
-using System.IO.Pipes;
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Text.Json;
 
 namespace CyviVia.Core.Client;
 
