@@ -115,15 +115,15 @@ namespace CyviVia.Core.SystemUtils
                     if (DesktopSwitchHelper.IsCurrentlyOnSecureDesktop()) return false;
 
                     // 透明光标：32x32 1bpp，AND 层全 1、XOR 层全 0，每层 128 字节。
-                    var bitplane = new byte[(32 * 32) / 8];
-                    Array.Fill(bitplane, (byte)0xFF);
+                    var andPlane = new byte[(32 * 32) / 8];
+                    Array.Fill(andPlane, (byte)0xFF);
 
                     var xorPlane = new byte[(32 * 32) / 8];
                     // 每条系统光标新建独立句柄（SetSystemCursor 成功后由系统接管）
                     int swapped = 0;
                     foreach (var (_, id) in StandardCursorSlots)
                     {
-                        var h = CreateCursor(nint.Zero, 0, 0, 32, 32, bitplane, xorPlane);
+                        var h = CreateCursor(nint.Zero, 0, 0, 32, 32, andPlane, xorPlane);
                         if (h == nint.Zero) continue;
                         if (SetSystemCursor(h, id)) { swapped++; } else { DestroyCursor(h); }
                     }
@@ -225,7 +225,7 @@ namespace CyviVia.Core.SystemUtils
                 int targetSize = baseSize > 32
                     ? (int)Math.Round(baseSize * (dpi / 96.0))
                     : 0;
-                uint loadFlags = LR_LOADFROMFILE | (targetSize == 0 ? LR_DEFAULTSIZE : (uint)0);
+                uint loadFlags = LR_LOADFROMFILE | (targetSize == 0 ? LR_DEFAULTSIZE : 0u);
                 string userProfile = DesktopSwitchHelper.GetActiveUserProfileDirectory();
 
                 foreach (var (name, id) in StandardCursorSlots)
