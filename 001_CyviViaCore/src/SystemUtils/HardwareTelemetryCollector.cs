@@ -18,10 +18,10 @@ namespace CyviVia.Core.SystemUtils;
 /// <summary>
 /// EN : Collects CPU, RAM, VRAM and GPU metrics without heavyweight WMI/LibreHardwareMonitor.
 ///      GPU load prefers PDH engtype_3D when exposed; otherwise AMD ADL / NVIDIA NVML vendor probes
-///      when the vendor DLL is present (RS-035). CPU core temperature uses PDH thermal zone when available.
+///      when the vendor DLL is present. CPU core temperature uses PDH thermal zone when available.
 /// JP : WMI / LibreHardwareMonitor を使わず CPU・RAM・VRAM・GPU メトリクスを収集する。
 ///      GPU Load は PDH の engtype_3D を優先し、未公開環境では AMD ADL / NVIDIA NVML の
-///      ベンダー DLL プローブで補う (RS-035)。CPU コア温度は PDH サーマルゾーンを利用する。
+///      ベンダー DLL プローブで補う。CPU コア温度は PDH サーマルゾーンを利用する。
 /// </summary>
 public sealed class HardwareTelemetryCollector : IDisposable
 {
@@ -314,13 +314,13 @@ public sealed class HardwareTelemetryCollector : IDisposable
             dto.RamUsedGb = (float)Math.Round(usedGb, 1);
             // dwMemoryLoad is the percentage Windows reports itself, not derived from the GB
             // figures above, so it can differ slightly from used divided by total.
-            dto.RamUsagePct = (int)Math.Clamp((uint)mem.dwMemoryLoad, 0u, 100u);
+            dto.RamUsagePct = (int)Math.Clamp(mem.dwMemoryLoad, 0u, 100u);
         }
     }
 
     /// <summary>
     /// EN : Adapter VRAM via DXGI QueryVideoMemoryInfo — software adapters are skipped and the
-    ///      hardware adapter with the largest DedicatedVideoMemory is reported (RS-035).
+    ///      hardware adapter with the largest DedicatedVideoMemory is reported.
     /// JP : DXGI QueryVideoMemoryInfo による VRAM 値。ソフトウェアアダプターは除外し、
     ///      専用 VRAM が最大のハードウェアアダプターを報告する。
     /// </summary>
@@ -792,9 +792,9 @@ public sealed class HardwareTelemetryCollector : IDisposable
             {
                 // EN : Fixed-point 24.8; /256 gives watts.
                 // JP : 固定小数点 24.8 形式 / 256 で W。
-                if (_adl2Od6Power(_adlContext, _adlPrimaryAdapterIndex, Od6CurrentGpuPower, out int milliWatts) == 0 && milliWatts > 0)
+                if (_adl2Od6Power(_adlContext, _adlPrimaryAdapterIndex, Od6CurrentGpuPower, out int currentPower) == 0 && currentPower > 0)
                 {
-                    dto.GpuPowerW = (float)Math.Round(milliWatts / 256.0, 1);
+                    dto.GpuPowerW = (float)Math.Round(currentPower / 256.0, 1);
                 }
             }
             catch
