@@ -690,11 +690,11 @@ public static class ShellDropTargetResolver
         // object without IServiceProvider yields false.
         if (shellWinObj is not IServiceProvider sp) return false;
 
-        var g = SID_STopLevelBrowser;
+        var sid = SID_STopLevelBrowser;
         var iid = IID_IShellBrowser;
         // QueryService returns an HRESULT, so any non-zero value, including success codes other
         // than S_OK, is treated as failure.
-        if (sp.QueryService(ref g, ref iid, out var fbObj) != 0 ||
+        if (sp.QueryService(ref sid, ref iid, out var fbObj) != 0 ||
             fbObj is not IShellBrowser fb)
         {
             return false;
@@ -708,14 +708,14 @@ public static class ShellDropTargetResolver
             // QueryActiveShellView hands back the view currently shown. Casting the wrapper to
             // IFolderView performs a QueryInterface, and a view without that interface is released
             // at once.
-            if (fb.QueryActiveShellView(out var shelViewObj) == 0 && shelViewObj is not null)
+            if (fb.QueryActiveShellView(out var shellViewObj) == 0 && shellViewObj is not null)
             {
-                if (shelViewObj is IFolderView fv)
+                if (shellViewObj is IFolderView fv)
                 {
                     folderView = fv;
                     return true;
                 }
-                Marshal.ReleaseComObject(shelViewObj);
+                Marshal.ReleaseComObject(shellViewObj);
             }
         }
         catch
@@ -801,10 +801,10 @@ public static class ShellDropTargetResolver
         {
             // A failed count or an empty selection returns the empty list before any item is
             // touched.
-            if (arr.GetCount(out var num) != 0 || num == 0) return paths;
+            if (arr.GetCount(out var selectedCount) != 0 || selectedCount == 0) return paths;
             // At most 256 selected items are read: with 1000 selected, the first 256 in the
             // array's order are returned and the rest are ignored.
-            var count = Math.Min(num, 256U);
+            var count = Math.Min(selectedCount, 256U);
             for (uint i = 0; i < count; i++)
             {
                 if (arr.GetItemAt(i, out var item) != 0 || item is null) continue;
