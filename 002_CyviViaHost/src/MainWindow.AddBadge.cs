@@ -37,11 +37,10 @@ namespace CyviVia.Host
     public partial class MainWindow : Window
     {
         /// <summary>
-        /// The tooltip can be left out and defaults to null, which gives the badge no tooltip. The
-        /// state is passed by reference, and its target must expose a Children collection that
-        /// accepts the new element.
+        /// A null tooltip gives the badge no tooltip. The state is passed by reference, and its
+        /// target must expose a Children collection that accepts the new element.
         /// </summary>
-        private static void AddBadge(string text, bool ok, [System.Runtime.InteropServices.Optional, System.Runtime.InteropServices.DefaultParameterValue(null)] string tooltip, ref MainWindow.ap state)
+        private static void AddBadge(string text, bool ok, string? tooltip, ref BadgeTarget state)
         {
             // Background and border both depend on ok, so the whole pill changes palette together.
             // The margin puts 8 to the right and 7 below, which spaces neighbouring badges without

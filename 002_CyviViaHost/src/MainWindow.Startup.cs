@@ -30,72 +30,72 @@ namespace CyviVia.Host
 {
     public partial class MainWindow : Window
     {
-        private sealed partial class z
+        private sealed class LoadedHandler
         {
-            internal ha ha;
+            internal StartupValues startup;
 
             internal HostStatusSnapshot? probe;
 
-            private Action? hb;
+            private Action? onlineNudge;
 
             /// <summary>
-            /// Touches window elements directly, so it must run on ha.gs's dispatcher thread. The
-            /// badge, account, wallpaper and animation steps run before the agent snapshot, so all
-            /// of them happen even when no probe exists.
+            /// Touches window elements directly, so it must run on startup.window's dispatcher
+            /// thread. The badge, account, wallpaper and animation steps run before the agent
+            /// snapshot, so all of them happen even when no probe exists.
             /// </summary>
-            internal void hc(object _, RoutedEventArgs __)
+            internal void OnLoaded(object _, RoutedEventArgs __)
             {
-                string appVersion4 = OtaUpdateService.GetCurrentAppVersion();
-                ha.gs.TxtSideVersion.Text = "CyviVia Host v" + appVersion4;
-                string[] array = appVersion4.Split('.');
+                string appVersion = OtaUpdateService.GetCurrentAppVersion();
+                startup.window.TxtSideVersion.Text = "CyviVia Host v" + appVersion;
+                string[] versionParts = appVersion.Split('.');
                 // Keeps only the first two version parts: "1.2.3" splits into three parts and
                 // shows "v1.2", while a version with no dot, such as "7", shows "v7".
-                ha.gs.TxtTopVerBadge.Text = ((array.Length >= 2) ? ("v" + array[0] + "." + array[1]) : ("v" + appVersion4));
-                ha.gs.UpdateAccountUi();
-                ha.gs.LoadRealDesktopWallpaper();
-                ha.gs.AnimateTabUnderline(ha.gs.TabGeneral, false);
-                MainWindow.AnimateEntrance(ha.gs.PageDeviceContent, ha.gs.PageDeviceSlide, 10.0);
+                startup.window.TxtTopVerBadge.Text = ((versionParts.Length >= 2) ? ("v" + versionParts[0] + "." + versionParts[1]) : ("v" + appVersion));
+                startup.window.UpdateAccountUi();
+                startup.window.LoadRealDesktopWallpaper();
+                startup.window.AnimateTabUnderline(startup.window.TabGeneral, false);
+                AnimateEntrance(startup.window.PageDeviceContent, startup.window.PageDeviceSlide, 10.0);
                 // Runs only when the agent flag is set and probe is non-null. Copying
                 // probe.ClientSessionSeq first means _lastAlertedSessionSeq already equals the
                 // snapshot's sequence when ApplyAgentSnapshot runs.
-                if (ha.gs._usingSystemAgent && probe != null)
+                if (startup.window._usingSystemAgent && probe != null)
                 {
-                    ha.gs._lastAlertedSessionSeq = probe.ClientSessionSeq;
-                    ha.gs.ApplyAgentSnapshot(probe);
+                    startup.window._lastAlertedSessionSeq = probe.ClientSessionSeq;
+                    startup.window.ApplyAgentSnapshot(probe);
                 }
-                if (ha.gs._forceForegroundOnStart)
+                if (startup.window._forceForegroundOnStart)
                 {
-                    // ha.gy is stored in ha.gt on first use, so later loads reuse the same
-                    // delegate instance. ApplicationIdle priority lets it run only after pending
-                    // higher-priority dispatcher work.
-                    Action foregroundAction = ha.gt;
+                    // startup.BringToFront is stored in startup.bringToFrontAction on first use, so
+                    // later loads reuse the same delegate instance. ApplicationIdle priority lets it
+                    // run only after pending higher-priority dispatcher work.
+                    Action foregroundAction = startup.bringToFrontAction;
                     if (foregroundAction == null)
                     {
-                        foregroundAction = (ha.gt = ha.gy);
+                        foregroundAction = (startup.bringToFrontAction = startup.BringToFront);
                     }
-                    ha.gs.Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, foregroundAction);
+                    startup.window.Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, foregroundAction);
                 }
                 // The login prompt is queued only when the window did not start minimized, no
                 // account is logged in and LAN-only mode is off. The logged-in branch below runs
                 // whether or not the window started minimized.
-                if (!ha.startMinimized && !ha.gs._settings.IsAccountLoggedIn && !ha.gs._settings.LanOnlyMode)
+                if (!startup.startMinimized && !startup.window._settings.IsAccountLoggedIn && !startup.window._settings.LanOnlyMode)
                 {
-                    Action loginAction = ha.gu;
+                    Action loginAction = startup.loginGateAction;
                     if (loginAction == null)
                     {
-                        loginAction = (ha.gu = ha.gz);
+                        loginAction = (startup.loginGateAction = startup.OpenLoginGate);
                     }
-                    ha.gs.Dispatcher.BeginInvoke(DispatcherPriority.Loaded, loginAction);
+                    startup.window.Dispatcher.BeginInvoke(DispatcherPriority.Loaded, loginAction);
                 }
-                else if (ha.gs._settings.IsAccountLoggedIn)
+                else if (startup.window._settings.IsAccountLoggedIn)
                 {
-                    // hb is built once and cached, like the delegates above.
+                    // onlineNudge is built once and cached, like the delegates above.
                     Action action;
-                    if ((action = hb) == null)
+                    if ((action = onlineNudge) == null)
                     {
-                        action = (hb = delegate
+                        action = (onlineNudge = delegate
                         {
-                            if (ha.gs._usingSystemAgent)
+                            if (startup.window._usingSystemAgent)
                             {
                                 HostIpcClient.SendCommand("reload_settings", 0, 2000, "CyviViaHost_Ipc_v1");
                                 // The null-conditional test also sends refresh_online when probe
@@ -110,10 +110,10 @@ namespace CyviVia.Host
                                 // Without the system agent, the in-process discovery and relay
                                 // objects are used instead; the null-conditional calls skip
                                 // whichever of them was never created.
-                                ha.gs._discovery?.TriggerImmediateBeacon();
-                                if (ha.gs._relayAgent?.IsConnected != true)
+                                startup.window._discovery?.TriggerImmediateBeacon();
+                                if (startup.window._relayAgent?.IsConnected != true)
                                 {
-                                    ha.gs._relayAgent?.ForceHeartbeatOrReconnect();
+                                    startup.window._relayAgent?.ForceHeartbeatOrReconnect();
                                 }
                             }
                         });
@@ -124,35 +124,35 @@ namespace CyviVia.Host
                 }
                 // Called on every load with false and not awaited, so load finishes before the
                 // update check completes.
-                ha.gs.CheckOtaUpdateAsync(false);
+                startup.window.CheckOtaUpdateAsync(false);
             }
         }
 
         /// <summary>
         /// The constructor's captured values: the window, whether it started hidden in the tray,
-        /// and the cached start-up actions (gy brings the window to the front, gz opens the login
-        /// gate).
+        /// and the cached start-up actions (BringToFront brings the window to the front,
+        /// OpenLoginGate opens the login gate).
         /// </summary>
-        private sealed class ha
+        private sealed class StartupValues
         {
-            public MainWindow gs;
+            public MainWindow window;
 
             public bool startMinimized;
 
-            public Action? gt, gu;
+            public Action? bringToFrontAction, loginGateAction;
 
-            internal void gy() => gs.BringMainWindowToForeground();
+            internal void BringToFront() => window.BringMainWindowToForeground();
 
-            internal void gz() => gs.PromptAccountLogin(isInitialGate: true);
+            internal void OpenLoginGate() => window.PromptAccountLogin(isInitialGate: true);
         }
 
         /// <summary>
-        /// Holds the values captured for ik and il: the window whose controls they update, and the
-        /// facts used to pick label text.
+        /// Holds the values captured for ShowAmfStatusHint and FillBadgePanel: the window whose
+        /// controls they update, and the facts used to pick label text.
         /// </summary>
-        private sealed class an
+        private sealed class CapabilityBadges
         {
-            public MainWindow ij;
+            public MainWindow window;
 
             public bool hasAmf;
 
@@ -162,10 +162,10 @@ namespace CyviVia.Host
 
             /// <summary>
             /// Any exception from the process lookup counts as "not running". The text update is
-            /// queued with BeginInvoke on ij's dispatcher, so ik may be called from a non-UI
-            /// thread.
+            /// queued with BeginInvoke on window's dispatcher, so ShowAmfStatusHint may be called from
+            /// a non-UI thread.
             /// </summary>
-            internal void ik()
+            internal void ShowAmfStatusHint()
             {
                 bool amdrsRunning = false;
                 try
@@ -175,35 +175,35 @@ namespace CyviVia.Host
                 catch
                 {
                 }
-                ij.Dispatcher.BeginInvoke((Action)delegate
+                window.Dispatcher.BeginInvoke(delegate
                 {
-                    ij.TxtVcnStatusHint.Text = amdrsRunning ? "双线程异步管线与 WDDM 最高 GPU 优先级已启用（2K 稳定 120/144fps）。检测到 AMD 驱动录制服务 AMDRSServ 运行中，如需 4K 满帧建议关闭 Adrenalin 即时回放释放双 VCN 引擎" : "已启用 DXGI+AMF 采集/排水双线程解耦、WDDM 最高 GPU 优先级与 4K 双 VCN 编码，稳定满帧输出 120/144fps";
+                    window.TxtVcnStatusHint.Text = amdrsRunning ? "双线程异步管线与 WDDM 最高 GPU 优先级已启用（2K 稳定 120/144fps）。检测到 AMD 驱动录制服务 AMDRSServ 运行中，如需 4K 满帧建议关闭 Adrenalin 即时回放释放双 VCN 引擎" : "已启用 DXGI+AMF 采集/排水双线程解耦、WDDM 最高 GPU 优先级与 4K 双 VCN 编码，稳定满帧输出 120/144fps";
                 });
             }
 
             /// <summary>
             /// Clearing first means repeated calls replace the panel's entries instead of adding to
             /// them. globalV6s and caps must be non-null before this runs. Each AddBadge call gets a
-            /// label chosen from one capability, a bool, optional detail text and obj by reference.
+            /// label chosen from one capability, a bool, optional detail text and state by reference.
             /// </summary>
-            internal void il(WrapPanel target)
+            internal void FillBadgePanel(WrapPanel target)
             {
-                MainWindow.ap obj;
-                obj.target = target;
-                ((Panel)obj.target).Children.Clear();
-                MainWindow.AddBadge(hasAmf ? "AMD Native AMF 双线程 120/144fps" : "GPU 硬件加速零拷贝", true, "DXGI 零拷贝着色器 + 双线程异步硬件编码管线", ref obj);
-                MainWindow.AddBadge((globalV6s.Count > 0) ? "5G 公网 IPv6 + P2P 满速直连" : "5G 异网 UDP P2P 打洞直连", true, "跨网优先尝试 IPv6 与 UDP NAT 打洞，无服务器带宽瓶颈", ref obj);
-                MainWindow.AddBadge("无黑屏隐私防窥", true, "开启后本机显示防窥遮罩，手机端画面不受影响", ref obj);
-                MainWindow.AddBadge(caps.HasVirtualAudioDevice ? "虚拟声卡无感静音" : "本地静音控制", true, null, ref obj);
+                BadgeTarget state;
+                state.target = target;
+                state.target.Children.Clear();
+                AddBadge(hasAmf ? "AMD Native AMF 双线程 120/144fps" : "GPU 硬件加速零拷贝", true, "DXGI 零拷贝着色器 + 双线程异步硬件编码管线", ref state);
+                AddBadge((globalV6s.Count > 0) ? "5G 公网 IPv6 + P2P 满速直连" : "5G 异网 UDP P2P 打洞直连", true, "跨网优先尝试 IPv6 与 UDP NAT 打洞，无服务器带宽瓶颈", ref state);
+                AddBadge("无黑屏隐私防窥", true, "开启后本机显示防窥遮罩，手机端画面不受影响", ref state);
+                AddBadge(caps.HasVirtualAudioDevice ? "虚拟声卡无感静音" : "本地静音控制", true, null, ref state);
                 // The bool passed here is true only when a MAC address is known, so it always
                 // matches the label choice.
-                MainWindow.AddBadge(!string.IsNullOrEmpty(caps.MacAddress) ? ("WOL 远程开机 (" + caps.MacAddress + ")") : "远程电源管理", !string.IsNullOrEmpty(caps.MacAddress), null, ref obj);
-                MainWindow.AddBadge(caps.HasVirtualGamepadDriver ? "ViGEm Xbox 360 手柄" : "键鼠映射手柄", caps.HasVirtualGamepadDriver, null, ref obj);
-                MainWindow.AddBadge(caps.HasVirtualDisplayDriver ? $"虚拟显示器 ({caps.VirtualDisplayDrivers.Count})" : "物理显示器", caps.HasVirtualDisplayDriver, null, ref obj);
+                AddBadge(!string.IsNullOrEmpty(caps.MacAddress) ? ("WOL 远程开机 (" + caps.MacAddress + ")") : "远程电源管理", !string.IsNullOrEmpty(caps.MacAddress), null, ref state);
+                AddBadge(caps.HasVirtualGamepadDriver ? "ViGEm Xbox 360 手柄" : "键鼠映射手柄", caps.HasVirtualGamepadDriver, null, ref state);
+                AddBadge(caps.HasVirtualDisplayDriver ? $"虚拟显示器 ({caps.VirtualDisplayDrivers.Count})" : "物理显示器", caps.HasVirtualDisplayDriver, null, ref state);
                 // Without 4K the label is built from MaxMonitorWidth: a width of 2560 gives "2560p
                 // 输出".
-                MainWindow.AddBadge(caps.Supports4K ? "4K 超清输出" : $"{caps.MaxMonitorWidth}p 输出", caps.Supports4K, null, ref obj);
-                MainWindow.AddBadge("双向断点续传", true, null, ref obj);
+                AddBadge(caps.Supports4K ? "4K 超清输出" : $"{caps.MaxMonitorWidth}p 输出", caps.Supports4K, null, ref state);
+                AddBadge("双向断点续传", true, null, ref state);
             }
         }
 
@@ -211,7 +211,7 @@ namespace CyviVia.Host
         /// Wraps the target panel so that AddBadge can receive it by reference.
         /// </summary>
         [StructLayout(LayoutKind.Auto)]
-        private struct ap
+        private struct BadgeTarget
         {
             public WrapPanel target;
         }

@@ -324,7 +324,7 @@ public partial class MainWindow : Window
         // "30/60/120fps".
         var caps = HardwareCapabilityProbe.Probe(displays);
         var hasAmf = NativeAmfVideoEncoder.IsAvailable();
-        var hw = new an { ij = this, hasAmf = hasAmf, globalV6s = globalV6s, caps = caps };
+        var badges = new CapabilityBadges { window = this, hasAmf = hasAmf, globalV6s = globalV6s, caps = caps };
         var activeEnginesStr = hasAmf ? "AMD Native AMF 双线程异步 VBR" : "GPU 硬件零拷贝";
         TxtHeroGpuBadge.Text = $"{caps.GpuName} · {caps.MaxMonitorWidth}×{caps.MaxMonitorHeight} @{caps.MaxRefreshHz}Hz · {activeEnginesStr}";
         // Only the idle codec text is set here; while a client is connected,
@@ -336,7 +336,7 @@ public partial class MainWindow : Window
         if (hasAmf)
         {
             // Runs on the thread pool so encoder probing never stalls the UI thread. Any exception
-            // is swallowed; once the probe is done, ik sets the AMF status hint.
+            // is swallowed; once the probe is done, ShowAmfStatusHint sets the AMF status hint.
             _ = Task.Run(() =>
             {
                 try
@@ -351,7 +351,7 @@ public partial class MainWindow : Window
                                 break;
                         }
                     }
-                    hw.ik();
+                    badges.ShowAmfStatusHint();
                 }
                 catch { }
             });
@@ -361,7 +361,7 @@ public partial class MainWindow : Window
         // identical badges.
         FillBadges(HomeBadgesPanel);
         FillBadges(HwBadgesPanel);
-        void FillBadges(WrapPanel target) => hw.il(target);
+        void FillBadges(WrapPanel target) => badges.FillBadgePanel(target);
     }
 
     private void OnOnlineServiceStatusChanged(RelayAgentStatus status)

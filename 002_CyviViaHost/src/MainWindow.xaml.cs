@@ -164,7 +164,7 @@ namespace CyviVia.Host
             UpdateStreamTelemetryUi(false, "", "", "", 0, 0, 0, 0, false);
             _isLoadingUi = false;
 
-            Loaded += new z { ha = new ha { gs = this, startMinimized = startMinimized }, probe = probe }.hc;
+            Loaded += new LoadedHandler { startup = new StartupValues { window = this, startMinimized = startMinimized }, probe = probe }.OnLoaded;
         }
 
         private void ShowToast(string message)
@@ -213,7 +213,7 @@ namespace CyviVia.Host
             bool autoStart = StartupHelper.IsAutoStartEnabled();
             TxtTopStatus.Text = _usingSystemAgent ? "在线 · 后台系统服务托管" : "在线 · 等待连接";
             TxtTopStatus.Foreground = (Brush)FindResource("UuGreen");
-            ap state;
+            BadgeTarget state;
             state.target = PrivilegeBadgesPanel;
             PrivilegeBadgesPanel.Children.Clear();
             AddBadge(admin ? "管理员权限" : "标准用户权限", admin, "以管理员运行时可操控提权窗口", ref state);
