@@ -304,10 +304,10 @@ namespace CyviVia.Host
             }
             try
             {
-                App app2 = new App();
-                app2.InitializeComponent();
+                App app = new App();
+                app.InitializeComponent();
                 // Returns the application's exit code from Run.
-                return app2.Run();
+                return app.Run();
             }
             catch (Exception ex)
             {
@@ -315,11 +315,11 @@ namespace CyviVia.Host
                 {
                     // The log write has its own try, so a failure while logging still leads to the
                     // message box and the -1 return.
-                    string text = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CyviVia");
-                    Directory.CreateDirectory(text);
+                    string logDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CyviVia");
+                    Directory.CreateDirectory(logDir);
                     // Each crash is appended with a local timestamp, and the directory is created
                     // first so the first write succeeds.
-                    File.AppendAllText(Path.Combine(text, "crash.log"), $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] Startup fatal error:\n{ex}\n\n");
+                    File.AppendAllText(Path.Combine(logDir, "crash.log"), $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] Startup fatal error:\n{ex}\n\n");
                 }
                 catch
                 {
