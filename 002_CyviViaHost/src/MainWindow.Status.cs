@@ -39,11 +39,10 @@ public partial class MainWindow : Window
         // `RefreshNetworkAndDisplays` needs that thread.
         Dispatcher.Invoke(() =>
         {
-            var rotate = (System.Windows.Media.RotateTransform)this.RefreshIconRotate;
             // Each refresh spins the icon one full turn (0 to 360 degrees) in 520 ms with
             // ease-out; starting a new animation on the same property replaces any spin still
             // running.
-            rotate.BeginAnimation(
+            RefreshIconRotate.BeginAnimation(
                 System.Windows.Media.RotateTransform.AngleProperty,
                 new System.Windows.Media.Animation.DoubleAnimation(0d, 360d, TimeSpan.FromMilliseconds(520))
                 {
