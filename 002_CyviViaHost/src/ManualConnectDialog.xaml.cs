@@ -70,8 +70,8 @@ namespace CyviVia.Host
         /// </summary>
         private void TryConfirm()
         {
-            string text = TxtTarget.Text.Trim();
-            if (string.IsNullOrWhiteSpace(text))
+            string input = TxtTarget.Text.Trim();
+            if (string.IsNullOrWhiteSpace(input))
             {
                 System.Windows.MessageBox.Show(this, "请输入目标电脑的局域网 IP 地址或 9 位设备识别码。", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
                 TxtTarget.Focus();
@@ -79,48 +79,48 @@ namespace CyviVia.Host
             }
             RemotePeerInfo remotePeerInfo = new RemotePeerInfo
             {
-                HostName = text,
+                HostName = input,
                 Port = 21118,
                 LastSeenTickMs = Environment.TickCount64
             };
             // Spaces and dashes are removed before the digit test: "123 456-789" becomes
             // "123456789" and is stored as "123-456-789".
-            string text2 = Regex.Replace(text, "[\\s\\-]", "");
-            if (text2.Length == 9 && text2.All(char.IsDigit))
+            string stripped = Regex.Replace(input, "[\\s\\-]", "");
+            if (stripped.Length == 9 && stripped.All(char.IsDigit))
             {
-                string text3 = $"{text2.Substring(0, 3)}-{text2.Substring(3, 3)}-{text2.Substring(6, text2.Length - 6)}";
-                remotePeerInfo.DeviceId = text3;
-                remotePeerInfo.HostName = "电脑 " + text3;
+                string deviceId = $"{stripped.Substring(0, 3)}-{stripped.Substring(3, 3)}-{stripped.Substring(6)}";
+                remotePeerInfo.DeviceId = deviceId;
+                remotePeerInfo.HostName = "电脑 " + deviceId;
                 remotePeerInfo.IsCloudOnline = true;
                 remotePeerInfo.P2pCapable = true;
             }
-            else if (text.StartsWith('[') || text.Count((char c) => c == ':') >= 2)
+            else if (input.StartsWith('[') || input.Count((char c) => c == ':') >= 2)
             {
-                string text4 = ((!text.StartsWith('[') || !text.Contains("]:")) ? ((!text.StartsWith('[')) ? ("[" + text + "]:21118") : (text + ":21118")) : text);
-                remotePeerInfo.Ipv6Endpoints.Add(text4);
-                remotePeerInfo.HostName = text4;
+                string endpoint = ((!input.StartsWith('[') || !input.Contains("]:")) ? ((!input.StartsWith('[')) ? ("[" + input + "]:21118") : (input + ":21118")) : input);
+                remotePeerInfo.Ipv6Endpoints.Add(endpoint);
+                remotePeerInfo.HostName = endpoint;
             }
             else
             {
-                int num = text.LastIndexOf(':');
-                if (num > 0 && int.TryParse(text.Substring(num + 1, text.Length - num - 1), out var result) && result > 0 && result <= 65535)
+                int colon = input.LastIndexOf(':');
+                if (colon > 0 && int.TryParse(input.Substring(colon + 1), out var port) && port > 0 && port <= 65535)
                 {
-                    remotePeerInfo.Port = result;
-                    remotePeerInfo.LanEndpoints.Add(text);
-                    remotePeerInfo.HostName = text.Substring(0, num);
+                    remotePeerInfo.Port = port;
+                    remotePeerInfo.LanEndpoints.Add(input);
+                    remotePeerInfo.HostName = input.Substring(0, colon);
                 }
-                else if (IPAddress.TryParse(text, out var _))
+                else if (IPAddress.TryParse(input, out var _))
                 {
-                    remotePeerInfo.LanEndpoints.Add($"{text}:21118");
-                    remotePeerInfo.HostName = text;
+                    remotePeerInfo.LanEndpoints.Add($"{input}:21118");
+                    remotePeerInfo.HostName = input;
                 }
                 else
                 {
                     // Any other text, such as "mypc", is used as the device id, the host name and
                     // a LAN endpoint on the default port.
-                    remotePeerInfo.DeviceId = text;
-                    remotePeerInfo.LanEndpoints.Add($"{text}:21118");
-                    remotePeerInfo.HostName = text;
+                    remotePeerInfo.DeviceId = input;
+                    remotePeerInfo.LanEndpoints.Add($"{input}:21118");
+                    remotePeerInfo.HostName = input;
                 }
                 // Only the three non-IPv6 address forms are marked LAN-visible; the device-code
                 // path sets the cloud and P2P flags instead.
