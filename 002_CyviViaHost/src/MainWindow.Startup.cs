@@ -210,7 +210,6 @@ namespace CyviVia.Host
         /// <summary>
         /// Wraps the target panel so that AddBadge can receive it by reference.
         /// </summary>
-        [StructLayout(LayoutKind.Auto)]
         private struct BadgeTarget
         {
             public WrapPanel target;
