@@ -72,7 +72,7 @@ namespace CyviVia.Host
             string code = _settings.AssistCode;
             // Splits a six-character code for readability: "123456" is shown as "123 456". A code
             // of any other length is shown unchanged.
-            TxtAssistCode.Text = code.Length == 6 ? code.Substring(0, 3) + " " + code.Substring(3, code.Length - 3) : code;
+            TxtAssistCode.Text = code.Length == 6 ? code.Substring(0, 3) + " " + code.Substring(3) : code;
             var remain = _settings.AssistCodeExpiresUtc - DateTime.UtcNow;
             // Rounds the remaining time up and never shows less than 1. For example, 4.2 minutes
             // left shows 5, and an already-negative remainder shows 1.
@@ -205,7 +205,7 @@ namespace CyviVia.Host
                 var endpoints = new List<string>();
                 if (!string.IsNullOrWhiteSpace(ipRaw))
                 {
-                    endpoints.Add(ipRaw.Contains(':') ? ipRaw : $"{ipRaw}:{21118}");
+                    endpoints.Add(ipRaw.Contains(':') ? ipRaw : $"{ipRaw}:21118");
                 }
 
                 // The two visibility flags are always opposite: a typed LAN address marks the peer
