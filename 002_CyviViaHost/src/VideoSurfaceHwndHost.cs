@@ -32,10 +32,10 @@ namespace CyviVia.Host
         /// registers it only once.
         /// </summary>
         private const string WindowClassName = "CyviViaVideoSurfaceHostClass_v6";
-        private const int WS_CHILD = unchecked((int)0x40000000);
-        private const int WS_VISIBLE = unchecked((int)0x10000000);
-        private const int WS_CLIPSIBLINGS = unchecked((int)0x04000000);
-        private const int WS_TABSTOP = unchecked((int)0x00010000);
+        private const int WS_CHILD = 0x40000000;
+        private const int WS_VISIBLE = 0x10000000;
+        private const int WS_CLIPSIBLINGS = 0x04000000;
+        private const int WS_TABSTOP = 0x00010000;
 
         private const uint CS_VREDRAW = 0x0001;
         private const uint CS_HREDRAW = 0x0002;
