@@ -26,8 +26,6 @@ using FontFamily = System.Windows.Media.FontFamily;
 using Point = System.Windows.Point;
 using Cursors = System.Windows.Input.Cursors;
 using CyviVia.Core.Client;
-using MathNs = System.Math;
-using SizeToContentMode = System.Windows.SizeToContent;
 
 namespace CyviVia.Host;
 
@@ -77,7 +75,7 @@ public sealed class ViewerTransferProgressWindow : Window
         ResizeMode = ResizeMode.NoResize;
         ShowInTaskbar = false;
         ShowActivated = false;
-        SizeToContent = SizeToContentMode.Height;
+        SizeToContent = SizeToContent.Height;
         // The fixed width of 348 sets the bar's full length. Subtracting a 10 margin, 14 padding
         // and 1 border on each side leaves 298, the figure UpdateProgress scales by.
         Width = 348;
@@ -225,8 +223,8 @@ public sealed class ViewerTransferProgressWindow : Window
         // The fraction done comes from bytes when a byte total is known, else from file counts,
         // else 0, and is clamped to 0..1. Example: TotalBytes 0 with 1 of 4 files done gives 0.25.
         var pct = p.TotalBytes > 0
-            ? MathNs.Clamp(p.TransferredBytes / (double)p.TotalBytes, 0, 1)
-            : p.TotalFiles > 0 ? MathNs.Clamp(p.CompletedFiles / (double)p.TotalFiles, 0, 1) : 0;
+            ? Math.Clamp(p.TransferredBytes / (double)p.TotalBytes, 0, 1)
+            : p.TotalFiles > 0 ? Math.Clamp(p.CompletedFiles / (double)p.TotalFiles, 0, 1) : 0;
 
         switch (p.State)
         {
@@ -240,7 +238,7 @@ public sealed class ViewerTransferProgressWindow : Window
                 _barFill.Background = new SolidColorBrush(global::System.Windows.Media.Color.FromRgb(37, 99, 235));
                 // Kept at least 4 wide so a transfer that has just started still shows a sliver.
                 // At 0.25 the fill is 74.5 of 298.
-                _barFill.Width = MathNs.Max(4, 298 * pct);
+                _barFill.Width = Math.Max(4, 298 * pct);
                 // Without a byte total only item counts are shown, since there are no byte figures
                 // to format.
                 _txtStats.Text = p.TotalBytes > 0
