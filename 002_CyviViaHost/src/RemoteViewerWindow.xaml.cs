@@ -633,8 +633,8 @@ public partial class RemoteViewerWindow : Window
                             // Local viewer hotkeys (Ctrl+Alt+F, U, G or Right arrow, and bare F8
                             // or F11) are left alone here, so that HandleKeyboardMessage sees them
                             // and acts on them locally.
-                            bool isGlobalHotkey = (ctrl && alt && (vk is 0x46 or 0x55 or 0x47 or 0x27)) || isBareHotkey;
-                            if (!isGlobalHotkey)
+                            bool isViewerHotkey = (ctrl && alt && (vk is 0x46 or 0x55 or 0x47 or 0x27)) || isBareHotkey;
+                            if (!isViewerHotkey)
                             {
                                 bool winHeld = _remoteLWinDown || _remoteRWinDown;
                                 // Captures the Win keys, any key while a forwarded Win key is
